@@ -12,8 +12,8 @@ namespace OSRIUtils
     using DdmErase.DTO;
     using DdmErase.Exceptions;
     using diskmgmt;
-    using DellExcaliburShare;
-    using DellExcaliburShareWinRE;
+    using TorritixExcaliburShare;
+    using TorritixExcaliburShareWinRE;
     using EraseWrapper;
     using EraseWrapperUtils;
     using Microsoft.ComponentStudio.ComponentPlatformInterface;
@@ -244,7 +244,7 @@ namespace OSRIUtils
                         {
                             m_callback(CloudOSRIMsgTag.CheckUSBStick, 50);
                         }
-                        if(OSRIPartitionWrapper.OSRIReturnCode.Success != obj.CreateNTFSPartiton(disk))
+                        if(USB_FAIL_NTFS.No_Error != obj.CreateNTFSPartiton(disk))
                             return false;
                     }
                     else
@@ -253,7 +253,7 @@ namespace OSRIUtils
                         {
                             m_callback(CloudOSRIMsgTag.CheckUSBStick, 50);
                         }
-                        if(OSRIPartitionWrapper.OSRIReturnCode.Success != obj.ShrinkAndCreatePartition(currentDrive, disk))
+                        if(USB_FAIL_NTFS.No_Error != obj.ShrinkAndCreatePartition(currentDrive, disk))
                             return false;
                     }
                 }
@@ -892,7 +892,7 @@ namespace OSRIUtils
         public void EraseDisk(Action<double, double> eraseWrapperProgressChangeEventHandler)
         {
             LogWrapper.Logger.Info("RestoreImage: Start Secure Erase...");
-            EraseWrapper.EraseWrapper eraseWrapper = new EraseWrapper.EraseWrapper();
+            EraseWrapper eraseWrapper = new EraseWrapper();
             EraseLogger eraseLogger = new EraseLogger();
             bool multiDisk = false;
             try
@@ -994,12 +994,12 @@ namespace OSRIUtils
             if (timeRemaining == 0)
             {
                 LogWrapper.Logger.Debug($"SecureErase Erase of disk is completed: {Math.Round(progress, 2)}%");
-                this.notifyCloudOSRIProgressChange(utilities.CloudOSRIMsgTag.FormatDisk, utilities.CloudOSRIStepNames.FORMAT_DISK_COPY_OSRI, 50.0);
+                this.notifyCloudOSRIProgressChange(CloudOSRIMsgTag.FormatDisk, CloudOSRIStepNames.FORMAT_DISK_COPY_OSRI, 50.0);
                 this.notifyCloudOSRIEraseTimeRemaining(0.0);
             }
             else
             {
-                this.notifyCloudOSRIProgressChange(utilities.CloudOSRIMsgTag.FormatDisk, utilities.CloudOSRIStepNames.FORMAT_DISK_COPY_OSRI, Math.Round((progress / 2), 2));
+                this.notifyCloudOSRIProgressChange(CloudOSRIMsgTag.FormatDisk, CloudOSRIStepNames.FORMAT_DISK_COPY_OSRI, Math.Round((progress / 2), 2));
                 this.notifyCloudOSRIEraseTimeRemaining(Math.Round((timeRemaining / 1000.0), 0));
             }
         }

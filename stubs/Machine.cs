@@ -129,7 +129,16 @@ namespace SimulatedHost
                     };
                     next = part.Offset + part.Size;
                     disk.Partitions.Add(part);
-                    if (part.Root != null) Directory.CreateDirectory(part.Root);
+                    if (part.Root != null)
+                    {
+                        Directory.CreateDirectory(part.Root);
+                        foreach (var f in p.Elements("file"))
+                        {
+                            string file = Path.Combine(part.Root, (string)f.Attribute("path"));
+                            Directory.CreateDirectory(Path.GetDirectoryName(file));
+                            File.WriteAllText(file, f.Value);
+                        }
+                    }
                 }
                 return disk;
             }).ToList();
