@@ -147,7 +147,10 @@ namespace UnattendUtils
                         errorMessage = "Template answer file not found: " + element.TemplateUnattendFile;
                         return false;
                     }
-                    doc = XDocument.Load(element.TemplateUnattendFile);
+                    using (var template = File.OpenRead(element.TemplateUnattendFile))
+                    {
+                        doc = XDocument.Load(template);
+                    }
                     if (doc.Root == null || doc.Root.Name != Ns + "unattend")
                     {
                         errorMessage = "Template is not a Windows answer file: " + element.TemplateUnattendFile;

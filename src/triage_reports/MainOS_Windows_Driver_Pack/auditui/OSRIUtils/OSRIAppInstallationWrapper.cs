@@ -585,6 +585,7 @@ namespace OSRIUtils
                 }
 
                 unattendEle.RunSynchronousCommandList = runSynCmds;
+                retVal = true;
             }
             catch (Exception ex)
             {
