@@ -49,10 +49,10 @@ namespace TorritixExcaliburShareWinRE
             }
         }
 
-        /// <summary>The root ("E:\") of the drive the recovery environment booted from; "" when there is none.</summary>
+        /// <summary>The root ("E:\") of the external drive the recovery environment booted from; "" when there is none.</summary>
         public static string GetSourceDrive()
         {
-            return Machine.BootDrive == '\0' ? string.Empty : Machine.Root(Machine.BootDrive);
+            return Machine.BootDrive == '\0' || !SOSCore.SOSSession.IsBootDriveExternal ? string.Empty : Machine.Root(Machine.BootDrive);
         }
     }
 
