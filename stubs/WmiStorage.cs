@@ -22,7 +22,8 @@ namespace Microsoft.WMI.Storage
             SimDisk = disk;
             Number = disk.Number;
             Size = disk.Size;
-            AllocatedSize = disk.AllocatedSize;
+            // The reserved first and last MB, where no partition can go, count as allocated.
+            AllocatedSize = disk.Size - disk.UnallocatedSize;
             PartitionStyle = string.Equals(disk.PartitionStyle, "GPT", StringComparison.OrdinalIgnoreCase) ? PartitionStyleValues.GPT
                 : string.Equals(disk.PartitionStyle, "MBR", StringComparison.OrdinalIgnoreCase) ? PartitionStyleValues.MBR
                 : PartitionStyleValues.RAW;

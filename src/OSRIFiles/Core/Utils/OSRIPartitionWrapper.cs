@@ -942,7 +942,7 @@ namespace OSRIUtils
         private string ToFileSystemTypeString(string argFileSystemTypeSchema)
         {
             if (string.IsNullOrEmpty(argFileSystemTypeSchema))
-                return FileSystem.Unknown.ToString();
+                return string.Empty;
 
             //This schema should be updated with DISKMGMT_LIB - FileSystem.cs
             switch(argFileSystemTypeSchema.ToUpper(ENCULTURE))
@@ -1273,7 +1273,7 @@ namespace OSRIUtils
                         }
                         else
                         {
-                            return CreateNTFSPartiton(disk);
+                            return CreateNTFSPartiton(getUnallocatedSize((int)partition.DiskNumber, out _));
                         }
                     }
                     else
