@@ -8,7 +8,7 @@ namespace OSRIUtils
 {
     public class OSRIPartitionCollection
     {
-        const int ESP_PARITION_INDEX = 0;
+        const int ESP_PARITION_INDEX = 1;
         const Int64 DSP_SIZE_BUFFER = 65536 * 8192;
         private static bool isESPLocationCorrect;
         private static bool isDSPLocationCorrect;
@@ -83,14 +83,14 @@ namespace OSRIUtils
                             s_userCreatedPartitions.Add(list[i]);//possibly user created data partitions (it may also include the OS partition)
                         }
 
-                        if (dspPartitionIndex > 0 && dspPartitionIndex > list.Count - 3)
+                        if (dspPartitionIndex > 0 && dspPartitionIndex > list.Count - 2)
                         {
                             if (list[i].PartitionIndex > dspPartitionIndex)
                             {
                                 isDSPLocationCorrect = list[i].FileSystem == FileSystem.FAT || list[i].FileSystem == FileSystem.FAT32;
                             }else
                             {
-                                isDSPLocationCorrect = dspPartitionIndex == list.Count-1;
+                                isDSPLocationCorrect = dspPartitionIndex == list.Count;
                             }
                             LogWrapper.Logger.Info(String.Format("OSRI Partition collection has set isDSPLocationCorrect={0} as the partition {1} which is large than the DSP partition index {2} and its file system is {3}.", isDSPLocationCorrect, list[i].PartitionIndex,dspPartitionIndex,list[i].FileSystem.ToString()));
                         }
