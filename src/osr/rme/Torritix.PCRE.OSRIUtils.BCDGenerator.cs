@@ -624,8 +624,8 @@ namespace OSRIUtils
             bCDObject.SetStringElement((uint)OSRIConst.BCD_ELEMENT_TYPE.PREFERRED_LOCALE,
                 bCDGeneratorParameter.Locale);
 
-            bCDObject.SetIntegerElement((uint)OSRIConst.BCD_ELEMENT_TYPE.DISPLAY_MESSAGE,
-                bCDGeneratorParameter.DisplayMessageType);
+            bCDObject.SetIntegerElement(bCDGeneratorParameter.DisplayMessageType,
+                (uint)OSRIConst.BCD_ELEMENT_TYPE.DISPLAY_MESSAGE);
 
             string[] objectListValue = new string[] { bCDGeneratorParameter.BootLoaderSettingsGroupId };
             bCDObject.SetObjectListElement(objectListValue, (uint)OSRIConst.BCD_ELEMENT_TYPE.BOOTLOADER_SETTINGS);
@@ -723,7 +723,7 @@ namespace OSRIUtils
                 string[] recoverySeqValue = new string[] { "{B2721D73-1DB4-4C62-BF78-C548A880142D}" };
                 bCDObject.SetObjectListElement(recoverySeqValue, (uint)OSRIConst.BCD_ELEMENT_TYPE.TOOLS_DISPLAY_ORDER);
 
-                bCDObject.SetIntegerElement((uint)OSRIConst.BCD_ELEMENT_TYPE.DISPLAY_TIMEOUT, 30);
+                bCDObject.SetIntegerElement(30, (uint)OSRIConst.BCD_ELEMENT_TYPE.DISPLAY_TIMEOUT);
 
                 DumpBCDObject("{9DEA862C-5CDD-4E70-ACC1-F32B344D4795}", bCDGeneratorParameter.OSDrive, bCDGeneratorParameter.StorePath);
 
