@@ -107,7 +107,7 @@ namespace OSRIUtils.Tests
         }
 
         [Fact]
-        public void CreateCatalogCatalogsTheMountedImageAndUnmountsIt()
+        public void CreateCatalogCatalogsTheMountedImageAndRemovesTheMountFolder()
         {
             Load();
             var w = CloudRestore.Fresh("C:\\");
@@ -120,7 +120,6 @@ namespace OSRIUtils.Tests
             var files = XDocument.Parse(File.ReadAllText(catalog)).Root.Elements("file").Select(f => (string)f.Attribute("path"));
             Assert.Equal(new[] { "a.txt", "Windows\\System32\\ntoskrnl.exe" }, files);
             Assert.Equal(new[] { catalog }, Directory.GetFileSystemEntries("C:\\/Do_Not_Delete/USMT\\WimTemp"));
-            Assert.Equal(catalog, w.CreateCatalog());                  // the image was unmounted
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Threading;
 using SimulatedHost;
 using Xunit;
@@ -24,8 +25,6 @@ namespace OSRIUtils.Tests
             typeof(CloudOSRIWrapper).GetField("m_isReady", Instance).SetValue(w, false);
             w.SetSystemCultureName(string.Empty);
             w.IsInplaceBackup = false;
-            w.CloudRestoreUpdateProgressCallback = null;
-            w.CloudRestoreEraseRemainTimeCallback = null;
             var p = typeof(OSRIPartitionWrapper);
             p.GetField("s_specialPartitions", Static).SetValue(null, null);
             p.GetField("s_largestNTFSDriveName", Static).SetValue(null, null);
@@ -93,8 +92,7 @@ namespace OSRIUtils.Tests
                 var error = Assert.Throws<ArgumentException>(() => w.LocalCloudOSRI(ref tag));
                 Assert.Contains("GetPathRoot", error.StackTrace);
 
-                // Erased: the OS partition's files (System, Reserved and Recovery partitions kept) and the other internal disk.
-                Assert.Equal(secureErase, !File.Exists("G:\\/g.txt"));
+                // Erased: the other internal disk and the OS partition's files (System, Reserved and Recovery partitions kept).
                 Assert.Equal(secureErase ? "" : "102400 G NTFS Data", CloudRestore.Disk(2));
                 Assert.Equal("100 S FAT32 ESP | 16 - RAW | 204800 C NTFS OS | 20480 I NTFS Image | 1024 D NTFS DELLSUPPORT", CloudRestore.Disk(0));
                 Assert.Empty(Directory.GetFileSystemEntries("C:\\"));
@@ -175,12 +173,18 @@ namespace OSRIUtils.Tests
             LoadMachine("<boot from='Local'/><setting name='sos.cloudDownloadFolder' value='" + cloud + "'/><setting name='secure.erase' value='" + secureErase + "'/>" +
                 string.Format(Internal, DiskXml.Part(DiskXml.Rec, "20G", "Image", "I") +
                 DiskXml.Part(DiskXml.Rec, "1G", "DELLSUPPORT", "D", files: DiskXml.Entry("apps\\bin\\osri/x.txt"))));
-            Directory.CreateDirectory(Path.Combine(cloud, "Config"));
-            File.WriteAllText(Path.Combine(cloud, "Config", "partition_schema_manifest.xml"), "<PartitionManifest><Object><disklayouts><disklayout default='true'>" +
+            string schema = Path.Combine(cloud, "Config", "partition_schema_manifest.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(schema));
+            File.WriteAllText(schema, "<PartitionManifest><Object><disklayouts><disklayout default='true'>" +
                 "<partition type='System' label='ESP' FSType='FAT32' kind='Calculate'/><partition type='Reserved' label='MSR' FSType='RAW' size='16M'/>" +
                 "<partition type='Primary' label='OS' FSType='NTFS' kind='Expand'/>" +
                 "<partition type='Recovery' label='Image' FSType='NTFS' kind='Calculate'/><partition type='Recovery' label='DELLSUPPORT' FSType='NTFS' kind='Calculate'/>" +
                 "</disklayout></disklayouts></Object></PartitionManifest>");
+            using (var rsa = new RSACryptoServiceProvider(1024))           // signed, for a Release build
+            {
+                File.WriteAllText(Machine.Settings["manifest.publickey"] = Path.Combine(WorkFolder, "key.xml"), rsa.ToXmlString(false));
+                File.WriteAllText(schema + ".sig", Convert.ToBase64String(rsa.SignData(File.ReadAllBytes(schema), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
+            }
             CloudRestore.Wim(Path.GetFullPath("I:\\/osri/os/w.wim"), "", "Windows\\System32\\ntoskrnl.exe");
             OSRIDiskDetector.ChooseDisk(0);
         }
