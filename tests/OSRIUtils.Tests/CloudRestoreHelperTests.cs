@@ -18,16 +18,16 @@ namespace OSRIUtils.Tests
         public void ApplyOSImageAppliesTheImageWithProgressAndSetsItsLanguage()
         {
             Load();
-            var w = CloudRestore.Fresh("C:\\");
+            var w = CloudRestoreState.Fresh("C:\\");
             var progress = new ConcurrentQueue<CloudOSRIProgressArgument>();
             w.CloudRestoreUpdateProgressCallback = progress.Enqueue;
-            w.SetOSImagePath(Tuple.Create(CloudRestore.Wim("os.wim", "", "Windows\\System32\\ntoskrnl.exe", "a.txt"), 1));
+            w.SetOSImagePath(Tuple.Create(CloudRestoreState.Wim("os.wim", "", "Windows\\System32\\ntoskrnl.exe", "a.txt"), 1));
             w.SetSystemCultureName("de-DE");
 
             Assert.True(w.ApplyOSImage());
             Assert.Equal(new[] { "C:\\/Windows\\System32\\ntoskrnl.exe", "C:\\/a.txt" }, Directory.GetFiles("C:\\").OrderBy(f => f, StringComparer.Ordinal));
             Assert.Equal("de-DE C:\\", Machine.Setting("SKUIntlDefaults") + " " + Machine.Setting("SKUIntlDefaults.Image"));
-            var seen = CloudRestore.Settle(progress);
+            var seen = CloudRestoreState.Settle(progress);
             Assert.All(seen, p => Assert.Equal(CloudOSRIMsgTag.ApplyImage, p.MsgTag));
             Assert.Contains(seen, p => p.StepName == CloudOSRIStepNames.APPLY_OS_IMAGE_WORKING && p.ProgressValue == 100);
             Assert.Contains(seen, p => p.StepName == CloudOSRIStepNames.APPLY_OS_IMAGE_SETUPUI && p.ProgressValue == 100);
@@ -41,7 +41,7 @@ namespace OSRIUtils.Tests
         {
             Load();
             Put("C:\\/Windows\\System32\\ntoskrnl.exe", "k");
-            var w = CloudRestore.Fresh();
+            var w = CloudRestoreState.Fresh();
             w.SetSetupUI("C:\\");
             Assert.Equal("en-US", Machine.Setting("SKUIntlDefaults"));
             w.SetSetupUI("C:\\", "ja-JP");
@@ -57,7 +57,7 @@ namespace OSRIUtils.Tests
         public void GetOSImageTakesTheFirstWimOfTheKeysOsriOsFolderElseTheFirstPartOfASplitImage()
         {
             Load();
-            var w = CloudRestore.Fresh();
+            var w = CloudRestoreState.Fresh();
             var tag = CloudOSRIMsgTag.EmptyMessage;
             Assert.Equal("", w.GetOSImage());                          // the key's NTFS volume is not known yet
             Assert.True(w.CheckUSBStick(null, ref tag));
@@ -81,7 +81,7 @@ namespace OSRIUtils.Tests
             Put("S:\\/EFI\\/Microsoft\\Boot\\BCD", "esp store");
             Put("S:\\/EFI\\Microsoft\\boot\\bootmgfw.efi", "esp bootmgr");
 
-            Assert.True(CloudRestore.Fresh().SetupSOSBCD("S:\\", "E:\\"));
+            Assert.True(CloudRestoreState.Fresh().SetupSOSBCD("S:\\", "E:\\"));
             Assert.Equal("usb bootmgr", File.ReadAllText("S:\\/EFI\\/Microsoft\\Boot\\bootmgfw.efi"));
             Assert.Equal("esp store", File.ReadAllText("S:\\/EFI\\/Microsoft\\Boot\\BCD"));
             Assert.Equal("usb boot", File.ReadAllText("S:\\/EFI\\Dell\\SOS\\/bootx64.efi"));
@@ -94,7 +94,7 @@ namespace OSRIUtils.Tests
         public void SetUEFIBootModeSetsUefiNoLegacyRomAndSecureBootUnlessDisabledOrTheBiosToolIsMissing()
         {
             Load("<setting name='feature.osri.bootmodectl.disabled' value='true'/><bios name='BootMode' value='Legacy'/>");
-            var w = CloudRestore.Fresh();
+            var w = CloudRestoreState.Fresh();
             Assert.Equal(0, w.SetUEFIBootMode());
             Assert.Equal("Legacy", Machine.BiosSettings["BootMode"]);
 
@@ -110,10 +110,10 @@ namespace OSRIUtils.Tests
         public void CreateCatalogCatalogsTheMountedImageAndRemovesTheMountFolder()
         {
             Load();
-            var w = CloudRestore.Fresh("C:\\");
+            var w = CloudRestoreState.Fresh("C:\\");
             Assert.Null(w.CreateCatalog());                            // no image
 
-            w.SetOSImagePath(Tuple.Create(Path.GetFullPath(CloudRestore.Wim("os.wim", "", "Windows\\System32\\ntoskrnl.exe", "a.txt")), 1));
+            w.SetOSImagePath(Tuple.Create(Path.GetFullPath(CloudRestoreState.Wim("os.wim", "", "Windows\\System32\\ntoskrnl.exe", "a.txt")), 1));
             string catalog = w.CreateCatalog();
 
             Assert.Equal("C:\\/Do_Not_Delete/USMT\\WimTemp/Win.clg", catalog);
@@ -126,9 +126,9 @@ namespace OSRIUtils.Tests
         public void TheImageLanguageIsTheCultureIfTheImageHasItElseEnUsElseTheImageDefault()
         {
             Load("<setting name='usmt' value='true'/>");
-            var w = CloudRestore.Fresh();
-            string withEnUs = CloudRestore.Wim("en.wim", string.Format(Languages, "en-US", "de-DE"), "a.txt");
-            string withoutEnUs = CloudRestore.Wim("fr.wim", string.Format(Languages, "fr-FR", "fr-FR"), "a.txt");
+            var w = CloudRestoreState.Fresh();
+            string withEnUs = CloudRestoreState.Wim("en.wim", string.Format(Languages, "en-US", "de-DE"), "a.txt");
+            string withoutEnUs = CloudRestoreState.Wim("fr.wim", string.Format(Languages, "fr-FR", "fr-FR"), "a.txt");
             Assert.Equal("DE-de", w.GetImageSupportLanguage("DE-de", withEnUs));
             Assert.Equal("en-US", w.GetImageSupportLanguage("ja-JP", withEnUs));
             Assert.Equal("en-US", w.GetImageSupportLanguage("", withEnUs));
@@ -153,7 +153,7 @@ namespace OSRIUtils.Tests
         public void DownloadSystemImageSavesThePictureIntoPostOsriAndLogsAnInvalidUrl()
         {
             Load();
-            var w = CloudRestore.Fresh("C:\\");
+            var w = CloudRestoreState.Fresh("C:\\");
             File.WriteAllText("picture.png", "PNG");
             const string Target = "C:\\/ProgramData\\Dell\\SARemediation/POSTOSRI\\/system_image.png";
 
@@ -170,7 +170,7 @@ namespace OSRIUtils.Tests
             Load();
             Put("E:\\/work/logs/1-backup.xml", "<history/>");
             Put("E:\\/work/logs/notes.xml", "<notes/>");
-            CloudRestore.Fresh("C:\\").SaveAppSessionFile();
+            CloudRestoreState.Fresh("C:\\").SaveAppSessionFile();
 
             const string PostOsri = "C:\\/ProgramData\\Dell\\SARemediation/POSTOSRI\\";
             Assert.Equal(new[] { PostOsri + "/1-backup.xml", PostOsri + "/AppSession.xml" }, Directory.GetFiles(PostOsri).OrderBy(f => f, StringComparer.Ordinal));

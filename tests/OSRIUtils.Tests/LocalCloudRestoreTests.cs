@@ -13,7 +13,7 @@ using Xunit;
 namespace OSRIUtils.Tests
 {
     /// <summary>Resets the state CloudOSRIWrapper (singleton) and OSRIPartitionWrapper (statics) keep; makes images; collects progress.</summary>
-    internal static class CloudRestore
+    internal static class CloudRestoreState
     {
         private const BindingFlags Instance = BindingFlags.NonPublic | BindingFlags.Instance, Static = BindingFlags.NonPublic | BindingFlags.Static;
 
@@ -75,13 +75,13 @@ namespace OSRIUtils.Tests
         {
             var tag = CloudOSRIMsgTag.EmptyMessage;
             LoadLocal(false);
-            Assert.False(CloudRestore.Fresh().LocalCloudOSRI(ref tag));
+            Assert.False(CloudRestoreState.Fresh().LocalCloudOSRI(ref tag));
             Assert.Equal(CloudOSRIMsgTag.PreImageRestoreFailed, tag);
 
             foreach (bool secureErase in new[] { true, false })
             {
                 LoadLocal(secureErase);
-                var w = CloudRestore.Fresh();
+                var w = CloudRestoreState.Fresh();
                 var progress = new ConcurrentQueue<CloudOSRIProgressArgument>();
                 var remaining = new ConcurrentQueue<double>();
                 w.CloudRestoreUpdateProgressCallback = progress.Enqueue;
@@ -93,16 +93,16 @@ namespace OSRIUtils.Tests
                 Assert.Contains("GetPathRoot", error.StackTrace);
 
                 // Erased: the other internal disk and the OS partition's files (System, Reserved and Recovery partitions kept).
-                Assert.Equal(secureErase ? "" : "102400 G NTFS Data", CloudRestore.Disk(2));
-                Assert.Equal("100 S FAT32 ESP | 16 - RAW | 204800 C NTFS OS | 20480 I NTFS Image | 1024 D NTFS DELLSUPPORT", CloudRestore.Disk(0));
+                Assert.Equal(secureErase ? "" : "102400 G NTFS Data", CloudRestoreState.Disk(2));
+                Assert.Equal("100 S FAT32 ESP | 16 - RAW | 204800 C NTFS OS | 20480 I NTFS Image | 1024 D NTFS DELLSUPPORT", CloudRestoreState.Disk(0));
                 Assert.Empty(Directory.GetFileSystemEntries("C:\\"));
                 Assert.True(File.Exists("S:\\/s.txt") && File.Exists("D:\\/apps\\bin\\osri/x.txt"));
 
-                var copyOsri = CloudRestore.Settle(progress).Where(p => p.StepName == CloudOSRIStepNames.FORMAT_DISK_COPY_OSRI).Select(p => p.ProgressValue).ToList();
+                var copyOsri = CloudRestoreState.Settle(progress).Where(p => p.StepName == CloudOSRIStepNames.FORMAT_DISK_COPY_OSRI).Select(p => p.ProgressValue).ToList();
                 Assert.All(progress, p => Assert.Equal(CloudOSRIMsgTag.FormatDisk, p.MsgTag));
                 Assert.Equal(secureErase ? new[] { 10.0, 50 } : new[] { 10.0 }, copyOsri.Where(v => v == 10 || v == 50).OrderBy(v => v));
                 Assert.All(copyOsri, v => Assert.InRange(v, 0, 50));
-                Assert.Equal(secureErase, CloudRestore.Settle(remaining).Contains(0.0));
+                Assert.Equal(secureErase, CloudRestoreState.Settle(remaining).Contains(0.0));
 
                 // The flow recorded the image found on the Image partition and the new OS partition.
                 Assert.True(w.ApplyOSImage());
@@ -116,9 +116,9 @@ namespace OSRIUtils.Tests
             LoadKey("64G", "8G");
             var seen = new List<int>();
             var tag = CloudOSRIMsgTag.EmptyMessage;
-            bool result = CloudRestore.Fresh().CheckUSBStick((t, v) => seen.Add(t == CloudOSRIMsgTag.CheckUSBStick ? v : -1), ref tag);
+            bool result = CloudRestoreState.Fresh().CheckUSBStick((t, v) => seen.Add(t == CloudOSRIMsgTag.CheckUSBStick ? v : -1), ref tag);
 
-            Assert.Equal("8192 E FAT32 | 57342 D NTFS Media", CloudRestore.Disk(1));
+            Assert.Equal("8192 E FAT32 | 57342 D NTFS Media", CloudRestoreState.Disk(1));
             // Known limit: under xunit Assembly.GetEntryAssembly() is null, so the icon stamp (the last step of creating) fails.
             Assert.True(result || File.ReadAllText("osri.log").Contains("CopyIconStampToPaths"));
             Assert.Equal(result ? new[] { 20, 50, 100 } : new[] { 20, 50 }, seen);
@@ -135,14 +135,14 @@ namespace OSRIUtils.Tests
             var tag = CloudOSRIMsgTag.EmptyMessage;
             var seen = new List<int>();
             LoadKey("16G", "16382M");
-            bool result = CloudRestore.Fresh().CheckUSBStick((t, v) => seen.Add(v), ref tag);
-            Assert.Equal("2048 E FAT32 | 14334 D NTFS Media", CloudRestore.Disk(1));
+            bool result = CloudRestoreState.Fresh().CheckUSBStick((t, v) => seen.Add(v), ref tag);
+            Assert.Equal("2048 E FAT32 | 14334 D NTFS Media", CloudRestoreState.Disk(1));
             Assert.True(result || File.ReadAllText("osri.log").Contains("CopyIconStampToPaths"));
 
             LoadKey("2G", "2046M");
             seen.Clear();
-            Assert.False(CloudRestore.Fresh().CheckUSBStick((t, v) => seen.Add(v), ref tag));
-            Assert.Equal("2046 E FAT32", CloudRestore.Disk(1));
+            Assert.False(CloudRestoreState.Fresh().CheckUSBStick((t, v) => seen.Add(v), ref tag));
+            Assert.Equal("2046 E FAT32", CloudRestoreState.Disk(1));
             Assert.Equal(new[] { 20, 50 }, seen);
         }
 
@@ -154,13 +154,13 @@ namespace OSRIUtils.Tests
             OSRIDiskDetector.ChooseDisk(0);
             var seen = new List<Tuple<double, double>>();
 
-            CloudRestore.Fresh().EraseDisk((percent, remaining) => seen.Add(Tuple.Create(percent, remaining)));
+            CloudRestoreState.Fresh().EraseDisk((percent, remaining) => seen.Add(Tuple.Create(percent, remaining)));
 
             Assert.Empty(Directory.GetFileSystemEntries("C:\\"));
             Assert.True(File.Exists("S:\\/s.txt") && File.Exists("D:\\/d.txt") && File.Exists("E:\\/sos.wim"));
-            Assert.Equal("100 S FAT32 ESP | 16 - RAW | 204800 C NTFS OS | 1024 D NTFS DELLSUPPORT", CloudRestore.Disk(0));
+            Assert.Equal("100 S FAT32 ESP | 16 - RAW | 204800 C NTFS OS | 1024 D NTFS DELLSUPPORT", CloudRestoreState.Disk(0));
             // Known limit: diskpart.exe (Environment.SystemDirectory is "") does not recreate a volume on the erased disk.
-            Assert.Equal("", CloudRestore.Disk(2));
+            Assert.Equal("", CloudRestoreState.Disk(2));
             Assert.Equal(Tuple.Create(100.0, 0.0), seen.Last());
             Assert.Equal(seen.Select(s => s.Item1).OrderBy(p => p), seen.Select(s => s.Item1));
             Assert.All(seen.Take(seen.Count - 1), s => Assert.True(s.Item1 < 100 && s.Item2 > 0));
@@ -185,7 +185,7 @@ namespace OSRIUtils.Tests
                 File.WriteAllText(Machine.Settings["manifest.publickey"] = Path.Combine(WorkFolder, "key.xml"), rsa.ToXmlString(false));
                 File.WriteAllText(schema + ".sig", Convert.ToBase64String(rsa.SignData(File.ReadAllBytes(schema), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
             }
-            CloudRestore.Wim(Path.GetFullPath("I:\\/osri/os/w.wim"), "", "Windows\\System32\\ntoskrnl.exe");
+            CloudRestoreState.Wim(Path.GetFullPath("I:\\/osri/os/w.wim"), "", "Windows\\System32\\ntoskrnl.exe");
             OSRIDiskDetector.ChooseDisk(0);
         }
 
