@@ -256,6 +256,7 @@ namespace OSRIUtils.Tests
                 "<disk number='0' model='SSD' serial='A' size='256G' bus='NVMe' media='SSD'>" + OldDisk + "</disk>" + more);
             Write(Path.Combine(cloud, "Config", "partition_schema_manifest.xml"),
                 "<PartitionManifest><Object><disklayouts><disklayout default='true'>" + schema + "</disklayout></disklayouts></Object></PartitionManifest>");
+            SignManifest(Path.Combine(cloud, "Config", "partition_schema_manifest.xml"));
             OSRIDiskDetector.ChooseDisk(0);
             const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
             var partitions = typeof(OSRIPartitionWrapper);

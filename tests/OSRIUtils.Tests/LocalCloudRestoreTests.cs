@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Threading;
 using SimulatedHost;
 using Xunit;
@@ -180,11 +179,7 @@ namespace OSRIUtils.Tests
                 "<partition type='Primary' label='OS' FSType='NTFS' kind='Expand'/>" +
                 "<partition type='Recovery' label='Image' FSType='NTFS' kind='Calculate'/><partition type='Recovery' label='DELLSUPPORT' FSType='NTFS' kind='Calculate'/>" +
                 "</disklayout></disklayouts></Object></PartitionManifest>");
-            using (var rsa = new RSACryptoServiceProvider(1024))           // signed, for a Release build
-            {
-                File.WriteAllText(Machine.Settings["manifest.publickey"] = Path.Combine(WorkFolder, "key.xml"), rsa.ToXmlString(false));
-                File.WriteAllText(schema + ".sig", Convert.ToBase64String(rsa.SignData(File.ReadAllBytes(schema), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
-            }
+            SignManifest(schema);
             CloudRestoreState.Wim(Path.GetFullPath("I:\\/osri/os/w.wim"), "", "Windows\\System32\\ntoskrnl.exe");
             OSRIDiskDetector.ChooseDisk(0);
         }

@@ -88,6 +88,7 @@ namespace OSRIUtils.Tests
             {
                 Load("<boot from='USB' drive='E' readOnly='true'/>", "", null, "", "64G");
                 File.WriteAllText(SchemaFile, "<Manifest><Object><disklayouts>" + layouts.Key + "</disklayouts></Object></Manifest>");
+                SignManifest(SchemaFile);
 
                 Assert.True(Wrapper().CreatePartitions());
                 Assert.Equal((ulong)layouts.Value * 1024, Machine.Disk(0).Partitions.Single(p => p.Label == "Image").Size / Machine.MB);
@@ -225,6 +226,7 @@ namespace OSRIUtils.Tests
                 "platformId='0A1B' serviceTag='TAG1234' uefi='true' " + attributes);
             Directory.CreateDirectory(Path.GetDirectoryName(SchemaFile));
             File.WriteAllText(SchemaFile, "<PartitionManifest><Object><disklayouts><disklayout default='true'>" + schema + "</disklayout></disklayouts></Object></PartitionManifest>");
+            SignManifest(SchemaFile);
             OSRIDiskDetector.ChooseDisk(0);
             NewProcess();
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Xunit;
 
 namespace OSRIUtils.Tests
@@ -27,15 +26,9 @@ namespace OSRIUtils.Tests
         private string WriteSchema(string text = Schema)
         {
             string file = Path.Combine(WorkFolder, "partition_schema_manifest.xml");
-            string keyFile = Path.Combine(WorkFolder, "manifest_key.xml");
             File.WriteAllText(file, text);
-            using (var rsa = new RSACryptoServiceProvider(1024))
-            {
-                File.WriteAllText(keyFile, rsa.ToXmlString(false));
-                byte[] signature = rsa.SignData(File.ReadAllBytes(file), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                File.WriteAllText(file + ".sig", Convert.ToBase64String(signature));
-            }
-            LoadMachine("<setting name=\"manifest.publickey\" value=\"" + keyFile + "\" />");
+            LoadMachine("");
+            SignManifest(file);
             return file;
         }
 

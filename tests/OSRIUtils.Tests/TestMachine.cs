@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using SimulatedHost;
 using Xunit;
 
@@ -29,6 +30,19 @@ namespace OSRIUtils.Tests
             string file = Path.Combine(WorkFolder, "machine.xml");
             File.WriteAllText(file, "<machine " + attributes + ">" + body + "</machine>");
             Machine.Load(file);
+        }
+
+        /// <summary>Signs a manifest ("file.sig") with a new key that the machine's setting names, so that a Release build,
+        /// which checks the signature, reads it too.</summary>
+        protected static void SignManifest(string file)
+        {
+            using (var rsa = new RSACryptoServiceProvider(1024))
+            {
+                string keyFile = file + ".key.xml";
+                File.WriteAllText(keyFile, rsa.ToXmlString(false));
+                Machine.Settings["manifest.publickey"] = keyFile;
+                File.WriteAllText(file + ".sig", Convert.ToBase64String(rsa.SignData(File.ReadAllBytes(file), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
+            }
         }
 
         public void Dispose()
