@@ -8,8 +8,6 @@ namespace OSRIUtils.Tests
 {
     public class BcdGeneratorTests : TestMachine
     {
-        private const string Esp = "C12A7328-F81F-11D2-BA4B-00A0C93EC93B";
-        private const string Recovery = "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC";
         private const string BootMgr = "{9dea862c-5cdd-4e70-acc1-f32b344d4795}";
         private const string FwBootMgr = "{a5a30fa2-3d06-4e9f-b5f4-a01df9d1fcba}";
         private const string MemDiag = "{b2721d73-1db4-4c62-bf78-c548a880142d}";
@@ -29,8 +27,8 @@ namespace OSRIUtils.Tests
                 "    <file path=\"Windows\\System32\\bcdboot.exe\">x</file><file path=\"Windows\\System32\\bcdedit.exe\">x</file>" +
                 "    <file path=\"Windows\\Boot\\EFI\\bootmgfw.efi\">bm</file><file path=\"Windows\\Boot\\EFI\\memtest.efi\">mt</file>" +
                 "  </partition>" +
-                "  <partition size=\"1G\" type=\"" + Recovery + "\" fs=\"NTFS\" label=\"WINRETOOLS\" />" +
-                "  <partition size=\"10G\" type=\"" + Recovery + "\" letter=\"D\" fs=\"NTFS\" label=\"DELLSUPPORT\" /></disk>" +
+                "  <partition size=\"1G\" type=\"" + Rec + "\" fs=\"NTFS\" label=\"WINRETOOLS\" />" +
+                "  <partition size=\"10G\" type=\"" + Rec + "\" letter=\"D\" fs=\"NTFS\" label=\"DELLSUPPORT\" /></disk>" +
                 "<disk number=\"1\" model=\"Key\" serial=\"K\" size=\"64G\" bus=\"USB\" media=\"Unspecified\" internal=\"false\">" +
                 "  <partition size=\"60G\" letter=\"E\" fs=\"FAT32\" label=\"OSRI\" /></disk>";
             LoadMachine(body, "platformId=\"0A1B\" serviceTag=\"TAG1234\" memory=\"16G\" uefi=\"" + (uefi ? "true" : "false") + "\"");

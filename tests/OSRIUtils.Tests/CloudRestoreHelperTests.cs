@@ -182,7 +182,7 @@ namespace OSRIUtils.Tests
         private void Load(string settings = "")
         {
             LoadMachine("<boot from='USB' drive='E'/>" + settings +
-                DiskXml.Disk(0, "256G", DiskXml.Part(DiskXml.Esp, "100M", "ESP", "S", "FAT32") + DiskXml.Part(DiskXml.Basic, "200G", "OS", "C")) +
+                DiskXml.Disk(0, "256G", DiskXml.Part(TestMachine.Esp, "100M", "ESP", "S", "FAT32") + DiskXml.Part(TestMachine.Basic, "200G", "OS", "C")) +
                 "<disk number='1' model='Key' serial='K' size='64G' bus='USB' media='Unspecified' internal='false'>" +
                 "<partition size='8G' letter='E' fs='FAT32'><file path='apps\\bin\\BiosUtil\\cctk.exe'>cctk</file></partition>" +
                 "<partition size='8G' letter='F' fs='NTFS'/></disk>");

@@ -17,9 +17,6 @@ namespace OSRIUtils.Tests
 {
     public class CloudRestoreTests : TestMachine, IDisposable
     {
-        private const string Esp = "C12A7328-F81F-11D2-BA4B-00A0C93EC93B";
-        private const string Msr = "E3C9E316-0B5C-4DB8-817D-F92DF00215AE";
-        private const string Basic = "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7";
 
         private const string Schema =
             "<partition type='System' label='ESP' FSType='FAT32' kind='Calculate'/>" +

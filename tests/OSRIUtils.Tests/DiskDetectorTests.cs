@@ -7,10 +7,6 @@ namespace OSRIUtils.Tests
     /// <summary>Machine description pieces shared by the disk tests.</summary>
     internal static class DiskXml
     {
-        public const string Esp = "C12A7328-F81F-11D2-BA4B-00A0C93EC93B";
-        public const string Basic = "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7";
-        public const string Msr = "E3C9E316-0B5C-4DB8-817D-F92DF00215AE";
-        public const string Rec = "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC";
         public const long GB = 1L << 30, MB = 1L << 20;
 
         public static string Disk(int n, string size, string parts = "", string media = "HDD", string bus = "SATA") =>
@@ -24,8 +20,6 @@ namespace OSRIUtils.Tests
 
     public class DiskDetectorTests : TestMachine
     {
-        private const string Esp = DiskXml.Esp;
-        private const string Basic = DiskXml.Basic;
 
         [Fact]
         public void GetValidDisksRecommendsTheWindowsDiskAndSkipsSmallAndUsbDisks()
@@ -122,8 +116,8 @@ namespace OSRIUtils.Tests
         public void GetDSPPartitionTakesTheChosenDisksDellSupportPartitionOfRecoveryType()
         {
             LoadMachine(
-                DiskXml.Disk(0, "100G", DiskXml.Part(DiskXml.Rec, "5G", "DELLSUPPORT", "U", "FAT32")) +
-                DiskXml.Disk(1, "100G", DiskXml.Part(DiskXml.Rec, "5G", "DELLSUPPORT", "V", "FAT32") +
+                DiskXml.Disk(0, "100G", DiskXml.Part(TestMachine.Rec, "5G", "DELLSUPPORT", "U", "FAT32")) +
+                DiskXml.Disk(1, "100G", DiskXml.Part(TestMachine.Rec, "5G", "DELLSUPPORT", "V", "FAT32") +
                     DiskXml.Part(Basic, "5G", "DELLSUPPORT", "W", "FAT32")));
 
             OSRIDiskDetector.ChooseDisk(1);

@@ -62,9 +62,9 @@ namespace OSRIUtils.Tests
     public class LocalCloudRestoreTests : TestMachine
     {
         private static readonly string Internal = "<disk number='0' model='SSD' serial='A' size='256G' bus='NVMe' media='SSD'>" +
-            DiskXml.Part(DiskXml.Esp, "100M", "ESP", "S", "FAT32", DiskXml.Entry("s.txt")) + DiskXml.Part(DiskXml.Msr, "16M", "", fs: "RAW") +
-            DiskXml.Part(DiskXml.Basic, "200G", "OS", "C", files: DiskXml.Entry("old.txt") + DiskXml.Entry("Windows\\System32\\ntoskrnl.exe")) + "{0}</disk>" +
-            DiskXml.Disk(2, "500G", DiskXml.Part(DiskXml.Basic, "100G", "Data", "G", files: DiskXml.Entry("g.txt")));
+            DiskXml.Part(TestMachine.Esp, "100M", "ESP", "S", "FAT32", DiskXml.Entry("s.txt")) + DiskXml.Part(TestMachine.Msr, "16M", "", fs: "RAW") +
+            DiskXml.Part(TestMachine.Basic, "200G", "OS", "C", files: DiskXml.Entry("old.txt") + DiskXml.Entry("Windows\\System32\\ntoskrnl.exe")) + "{0}</disk>" +
+            DiskXml.Disk(2, "500G", DiskXml.Part(TestMachine.Basic, "100G", "Data", "G", files: DiskXml.Entry("g.txt")));
 
         private static readonly string Key = "<disk number='1' model='Key' serial='K' size='{0}' bus='USB' media='Unspecified' internal='false'>" +
             "<partition size='{1}' letter='E' fs='FAT32'><file path='sos.wim'>x</file></partition></disk>";
@@ -148,7 +148,7 @@ namespace OSRIUtils.Tests
         [Fact]
         public void EraseDiskWipesTheChosenDisksDataPartitionsAndEveryOtherInternalDisk()
         {
-            LoadMachine("<boot from='USB' drive='E'/>" + string.Format(Internal, DiskXml.Part(DiskXml.Rec, "1G", "DELLSUPPORT", "D", files: DiskXml.Entry("d.txt"))) +
+            LoadMachine("<boot from='USB' drive='E'/>" + string.Format(Internal, DiskXml.Part(TestMachine.Rec, "1G", "DELLSUPPORT", "D", files: DiskXml.Entry("d.txt"))) +
                         string.Format(Key, "64G", "8G"));
             OSRIDiskDetector.ChooseDisk(0);
             var seen = new List<Tuple<double, double>>();
@@ -170,8 +170,8 @@ namespace OSRIUtils.Tests
         {
             string cloud = Path.Combine(WorkFolder, "cloud");
             LoadMachine("<boot from='Local'/><setting name='sos.cloudDownloadFolder' value='" + cloud + "'/><setting name='secure.erase' value='" + secureErase + "'/>" +
-                string.Format(Internal, DiskXml.Part(DiskXml.Rec, "20G", "Image", "I") +
-                DiskXml.Part(DiskXml.Rec, "1G", "DELLSUPPORT", "D", files: DiskXml.Entry("apps\\bin\\osri/x.txt"))));
+                string.Format(Internal, DiskXml.Part(TestMachine.Rec, "20G", "Image", "I") +
+                DiskXml.Part(TestMachine.Rec, "1G", "DELLSUPPORT", "D", files: DiskXml.Entry("apps\\bin\\osri/x.txt"))));
             string schema = Path.Combine(cloud, "Config", "partition_schema_manifest.xml");
             Directory.CreateDirectory(Path.GetDirectoryName(schema));
             File.WriteAllText(schema, "<PartitionManifest><Object><disklayouts><disklayout default='true'>" +

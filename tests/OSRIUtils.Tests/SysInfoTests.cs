@@ -7,7 +7,6 @@ namespace OSRIUtils.Tests
 {
     public class SysInfoTests : TestMachine
     {
-        private const string Basic = "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7";
 
         private void LoadUsbMachine(string bootFrom)
         {

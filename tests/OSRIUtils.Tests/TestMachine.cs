@@ -13,6 +13,10 @@ namespace OSRIUtils.Tests
     /// </summary>
     public abstract class TestMachine : IDisposable
     {
+        /// <summary>GPT partition types: EFI system, Microsoft reserved, basic data, recovery.</summary>
+        public const string Esp = "C12A7328-F81F-11D2-BA4B-00A0C93EC93B", Msr = "E3C9E316-0B5C-4DB8-817D-F92DF00215AE",
+            Basic = "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7", Rec = "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC";
+
         private readonly string m_previousFolder = Directory.GetCurrentDirectory();
 
         protected TestMachine()

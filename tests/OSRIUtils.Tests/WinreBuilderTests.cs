@@ -9,8 +9,6 @@ namespace OSRIUtils.Tests
 {
     public class WinreBuilderTests : TestMachine
     {
-        private const string Esp = "C12A7328-F81F-11D2-BA4B-00A0C93EC93B";
-        private const string Recovery = "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC";
         private const long MB = 1024 * 1024;
 
         /// <summary>ESP S, OS C (200 GB) with a winre.wim of the given size (none when negative), an optional lettered
@@ -21,9 +19,9 @@ namespace OSRIUtils.Tests
                 "<disk number=\"0\" model=\"SSD\" serial=\"A\" size=\"256G\" bus=\"NVMe\" media=\"SSD\">" +
                 "  <partition size=\"100M\" type=\"" + Esp + "\" letter=\"S\" fs=\"FAT32\" label=\"ESP\" />" +
                 "  <partition size=\"200G\" letter=\"C\" fs=\"NTFS\" label=\"OS\" />" +
-                (winreMb == 0 ? "" : "<partition size=\"" + winreMb + "M\" type=\"" + Recovery + "\" letter=\"R\" fs=\"NTFS\" label=\"WINRETOOLS\">" +
+                (winreMb == 0 ? "" : "<partition size=\"" + winreMb + "M\" type=\"" + Rec + "\" letter=\"R\" fs=\"NTFS\" label=\"WINRETOOLS\">" +
                     "<file path=\"old\">x</file></partition>") +
-                "  <partition size=\"10G\" type=\"" + Recovery + "\" letter=\"D\" fs=\"NTFS\" label=\"DELLSUPPORT\" /></disk>");
+                "  <partition size=\"10G\" type=\"" + Rec + "\" letter=\"D\" fs=\"NTFS\" label=\"DELLSUPPORT\" /></disk>");
             if (wimBytes >= 0)
             {
                 // The path exactly as WinreBuilder forms it (Path.Combine of "C:\", "Windows\System32\Recovery", "winre.wim").
@@ -65,7 +63,7 @@ namespace OSRIUtils.Tests
             Assert.Equal(((200 * 1024) - 990) * (ulong)MB, os.Size);
             Assert.Equal(990 * (ulong)MB, winre.Size);
             Assert.Equal(os.Offset + os.Size, winre.Offset);
-            Assert.Equal(new[] { Recovery, "NTFS" }, new[] { winre.GptType, winre.FileSystem });
+            Assert.Equal(new[] { Rec, "NTFS" }, new[] { winre.GptType, winre.FileSystem });
         }
 
         [Theory]
