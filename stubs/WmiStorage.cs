@@ -15,6 +15,22 @@ namespace Microsoft.WMI.Storage
     using System.Management;
     using SimulatedHost;
 
+    /// <summary>The instances of a WMI class, as read when the query ran.</summary>
+    public class WmiCollection<T> : IEnumerable
+    {
+        private readonly List<T> m_items;
+
+        internal WmiCollection(List<T> items)
+        {
+            m_items = items;
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return m_items.GetEnumerator();
+        }
+    }
+
     public class MSFT_DISK
     {
         internal MSFT_DISK(SimDisk disk)
@@ -51,18 +67,10 @@ namespace Microsoft.WMI.Storage
             return new DISKCollection(Machine.Disks.OrderBy(d => d.Number).Select(d => new MSFT_DISK(d)).ToList());
         }
 
-        public class DISKCollection : IEnumerable
+        public class DISKCollection : WmiCollection<MSFT_DISK>
         {
-            private readonly List<MSFT_DISK> m_items;
-
-            internal DISKCollection(List<MSFT_DISK> items)
+            internal DISKCollection(List<MSFT_DISK> items) : base(items)
             {
-                m_items = items;
-            }
-
-            public IEnumerator GetEnumerator()
-            {
-                return m_items.GetEnumerator();
             }
         }
     }
@@ -145,18 +153,10 @@ namespace Microsoft.WMI.Storage
             return result;
         }
 
-        public class PARTITIONCollection : IEnumerable
+        public class PARTITIONCollection : WmiCollection<MSFT_PARTITION>
         {
-            private readonly List<MSFT_PARTITION> m_items;
-
-            internal PARTITIONCollection(List<MSFT_PARTITION> items)
+            internal PARTITIONCollection(List<MSFT_PARTITION> items) : base(items)
             {
-                m_items = items;
-            }
-
-            public IEnumerator GetEnumerator()
-            {
-                return m_items.GetEnumerator();
             }
         }
     }
@@ -198,18 +198,10 @@ namespace Microsoft.WMI.Storage
                 .Select(p => new MSFT_PartitionToVolume(p)).ToList());
         }
 
-        public class PartitionToVolumeCollection : IEnumerable
+        public class PartitionToVolumeCollection : WmiCollection<MSFT_PartitionToVolume>
         {
-            private readonly List<MSFT_PartitionToVolume> m_items;
-
-            internal PartitionToVolumeCollection(List<MSFT_PartitionToVolume> items)
+            internal PartitionToVolumeCollection(List<MSFT_PartitionToVolume> items) : base(items)
             {
-                m_items = items;
-            }
-
-            public IEnumerator GetEnumerator()
-            {
-                return m_items.GetEnumerator();
             }
         }
     }
