@@ -17,15 +17,6 @@ namespace OSRIUtils.Tests
 {
     public class CloudRestoreTests : TestMachine, IDisposable
     {
-
-        private const string Schema =
-            "<partition type='System' label='ESP' FSType='FAT32' kind='Calculate'/>" +
-            "<partition type='Reserved' label='MSR' FSType='RAW' size='16M'/>" +
-            "<partition type='Primary' label='OS' FSType='NTFS' kind='Expand'/>" +
-            "<partition type='Recovery' label='WINRETOOLS' FSType='NTFS' kind='Calculate'/>" +
-            "<partition type='Recovery' label='Image' FSType='NTFS' kind='Calculate'/>" +
-            "<partition type='Recovery' label='DELLSUPPORT' FSType='NTFS' kind='Calculate'/>";
-
         private const string OldDisk =
             "<partition size='100M' type='" + Esp + "' letter='S' fs='FAT32' label='ESP'/><partition size='16M' type='" + Msr + "'/>" +
             "<partition size='200G' type='" + Basic + "' letter='C' fs='NTFS' label='OS'><file path='old.txt'>x</file></partition>";
@@ -151,7 +142,7 @@ namespace OSRIUtils.Tests
         public void WithoutImageAndSupportPartitionsTheirStepsAreSkippedAndTheBootModeSettingIsKept()
         {
             Load("<boot from='USB' drive='E' readOnly='true'/><setting name='feature.osri.bootmodectl.disabled' value='true'/>" +
-                 "<bios name='BootMode' value='Legacy'/>", UsbKey, Schema.Substring(0, Schema.IndexOf("<partition type='Recovery' label='Image'")));
+                 "<bios name='BootMode' value='Legacy'/>", UsbKey, StandardSchema.Substring(0, StandardSchema.IndexOf("<partition type='Recovery' label='Image'")));
             StageKey("U:\\", "E:\\");
             var wrapper = Fresh();
             wrapper.PreCloudOSRI();
@@ -244,7 +235,7 @@ namespace OSRIUtils.Tests
 
         /// <summary>Loads the machine with disk 0 (chosen) and the schema in the cloud download folder (a Linux folder: see
         /// PartitionRecreationTests), and starts a fresh partition recreation.</summary>
-        private void Load(string boot, string more, string schema = Schema)
+        private void Load(string boot, string more, string schema = StandardSchema)
         {
             // A reload starts the internal disk's volumes afresh; the key's (E, U) and the RAM disk (Z) stay.
             new DirectoryInfo(".").GetDirectories().Where(d => d.Name.EndsWith(":\\") && "EUZ".IndexOf(d.Name[0]) < 0).ToList().ForEach(d => d.Delete(true));

@@ -12,14 +12,6 @@ namespace OSRIUtils.Tests
     public class PartitionRecreationTests : TestMachine
     {
 
-        private const string StandardSchema =
-            "<partition type='System' label='ESP' FSType='FAT32' kind='Calculate'/>" +
-            "<partition type='Reserved' label='MSR' FSType='RAW' size='16M'/>" +
-            "<partition type='Primary' label='OS' FSType='NTFS' kind='Expand'/>" +
-            "<partition type='Recovery' label='WINRETOOLS' FSType='NTFS' kind='Calculate'/>" +
-            "<partition type='Recovery' label='Image' FSType='NTFS' kind='Calculate'/>" +
-            "<partition type='Recovery' label='DELLSUPPORT' FSType='NTFS' kind='Calculate'/>";
-
         private const string EspMsr = "<partition size='100M' type='" + Esp + "' letter='S' fs='FAT32' label='ESP'/><partition size='16M' type='" + Msr + "'/>";
         private const string Dsp = "<partition size='1G' type='" + Rec + "' letter='D' fs='NTFS' label='DELLSUPPORT'/>";
         private static readonly string OldWindowsDisk = EspMsr + Os("200G") + Dsp;

@@ -17,6 +17,15 @@ namespace OSRIUtils.Tests
         public const string Esp = "C12A7328-F81F-11D2-BA4B-00A0C93EC93B", Msr = "E3C9E316-0B5C-4DB8-817D-F92DF00215AE",
             Basic = "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7", Rec = "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC";
 
+        /// <summary>The partitions of the recovery's usual disk layout (a partition schema's disklayout).</summary>
+        protected const string StandardSchema =
+            "<partition type='System' label='ESP' FSType='FAT32' kind='Calculate'/>" +
+            "<partition type='Reserved' label='MSR' FSType='RAW' size='16M'/>" +
+            "<partition type='Primary' label='OS' FSType='NTFS' kind='Expand'/>" +
+            "<partition type='Recovery' label='WINRETOOLS' FSType='NTFS' kind='Calculate'/>" +
+            "<partition type='Recovery' label='Image' FSType='NTFS' kind='Calculate'/>" +
+            "<partition type='Recovery' label='DELLSUPPORT' FSType='NTFS' kind='Calculate'/>";
+
         private readonly string m_previousFolder = Directory.GetCurrentDirectory();
 
         protected TestMachine()
