@@ -246,13 +246,7 @@ namespace OSRIUtils.Tests
                 "<PartitionManifest><Object><disklayouts><disklayout default='true'>" + schema + "</disklayout></disklayouts></Object></PartitionManifest>");
             SignManifest(Path.Combine(cloud, "Config", "partition_schema_manifest.xml"));
             OSRIDiskDetector.ChooseDisk(0);
-            const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
-            var partitions = typeof(OSRIPartitionWrapper);
-            partitions.GetField("s_specialPartitions", Static).SetValue(null, null);
-            partitions.GetField("s_largestNTFSDriveName", Static).SetValue(null, null);
-            partitions.GetField("s_isPostRecreatingProc", Static).SetValue(null, false);
-            partitions.GetField("s_skipPostRecreatingProcForCloudSos", Static).SetValue(null, false);
-            typeof(OSRIPartitionCollection).GetField("s_completed", Static).SetValue(null, false);
+            ResetPartitionRecreation();
         }
 
         /// <summary>The restore's inputs: on the download volume the OS image (a tiny Windows tree with a WinRE image), a driver

@@ -14,7 +14,7 @@ namespace OSRIUtils.Tests
     /// <summary>Resets the state CloudOSRIWrapper (singleton) and OSRIPartitionWrapper (statics) keep; makes images; collects progress.</summary>
     internal static class CloudRestoreState
     {
-        private const BindingFlags Instance = BindingFlags.NonPublic | BindingFlags.Instance, Static = BindingFlags.NonPublic | BindingFlags.Static;
+        private const BindingFlags Instance = BindingFlags.NonPublic | BindingFlags.Instance;
 
         /// <summary>A wrapper as a new process has it; os stands for the OS partition a restore flow has recorded.</summary>
         public static CloudOSRIWrapper Fresh(string os = null)
@@ -24,13 +24,7 @@ namespace OSRIUtils.Tests
             typeof(CloudOSRIWrapper).GetField("m_isReady", Instance).SetValue(w, false);
             w.SetSystemCultureName(string.Empty);
             w.IsInplaceBackup = false;
-            var p = typeof(OSRIPartitionWrapper);
-            p.GetField("s_specialPartitions", Static).SetValue(null, null);
-            p.GetField("s_largestNTFSDriveName", Static).SetValue(null, null);
-            p.GetField("s_isPostRecreatingProc", Static).SetValue(null, false);
-            p.GetField("s_skipPostRecreatingProcForCloudSos", Static).SetValue(null, false);
-            p.GetField("s_onboxRequiredSize", Static).SetValue(null, 0L);
-            typeof(OSRIPartitionCollection).GetField("s_completed", Static).SetValue(null, false);
+            TestMachine.ResetPartitionRecreation();
             return w;
         }
 

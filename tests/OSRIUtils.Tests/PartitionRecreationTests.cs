@@ -183,14 +183,7 @@ namespace OSRIUtils.Tests
         /// <summary>The library keeps the recreation state in statics (one recovery per process): start a fresh one.</summary>
         private static void NewProcess()
         {
-            const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
-            var wrapper = typeof(OSRIPartitionWrapper);
-            wrapper.GetField("s_specialPartitions", Static).SetValue(null, null);
-            wrapper.GetField("s_largestNTFSDriveName", Static).SetValue(null, null);
-            wrapper.GetField("s_isPostRecreatingProc", Static).SetValue(null, false);
-            wrapper.GetField("s_skipPostRecreatingProcForCloudSos", Static).SetValue(null, false);
-            wrapper.GetField("s_onboxRequiredSize", Static).SetValue(null, 0L);
-            typeof(OSRIPartitionCollection).GetField("s_completed", Static).SetValue(null, false);
+            ResetPartitionRecreation();
             if (File.Exists("osri.log"))
                 File.Delete("osri.log");
         }

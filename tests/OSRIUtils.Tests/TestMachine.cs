@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Security.Cryptography;
 using SimulatedHost;
 using Xunit;
@@ -56,6 +57,19 @@ namespace OSRIUtils.Tests
                 Machine.Settings["manifest.publickey"] = keyFile;
                 File.WriteAllText(file + ".sig", Convert.ToBase64String(rsa.SignData(File.ReadAllBytes(file), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
             }
+        }
+
+        /// <summary>The library keeps the partition recreation's state in statics (one recovery per process): start afresh.</summary>
+        internal static void ResetPartitionRecreation()
+        {
+            const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
+            var wrapper = typeof(OSRIPartitionWrapper);
+            wrapper.GetField("s_specialPartitions", Static).SetValue(null, null);
+            wrapper.GetField("s_largestNTFSDriveName", Static).SetValue(null, null);
+            wrapper.GetField("s_isPostRecreatingProc", Static).SetValue(null, false);
+            wrapper.GetField("s_skipPostRecreatingProcForCloudSos", Static).SetValue(null, false);
+            wrapper.GetField("s_onboxRequiredSize", Static).SetValue(null, 0L);
+            typeof(OSRIPartitionCollection).GetField("s_completed", Static).SetValue(null, false);
         }
 
         public void Dispose()
