@@ -48,10 +48,11 @@ namespace SimulatedHost
             return true;
         }
 
-        /// <summary>The comparison key of a relative path: backslash separated, no leading or trailing separator.</summary>
+        /// <summary>The comparison key of a relative path: single backslashes between names (Windows reads a run of
+        /// separators as one), no leading or trailing separator.</summary>
         public static string Key(string rel)
         {
-            return (rel ?? "").Replace('/', '\\').Trim('\\');
+            return Regex.Replace(rel ?? "", @"[\\/]+", "\\").Trim('\\');
         }
 
         /// <summary>The host path of an existing file named by the given path, or null.</summary>
@@ -193,6 +194,7 @@ namespace SimulatedHost
         public const string BootMgrId = "{9dea862c-5cdd-4e70-acc1-f32b344d4795}";
         public const string FwBootMgrId = "{a5a30fa2-3d06-4e9f-b5f4-a01df9d1fcba}";
         public const string MemDiagId = "{b2721d73-1db4-4c62-bf78-c548a880142d}";
+        public const string DefaultId = "{1cae1eb7-a0df-4d4d-9851-4860e34ef535}";
         public const string GlobalSettingsId = "{7ea2e1ac-2e61-4728-aaa3-896d9d0a9f0e}";
         public const string BootLoaderSettingsId = "{6efb52bf-1766-41db-a6b3-0ee5eff72bd7}";
         public const string SystemStoreEntry = @"EFI\Microsoft\Boot\BCD";
@@ -326,9 +328,12 @@ namespace SimulatedHost
             return store.Elements("object");
         }
 
+        /// <summary>The object of that id; the well-known {default} is the object that {bootmgr}'s default element names.</summary>
         public static XElement FindObject(XElement store, string id)
         {
             string key = NormalizeId(id);
+            var bootmgr = key == DefaultId ? FindObject(store, BootMgrId) : null;
+            key = bootmgr == null ? key : NormalizeId((string)FindElement(bootmgr, DefaultElement)?.Attribute("value"));
             return Objects(store).FirstOrDefault(o => string.Equals((string)o.Attribute("id"), key, StringComparison.OrdinalIgnoreCase));
         }
 

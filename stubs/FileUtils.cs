@@ -65,6 +65,7 @@ namespace utilities
         {
             try
             {
+                source = SimulatedHost.VolumePaths.FindFile(source) ?? source; // Windows names are case-insensitive
                 if (!File.Exists(source))
                 {
                     Logger.Error("CopyFile: source file " + source + " does not exist.");

@@ -15,6 +15,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 using LogWrapper;
+using Microsoft.Win32;
 using SimulatedHost;
 
 namespace utilities
@@ -344,14 +345,18 @@ namespace utilities
         }
     }
 
-    /// <summary>One offline registry hive at a time, loaded under the fixed key "OfflineTempHiveRoot".</summary>
+    /// <summary>
+    /// One offline registry hive at a time: loads it under HKEY_USERS\OfflineTempHiveRoot (Mono's registry) and writes
+    /// it back on unload. The simulated hive file is text in the .reg form: "[key]" lines, then "name"=dword:0000000f or "name"="text" lines.
+    /// </summary>
     public static class RegistryHelper
     {
+        private const string HiveRoot = "OfflineTempHiveRoot";
         private static readonly object s_lock = new object();
+        private static readonly Dictionary<string, string> s_keyNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private static string s_loadedHive;
-        private static FileStream s_hiveFile;
 
-        /// <summary>Loads (opens and holds) the hive file; false if it is missing or another hive is loaded.</summary>
+        /// <summary>Mounts the hive file's keys and values; false if it is missing or another hive is loaded.</summary>
         public static bool LoadOfflineHive(string hivePath)
         {
             lock (s_lock)
@@ -368,7 +373,32 @@ namespace utilities
                 }
                 try
                 {
-                    s_hiveFile = new FileStream(hivePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+                    s_keyNames.Clear();
+                    RegistryKey key = Registry.Users.CreateSubKey(HiveRoot);
+                    foreach (string line in File.ReadAllLines(hivePath).Select(l => l.Trim()))
+                    {
+                        int equals = line.IndexOf("\"=", StringComparison.Ordinal);
+                        if (line.StartsWith("[") && line.EndsWith("]"))
+                        {
+                            key.Close();
+                            string name = line.Substring(1, line.Length - 2);
+                            s_keyNames[name] = name;
+                            key = Registry.Users.CreateSubKey(HiveRoot + "\\" + name);
+                        }
+                        else if (line.StartsWith("\"") && equals > 0)
+                        {
+                            string value = line.Substring(equals + 2);
+                            if (value.StartsWith("dword:", StringComparison.OrdinalIgnoreCase))
+                            {
+                                key.SetValue(line.Substring(1, equals - 1), unchecked((int)Convert.ToUInt32(value.Substring(6), 16)), RegistryValueKind.DWord);
+                            }
+                            else
+                            {
+                                key.SetValue(line.Substring(1, equals - 1), value.Trim('"'));
+                            }
+                        }
+                    }
+                    key.Close();
                     s_loadedHive = hivePath;
                     Logger.Info("Offline hive " + hivePath + " loaded.");
                     return true;
@@ -381,6 +411,7 @@ namespace utilities
             }
         }
 
+        /// <summary>Writes the mounted keys and values back into the hive file and removes them from the registry.</summary>
         public static bool UnLoadOfflineHive()
         {
             lock (s_lock)
@@ -390,11 +421,37 @@ namespace utilities
                     Logger.Warn("UnLoadOfflineHive: no hive is loaded.");
                     return false;
                 }
-                s_hiveFile.Dispose();
-                s_hiveFile = null;
+                var text = new StringBuilder();
+                using (RegistryKey root = Registry.Users.OpenSubKey(HiveRoot))
+                {
+                    WriteKey(root, "", text);
+                }
+                File.WriteAllText(s_loadedHive, text.ToString());
+                Registry.Users.DeleteSubKeyTree(HiveRoot);
                 Logger.Info("Offline hive " + s_loadedHive + " unloaded.");
                 s_loadedHive = null;
                 return true;
+            }
+        }
+
+        /// <summary>Writes a key (under its name as loaded: Mono's registry keeps key names in lower case) and its sub-keys.</summary>
+        private static void WriteKey(RegistryKey key, string path, StringBuilder text)
+        {
+            if (path.Length > 0 && (key.ValueCount > 0 || key.SubKeyCount == 0))
+            {
+                text.AppendLine("[" + (s_keyNames.TryGetValue(path, out string name) ? name : path) + "]");
+            }
+            foreach (string value in key.GetValueNames())
+            {
+                text.AppendLine("\"" + value + "\"=" + (key.GetValueKind(value) == RegistryValueKind.DWord
+                    ? "dword:" + ((int)key.GetValue(value)).ToString("x8") : "\"" + key.GetValue(value) + "\""));
+            }
+            foreach (string sub in key.GetSubKeyNames())
+            {
+                using (RegistryKey child = key.OpenSubKey(sub))
+                {
+                    WriteKey(child, path.Length == 0 ? sub : path + "\\" + sub, text);
+                }
             }
         }
     }

@@ -23,7 +23,8 @@ namespace OSRIUtils.Tests
         private const string Disks =
             "<boot from=\"USB\" drive=\"E\" />" +
             "<disk number=\"0\" size=\"256G\"><partition size=\"200G\" letter=\"C\" fs=\"NTFS\" label=\"OS\">" +
-            "  <file path=\"Windows\\System32\\config\\SOFTWARE\">hive</file></partition></disk>" +
+            "  <file path=\"Windows\\System32\\config\\SOFTWARE\">[Microsoft\\Windows\\CurrentVersion\\Policies\\System]&#10;" +
+            "\"DelayedDesktopSwitchTimeout\"=dword:00000004</file></partition></disk>" +
             "<disk number=\"1\" size=\"64G\" bus=\"USB\" internal=\"false\"><partition size=\"60G\" letter=\"E\" fs=\"FAT32\" label=\"OSRI\" /></disk>";
 
         public new void Dispose()
@@ -58,10 +59,10 @@ namespace OSRIUtils.Tests
                 .Descendants(Ns + "Description").Select(d => d.Value));
             Assert.Equal("catalog:" + catalog, (string)doc.Root.Element((XNamespace)"urn:schemas-microsoft-com:cpi" + "offlineImage")
                 .Attribute((XNamespace)"urn:schemas-microsoft-com:cpi" + "source"));
-            // the offline hive step (load, Registry.Users: Windows only, unload) left no hive loaded
-            string hive = Path.Combine("C:\\", @"Windows\System32\config\SOFTWARE");
-            Assert.True(RegistryHelper.LoadOfflineHive(hive));
-            RegistryHelper.UnLoadOfflineHive();
+            // the offline hive step set the timeout to 15 and unloaded the hive
+            Assert.Contains("[Microsoft\\Windows\\CurrentVersion\\Policies\\System]" + Environment.NewLine + "\"DelayedDesktopSwitchTimeout\"=dword:0000000f",
+                File.ReadAllText(Path.Combine("C:\\", @"Windows\System32\config\SOFTWARE")));
+            Assert.Null(Microsoft.Win32.Registry.Users.OpenSubKey("OfflineTempHiveRoot"));
         }
 
         [Fact]

@@ -137,6 +137,7 @@ namespace OSRIUtils.Tests
 
             var memdiag = Obj(SosStore, MemDiag);
             Assert.Equal(@"\EFI\Microsoft\Boot\memtest.efi", Val(memdiag, 0x12000002));
+            Assert.Equal("Windows Memory Diagnostic", Val(memdiag, 0x12000004));
             Assert.Equal("2:S:\\", Val(memdiag, 0x11000001));
         }
 
@@ -161,6 +162,8 @@ namespace OSRIUtils.Tests
 
             Assert.True(BCDGenerator.Instance.CreateSOSEntryFromMainOS(SosStore, "C:\\"));
             Assert.True(BCDGenerator.Instance.CreateSOSEntryFromMainOS(other, "C:\\", "S:\\", 0));
+            Assert.True(BCDGenerator.Instance.CreateSOSEntryFromMainOS(SosStore, "C:\\")); // {default} is the loader made before
+            Assert.Single(Load(SosStore).Root.Elements("object"), o => (string)o.Attribute("type") == "0x10200003");
 
             foreach (string store in new[] { SosStore, other })
             {

@@ -60,6 +60,8 @@ namespace OSRIUtils.Tests
             Assert.Contains("oem0.inf|", File.ReadAllText("D:\\/Windows\\INF\\oem-drivers.txt"));
             Assert.True(File.Exists("C:\\/EFI\\Microsoft\\Boot\\bootmgfw.efi"));
             Assert.Contains("SupportAssist OS Recovery", File.ReadAllText("C:\\/EFI\\Microsoft\\Boot\\BCD"));
+            Assert.Contains("SupportAssist OS Recovery", File.ReadAllText(Path.Combine("C:\\", @"EFI\Dell\SOS\", "BCD")));
+            Assert.True(File.Exists(Path.Combine("C:\\", @"EFI\Dell\SOS\bootmgfw.efi")));
             Assert.Equal("bios", File.ReadAllText("C:\\/EFI\\Torritix\\Bios/bios.rcv"));
             Assert.Equal("font", File.ReadAllText("C:\\/EFI/Microsoft/Boot/Fonts/wgl4_boot.ttf"));
             AssertAuditMode("D:\\");
@@ -277,6 +279,7 @@ namespace OSRIUtils.Tests
             Wimlib("capture", Path.Combine(tree, "sos"), Path.Combine(boot, "sources", "sos.wim"), "SOS");
             Write(Path.Combine(boot, "sources", "boot.sdi"), "sdi");
             Write(Path.Combine(boot, "EFI", "Microsoft", "Boot", "Fonts", "wgl4_boot.ttf"), "font");
+            Write(Path.Combine(boot, @"EFI\Boot\", "BCD"), ""); // the SOS store template: an empty store
             Write(Path.Combine(boot, "apps\\bin\\BiosUtil\\cctk.exe"), "MZ");
             Write(Path.Combine(boot, "OSRI\\", "system_image.png"), "png");
             Write(Singleton<OSRILocalManifestHelper>.Instance.GetCurrentWorkManifestFile(boot), "<manifest/>");

@@ -784,7 +784,7 @@ namespace OSRIUtils
                 }
                 bCDObject.SetStringElement((uint)OSRIConst.BCD_ELEMENT_TYPE.APPLICATION_PATH, SOS_MemDiagPath);
 
-                bCDObject.SetStringElement((uint)OSRIConst.BCD_ELEMENT_TYPE.DESCRIPTION, SOS_BootMgrDescription);
+                bCDObject.SetStringElement((uint)OSRIConst.BCD_ELEMENT_TYPE.DESCRIPTION, SOS_MemDiagDescription);
 
                 bCDObject.SetStringElement((uint)OSRIConst.BCD_ELEMENT_TYPE.PREFERRED_LOCALE, bCDGeneratorParameter.Locale);
 
