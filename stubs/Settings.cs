@@ -353,7 +353,7 @@ namespace utilities
     {
         private const string HiveRoot = "OfflineTempHiveRoot";
         private static readonly object s_lock = new object();
-        private static readonly Dictionary<string, string> s_keyNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private static readonly HashSet<string> s_keyNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static string s_loadedHive;
 
         /// <summary>Mounts the hive file's keys and values; false if it is missing or another hive is loaded.</summary>
@@ -382,19 +382,20 @@ namespace utilities
                         {
                             key.Close();
                             string name = line.Substring(1, line.Length - 2);
-                            s_keyNames[name] = name;
+                            s_keyNames.Add(name);
                             key = Registry.Users.CreateSubKey(HiveRoot + "\\" + name);
                         }
                         else if (line.StartsWith("\"") && equals > 0)
                         {
+                            string name = line.Substring(1, equals - 1);
                             string value = line.Substring(equals + 2);
                             if (value.StartsWith("dword:", StringComparison.OrdinalIgnoreCase))
                             {
-                                key.SetValue(line.Substring(1, equals - 1), unchecked((int)Convert.ToUInt32(value.Substring(6), 16)), RegistryValueKind.DWord);
+                                key.SetValue(name, unchecked((int)Convert.ToUInt32(value.Substring(6), 16)), RegistryValueKind.DWord);
                             }
                             else
                             {
-                                key.SetValue(line.Substring(1, equals - 1), value.Trim('"'));
+                                key.SetValue(name, value.Trim('"'));
                             }
                         }
                     }
