@@ -88,9 +88,15 @@ namespace OSRIUtils.Example
                 File.WriteAllText(Path.Combine(tree, file), file);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(wim));
-            var capture = Process.Start(new ProcessStartInfo("wimlib-imagex", "capture '" + tree + "' '" + wim + "' Windows") { UseShellExecute = false, RedirectStandardOutput = true });
-            capture.StandardOutput.ReadToEnd();
-            capture.WaitForExit();
+            using (var capture = Process.Start(new ProcessStartInfo("wimlib-imagex", "capture \"" + tree + "\" \"" + wim + "\" Windows") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                capture.StandardOutput.ReadToEnd();
+                capture.WaitForExit();
+                if (capture.ExitCode != 0)
+                {
+                    throw new InvalidOperationException("wimlib-imagex could not capture " + wim + " (exit code " + capture.ExitCode + ")");
+                }
+            }
         }
     }
 }
