@@ -699,7 +699,11 @@ namespace OSRIUtils
             if (Utils.IsSecureErase)
             {
                 notifyCloudOSRIProgressChange(CloudOSRIMsgTag.FormatDisk, CloudOSRIStepNames.FORMAT_DISK_COPY_OSRI, 10);
-                this.EraseDisk(this.EraseWrapper_ProgressChangeEvent);
+                if (!this.EraseDisk(this.EraseWrapper_ProgressChangeEvent))
+                {
+                    errMsgTag = CloudOSRIMsgTag.FormatDisk;
+                    return false;
+                }
             }
 
             OSRIPartitionWrapper.RestartPartitionRecreatingProcess();
@@ -889,12 +893,13 @@ namespace OSRIUtils
         /// <summary>
         /// Erase Disk Local HDD.
         /// </summary>
-        public void EraseDisk(Action<double, double> eraseWrapperProgressChangeEventHandler)
+        public bool EraseDisk(Action<double, double> eraseWrapperProgressChangeEventHandler)
         {
             LogWrapper.Logger.Info("RestoreImage: Start Secure Erase...");
             EraseWrapper eraseWrapper = new EraseWrapper();
             EraseLogger eraseLogger = new EraseLogger();
             bool multiDisk = false;
+            bool erased = false;
             try
             {
                 eraseWrapper.ProgressChangeEvent += eraseWrapperProgressChangeEventHandler.Invoke;
@@ -935,6 +940,7 @@ namespace OSRIUtils
                     }
                 });
                 eraseWrapper.Erase(mediaObj, new CancellationToken()).GetAwaiter().GetResult();
+                erased = true;
 
                 if (multiDisk)
                 {
@@ -981,6 +987,7 @@ namespace OSRIUtils
             eraseWrapper.Dispose();
 
             LogWrapper.Logger.Info("RestoreImage: End Secure Erase...");
+            return erased;
         }
 
 
@@ -1032,6 +1039,10 @@ namespace OSRIUtils
             catch (Exception ex)
             {
                 LogWrapper.Logger.Error(ex.Message);
+            }
+            finally
+            {
+                process.Dispose();
             }
 
             return iReturnValue;

@@ -67,6 +67,7 @@ namespace OSRIUtils
             catch (Exception ex)
             {
                 LogWrapper.Logger.Error("OSRIWifiUtil.GenWlanProfileFromXml():" + ex.Message);
+                profile = null;
             }
             return profile;
         }

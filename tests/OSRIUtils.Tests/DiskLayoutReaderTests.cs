@@ -25,10 +25,10 @@ namespace OSRIUtils.Tests
             Assert.Equal((os + 110 * GB, GB), (layout.WINREOffset.Value, layout.WINRESize.Value));
             Assert.Equal((os + 111 * GB, 20 * GB, 20 * GB - 1), (layout.ImageOffset.Value, layout.ImageSize.Value, layout.ImageFreeSpace.Value));
             Assert.Equal((os + 133 * GB, 5 * GB, 5 * GB), (layout.DSPOffset.Value, layout.DSPSize.Value, layout.DSPFreeSpace.Value));
-            // the Data partition and the Image of basic-data type are unknown; the MSR is skipped but, like the disk's
-            // first and last MB, not subtracted from the unknown size
+            // the Data partition and the Image of basic-data type are unknown; the MSR is counted, the disk's
+            // first and last MB are not subtracted from the unknown size
             Assert.Equal(2, layout.UnknownPartitions);
-            Assert.Equal(12 * GB + 16 * MB + 2 * MB, layout.UnknownPartitionsSize);
+            Assert.Equal(12 * GB + 2 * MB, layout.UnknownPartitionsSize);
             Assert.Equal(256 * GB - 2 * MB - (os + 138 * GB - MB), layout.UnallocatedSpace);
 
             OSRIDiskLayoutReader.RecordDiskLayout(0);

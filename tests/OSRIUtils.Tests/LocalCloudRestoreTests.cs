@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using SimulatedHost;
+using TorritixExcaliburShareWinRE;
 using Xunit;
 
 namespace OSRIUtils.Tests
@@ -101,6 +102,15 @@ namespace OSRIUtils.Tests
                 Assert.True(w.ApplyOSImage());
                 Assert.True(File.Exists("C:\\/Windows\\System32\\ntoskrnl.exe"));
             }
+
+            // An erase that fails (a link to nothing cannot be wiped) stops the restore before the OS partition is recreated.
+            LoadLocal(true);
+            Process.Start("ln", "-s missing \"C:\\/link\"").WaitForExit();
+            var failing = CloudRestoreState.Fresh();
+            failing.PreCloudOSRI();
+            Assert.False(failing.LocalCloudOSRI(ref tag));
+            Assert.Equal(CloudOSRIMsgTag.FormatDisk, tag);
+            Assert.False(OSRIPartitionWrapper.HasPartition(PartitionType.MAINOS));
         }
 
         [Fact]

@@ -50,6 +50,10 @@ namespace OSRIUtils.Tests
             // without a reserved basic-data partition (no OS): from the ESP's end to the first recovery partition
             LoadMachine(Disk(0, "256G", EspPart + MsrPart + Part(Basic, "20G", "Data", "D") + Part(Rec, "1G", "WINRETOOLS", "T", more: "offset=\"26117M\"")));
             Assert.Equal(25 * GB + 16 * MB, Collect(0).GetUserAffectedUnallocatedFreeSpaceSizeInBytes());
+
+            // no basic-data and no recovery partition: from the ESP's end to the disk end
+            LoadMachine(Disk(0, "256G", EspPart + MsrPart));
+            Assert.Equal(256 * GB - 501 * MB, Collect(0).GetUserAffectedUnallocatedFreeSpaceSizeInBytes());
         }
 
         [Fact]

@@ -58,17 +58,26 @@ namespace OSRIUtils.Tests
             Assert.Equal("E 500 C ESP FAT32 | M 16 - RAW | B 257390 D OS NTFS | B 4096 - RAW | B 1048576 - Data NTFS | " +
                          "R 3072 F Image NTFS | B 772170 - Data2 NTFS | R 1090 G DELLSUPPORT NTFS", Layout());
             Assert.Equal(10240UL, Machine.Disk(0).FreeAtEnd / Machine.MB);
+
+            // A shrink entry before the expand entries: the weights still size OS and Data, and its space stays free at the end.
+            Load("<boot from='USB' drive='E' readOnly='true'/>", "", "<partition type='System' label='ESP' FSType='FAT32' kind='Calculate'/>" +
+                "<partition type='Primary' FSType='NTFS' kind='Shrink' size='10G'/>" +
+                "<partition type='Primary' label='OS' FSType='NTFS' kind='Expand' weight='25%'/>" +
+                "<partition type='Primary' label='Data' FSType='NTFS' kind='Expand'/>", "", "64G");
+            Assert.True(Wrapper().CreatePartitions());
+            Assert.Equal("E 500 C ESP FAT32 | B 13699 D OS NTFS | B 41095 - Data NTFS", Layout());
+            Assert.Equal(10240UL, Machine.Disk(0).FreeAtEnd / Machine.MB);
         }
 
         [Fact]
-        public void TheLayoutIsTheFirstWhoseMinVersionIsMetElseTheDefaultElseTheFirst()
+        public void TheLayoutIsTheOneWithTheLargestMinVersionMetElseTheDefaultElseTheFirst()
         {
             string Layout(string attributes, string image) =>
                 "<disklayout " + attributes + "><partition type='Recovery' label='Image' FSType='NTFS' size='" + image + "'/>" +
                 "<partition type='Primary' label='OS' FSType='NTFS'/></disklayout>";
             var cases = new Dictionary<string, int>
             {
-                [Layout("minversion='9.0'", "1G") + Layout("default='true'", "2G") + Layout("minversion='1.0'", "3G") + Layout("minversion='0.5'", "4G")] = 3,
+                [Layout("minversion='9.0'", "1G") + Layout("default='true'", "2G") + Layout("minversion='0.5'", "4G") + Layout("minversion='1.0'", "3G")] = 3,
                 [Layout("", "1G") + Layout("default='true'", "2G")] = 2,
                 [Layout("minversion='9.0'", "1G") + Layout("default='true'", "2G")] = 1,
             };
@@ -161,12 +170,16 @@ namespace OSRIUtils.Tests
                 string before = Layout();
                 Assert.Throws<OSRIApplySchemaException>(() => Wrapper()[PartitionType.MAINOS]);
                 Assert.Equal(before, Layout());
-                Assert.Contains("OSRIBlankSchemaException", File.ReadAllText("osri.log"));
+                Assert.Contains("doesn't have a value", File.ReadAllText("osri.log"));
             }
 
             // No schema in the cloud download folder; a chosen disk that does not exist.
             Load("<boot from='RamDisk' drive='X'/>", OldWindowsDisk, StandardSchema);
             File.Delete(SchemaFile);
+            Assert.Throws<OSRIApplySchemaException>(() => Wrapper()[PartitionType.MAINOS]);
+            Load("<boot from='RamDisk' drive='X'/>", OldWindowsDisk, StandardSchema);
+            File.WriteAllText(SchemaFile, "<PartitionManifest><Object/></PartitionManifest>");
+            SignManifest(SchemaFile);
             Assert.Throws<OSRIApplySchemaException>(() => Wrapper()[PartitionType.MAINOS]);
             Load("<boot from='RamDisk' drive='X'/>", OldWindowsDisk, StandardSchema);
             OSRIDiskDetector.ChooseDisk(7);

@@ -75,9 +75,13 @@ namespace OSRIUtils.Tests
             Assert.Equal(new[] { "Image" }, labels(SchemaCondition.APJ, SchemaMode.Normal));
             Assert.Empty(labels(SchemaCondition.WIN10S, SchemaMode.Normal));
 
+            Assert.True(parser.Parse());
+            Assert.Equal(4, parser.DisklayoutsData.DisklayoutList.Count);
+
             Assert.False(parser.Parse(Path.Combine(WorkFolder, "missing.xml")));
             Assert.False(parser.Parse(null));
             Assert.False(parser.Parse(WriteSchema("<manifest><Object>")));
+            Assert.False(parser.Parse(WriteSchema("<manifest><Object/></manifest>")));
         }
 
         [Fact]

@@ -72,9 +72,7 @@ namespace OSRIUtils.Tests
 
             foreach (string bad in new[] { "<WLANProfile><name>", "<WLANProfile><name>Office</name></WLANProfile>", "" })
             {
-                var profile = wifi.GenWlanProfileFromXml(bad);
-                Assert.Null(profile.Name);
-                Assert.Null(profile.SSIDConfig);
+                Assert.Null(wifi.GenWlanProfileFromXml(bad));
             }
         }
     }

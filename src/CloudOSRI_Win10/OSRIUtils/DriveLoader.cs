@@ -46,8 +46,11 @@ namespace utilities
 
             _DriveHandle = CreateFile(deviceName, GENERIC_READ, FILE_SHARE_READ, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
 
-            _DriveStream = new FileStream(_DriveHandle, FileAccess.Read);
-            _initialized = true;
+            if (!_DriveHandle.IsInvalid)
+            {
+                _DriveStream = new FileStream(_DriveHandle, FileAccess.Read);
+                _initialized = true;
+            }
         }
 
         public byte[] ReadSector(Int64 SectorIndex)

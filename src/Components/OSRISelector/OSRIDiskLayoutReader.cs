@@ -88,6 +88,7 @@ using TorritixExcaliburShareWinRE;
                 if (allPartitions[ii].Label.Equals(diskmgmt.ReservedPartitionNames.MSR, StringComparison.OrdinalIgnoreCase)
                     && Utils.CompareGuids(allPartitions[ii].GPTGUID, MSR_PARTITION_GUID))
                 {
+                    sizeCounted += allPartitions[ii].Size;
                     continue;
                 }
 

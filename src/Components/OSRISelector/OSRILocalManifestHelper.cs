@@ -135,11 +135,6 @@ namespace OSRIUtils
 
             try
             {
-                if (File.Exists(filePath))
-                {
-                    File.Delete(filePath);
-                }
-
                 Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                 //serializer xml
                 XmlSerializerNamespaces xmlNamespace = new XmlSerializerNamespaces();
@@ -161,6 +156,10 @@ namespace OSRIUtils
                             element.Attributes("xmlns").Remove();
                             element.Name = element.Parent.Name.Namespace + element.Name.LocalName;
                         }
+                    }
+                    if (File.Exists(filePath))
+                    {
+                        File.Delete(filePath);
                     }
                     xDoc?.Save(filePath);
                     result = true;

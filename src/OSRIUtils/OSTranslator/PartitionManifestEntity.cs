@@ -47,6 +47,7 @@ namespace OSRIUtils
                 {
                     this.FilePath = file;
                 }
+                file = this.FilePath;
 
                 LogWrapper.Logger.Info("PartitionManifestParser file: " + file);
 
@@ -65,7 +66,7 @@ namespace OSRIUtils
                 XDocument doc = XDocument.Load(file);
 
                 DisklayoutsData = QueryDisklayouts(doc, condition, mode);
-                success = true;
+                success = null != DisklayoutsData;
             }
             catch (Exception e)
             {

@@ -11,6 +11,7 @@ namespace OSRIUtils
         private string m_kindName;
 
         public OSRIBlankSchemaException(string argParameterName, string argKindName)
+            : base(String.Empty)
         {
             m_parameterName = argParameterName;
             m_kindName = argKindName;

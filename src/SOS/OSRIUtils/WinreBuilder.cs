@@ -252,13 +252,18 @@ namespace OSRIUtils
                     FileInfo fileInfo = new FileInfo(winreSdiPath);
                     fileInfo.Attributes = fileInfo.Attributes & ~FileAttributes.ReadOnly & ~FileAttributes.Hidden & ~FileAttributes.System & ~FileAttributes.NotContentIndexed;
                     LogWrapper.Logger.Info("Set boot.sdi file atttributes:" + winreSdiPath + " -h -s - r -i");
-                    FileUtils.CopyFileQuietly(osBootSdiPath, winreSdiPath);
+                    if (!FileUtils.CopyFileQuietly(osBootSdiPath, winreSdiPath))
+                    {
+                        LogWrapper.Logger.Error("Copy boot.sdi file failed.");
+                        return false;
+                    }
                     File.SetAttributes(winreSdiPath, attr);
                     LogWrapper.Logger.Info("Set boot.sdi file atttributes:" + winreSdiPath);
                 }
-                else
+                else if (!FileUtils.CopyFileQuietly(osBootSdiPath, winreSdiPath))
                 {
-                    FileUtils.CopyFileQuietly(osBootSdiPath, winreSdiPath);
+                    LogWrapper.Logger.Error("Copy boot.sdi file failed.");
+                    return false;
                 }
 
                 if (null != _progressUpdate) _progressUpdate(65.0);
@@ -301,6 +306,8 @@ namespace OSRIUtils
                     if (!FileUtils.CopyDirectory(winreUtilPath, winreMountPath))
                     {
                         LogWrapper.Logger.Error("Failed to copy winre stuffs.");
+                        DismUtils.Instance.UnmountImage(winreMountPath, false);
+                        FileUtils.DeleteDirQuietly(winreMountTemp, true);
                         return false;
                     }
 
@@ -335,7 +342,7 @@ namespace OSRIUtils
                 String argument = "/setreimage /path " + Path.Combine(_partitions.csWinrePartition, "recovery\\WindowsRE") +
                     " /target " + Path.Combine(_partitions.csOsPartition, "Windows");
 
-                ProcessHelper.LaunchApp(reagentcFile, argument, 0, null, ".", ProcessWindowStyle.Hidden);
+                int reagentcResult = ProcessHelper.LaunchApp(reagentcFile, argument, 0, null, ".", ProcessWindowStyle.Hidden, true);
                 if (null != _progressUpdate) _progressUpdate(85.0);
 
                 if (!_isRedirectionUtilExcluded)
@@ -374,8 +381,12 @@ namespace OSRIUtils
                     LogWrapper.Logger.Info("[WinRE_Builder]: WinRE redireciton utility related entry is not added to WinRE Reset and Restore page in the boot menu.");
                 }
 
-                argument = "/enable" + " /osguid " + defaultosguid;
-                ProcessHelper.LaunchApp(reagentcFile, argument, 0, null, ".", ProcessWindowStyle.Hidden);
+                argument = "/enable" + (string.IsNullOrWhiteSpace(defaultosguid) ? string.Empty : " /osguid " + defaultosguid);
+                if (0 != reagentcResult || 0 != ProcessHelper.LaunchApp(reagentcFile, argument, 0, null, ".", ProcessWindowStyle.Hidden, true))
+                {
+                    LogWrapper.Logger.Error("reagentc failed to register WinRE.");
+                    return false;
+                }
                 if (null != _progressUpdate) _progressUpdate(90.0);
             }
             catch (Exception ex)

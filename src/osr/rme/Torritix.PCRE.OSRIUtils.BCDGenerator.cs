@@ -1279,23 +1279,24 @@ namespace OSRIUtils
                     }
                     else if (diskmgmt.PartitionStyle.GPT == hardDriveMediaDevPath.PartitionStyle)
                     {
-                        //The partion entry lba formal  = 1 + hardDriveMediaDevPath.PartIndex
-                        int partEntryLBA = 1 + hardDriveMediaDevPath.PartIndex;
+                        //The partion entries start at lba 2, four entries of 128 bytes a sector
+                        int partEntryLBA = 2 + (hardDriveMediaDevPath.PartIndex - 1) / 4;
+                        int partEntryOffset = (hardDriveMediaDevPath.PartIndex - 1) % 4 * 128;
 
                         byte[] partEntrySect = diskLoader.ReadSector(partEntryLBA);
 
                         //signature
-                        offset = 16;
+                        offset = partEntryOffset + 16;
                         signature = partEntrySect.Skip(offset).Take(16).ToArray();
                         signature.CopyTo(hardDriveMediaDevPath.PartitionSignature, 0);
 
                         //partionStart
-                        offset = 32;
+                        offset = partEntryOffset + 32;
                         byte[] partStart = partEntrySect.Skip(offset).Take(8).ToArray();
                         partStart.CopyTo(hardDriveMediaDevPath.PartitionStart, 0);
 
                         //partionSize
-                        offset = 40;
+                        offset = partEntryOffset + 40;
                         byte[] endingLba = partEntrySect.Skip(offset).Take(8).ToArray();
 
                         //Just for verify, we expect to get the ending LBA
@@ -1310,7 +1311,7 @@ namespace OSRIUtils
 
                         if (hexString.Length % 2 != 0)
                         {
-                            hexString = hexString.Insert(hexString.Length - 1, 0.ToString());
+                            hexString = hexString.Insert(0, 0.ToString());
                         }
 
                         signature = Enumerable.Range(0, hexString.Length)

@@ -139,7 +139,8 @@ namespace OSRIUtils
                 45));
                 LogWrapper.Logger.Info(LOG_CONTENT_PREFIX + string.Format("Partition schema was downloaded successfully to {0}.",
                     strSchemaPath));
-                partitionParser.Parse(strSchemaPath, SchemaCondition.None, SchemaMode.None);
+                if (!partitionParser.Parse(strSchemaPath, SchemaCondition.None, SchemaMode.None))
+                    return bRes;
             }
             else
             {
@@ -225,6 +226,7 @@ namespace OSRIUtils
             if (null != versionLayouts && versionLayouts.Count() > 0)
             {
                 Version OSRIVersion = Assembly.GetExecutingAssembly().GetName().Version;
+                Version matchedVersion = null;
 
                 foreach (Disklayout versionLayout in versionLayouts)
                 {
@@ -232,14 +234,12 @@ namespace OSRIUtils
 
                     if (Version.TryParse(versionLayout.MinVersion, out layoutVersion))
                     {
-                        if (OSRIVersion >= layoutVersion)
+                        if (OSRIVersion >= layoutVersion && (null == matchedVersion || layoutVersion > matchedVersion))
                         {
                             //match the least qualified but largest version;
                             nResult = diskLayouts.FindIndex(
                                 layout => string.Equals(layout.MinVersion, versionLayout.MinVersion, StringComparison.InvariantCultureIgnoreCase));
-
-                            if (-1 < nResult)
-                                break;
+                            matchedVersion = layoutVersion;
                         }
                     }
                 }
@@ -815,7 +815,7 @@ namespace OSRIUtils
                     GptType = MatchPartitionTypeID(partitionTypeName);
 
                 if ("EXPAND" == partitionKind)
-                    expandPartitions.Add(i);
+                    expandPartitions.Add(partitions.Count);
                 
                 usedSpace += Freespace;
 
@@ -846,7 +846,7 @@ namespace OSRIUtils
                     }
                     else
                     {
-                        float Weight = ToWeightValue(partitionSchemas[currentExpandIndex].Weight);
+                        float Weight = ToWeightValue(partitionSchemas.Where(schema => !"SHRINK".Equals(schema.Kind, StringComparison.OrdinalIgnoreCase)).ElementAt(currentExpandIndex).Weight);
                         partitions[currentExpandIndex].Size = Convert.ToInt64(expandedSize * Weight);
                         partitions[currentExpandIndex].Freespace = partitions[currentExpandIndex].Size;
                         totalWeightedSpaceUsed += partitions[currentExpandIndex].Size;

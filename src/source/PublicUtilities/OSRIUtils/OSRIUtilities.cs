@@ -89,7 +89,7 @@ namespace OSRIUtils
                     }
                 }
 
-                foreach (var file in files)
+                foreach (var file in files ?? new List<FileInfo>())
                 {
                     if (file.Exists && !downloadList.Contains(file.FullName))
                     {

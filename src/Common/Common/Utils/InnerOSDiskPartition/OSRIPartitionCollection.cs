@@ -133,7 +133,7 @@ namespace OSRIUtils
             Int64 size = 0;
             String label = String.Empty;
             Int64 offsetNextParition = Int64.MaxValue;
-            Int64 offsetHidden = Int64.MaxValue;
+            Int64 offsetHidden = (Int64)s_targetDiskSize;
             foreach (String name in s_partitions.Keys)
             {
                 if (Utils.CompareGuids(s_partitions[name].GPTGUID, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7"))//user created volume
