@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Xml.Linq;
 using SimulatedHost;
@@ -72,7 +73,7 @@ namespace OSRIUtils.Tests
                 "usmt.users", "alice:pw1:Administrators:Alice A:Main user;-bob:pw2:Administrators;carol::Users",
                 "usmt.includeAvatar", "true", "usmt.includePrivacySettings", "true", "usmt.printerDriversSaved", "true",
                 "usmt.userLocale", "de-DE", "usmt.systemLocale", "de-CH", "usmt.secondInputLocale", "en-US",
-                "oobe.HideEULAPage", "true", "oobe.ProtectYourPC", "2"));
+                "oobe.HideEULAPage", "true", "oobe.ProtectYourPC", "2", "oobe.HideLocalAccountScreen", "true", "oobe.HideOnlineAccountScreens", "true"));
             StageAuditTools();
             StageAppFile(@"osri\audit\usmt_tool.zip", "loadstate.exe", "MZ");
             WriteTemplate();
@@ -106,6 +107,8 @@ namespace OSRIUtils.Tests
             Assert.Equal("2", shell.Element(Ns + "OOBE").Element(Ns + "ProtectYourPC").Value);
             Assert.Equal("Administrator", Component(doc, "auditSystem", "Microsoft-Windows-Shell-Setup")
                 .Element(Ns + "AutoLogon").Element(Ns + "Username").Value);
+            // both account screens hidden: the first administrator logs on after OOBE
+            Assert.Equal("alice", shell.Element(Ns + "AutoLogon").Element(Ns + "Username").Value);
         }
 
         [Fact]
@@ -164,6 +167,30 @@ namespace OSRIUtils.Tests
             Assert.Equal(new[] { "OOBE:1", "System Configuration:2" }, element.RunSynchronousCommandList.Select(c => c.Description + ":" + c.Order));
             Assert.Equal("cmd /c " + Path.Combine("c:\\", @"windows\system32\sysprep\sysprep.exe") + " /oobe /quit",
                 element.RunSynchronousCommandList[0].Path);
+        }
+
+        // The public path lists installers only when AuditInstaller.exe sits at the answer file's root ("/" here),
+        // so these cases call the list builders themselves.
+        [Fact]
+        public void InstallListsQuoteInstallerPathsAndSkipOnlyAppxPackagesThatAreMissing()
+        {
+            LoadMachine(Disks);
+            string apps = Path.Combine("C:\\", @"torritix\apps");
+            Write(Path.Combine(apps, "My Tool.exe"), "MZ");
+            Write(Path.Combine(apps, "My Setup.msi"), "msi");
+            string paths = string.Join("\n", BuildList("BuildOtherAppInstallerList", apps, false).Select(c => c.Path));
+            Assert.Matches("(?m) \"[^\"]+My Tool.exe\" /quiet /s /norestart /install$", paths);
+            Assert.Matches("(?m) /i \"[^\"]+My Setup.msi\" /QN /Le \"[^\"]+My Setup.msi.log\"$", paths);
+
+            // Photos (flat) is read before Maps (in a folder): its missing package skips it alone; Maps' missing dependency is left out.
+            string appx = Path.Combine("C:\\", @"torritix\apps\appx");
+            Write(Path.Combine(Path.Combine(appx, "Photos"), "Photos.provxml"), Provxml("Photos.appx", ""));
+            string maps = Path.Combine(Path.Combine(appx, "Maps"), "Maps");
+            Write(Path.Combine(maps, "Maps.provxml"), Provxml("Maps.appxbundle", "VCLibs"));
+            Write(Path.Combine(maps, "Maps.appxbundle"), "appx");
+            Write(Path.Combine(maps, "AUMIDs.txt"), "Pub.Maps_8wekyb3d8bbwe!Maps");
+            Assert.Equal("Maps", Assert.Single(BuildList("BuildAppxAppInstallerList", appx)).Description);
+            Assert.Matches("/PackagePath:\"[^\"]+Maps.appxbundle\" /SkipLicense ", File.ReadAllText(Path.Combine(appx, "Maps.bat")));
         }
 
         [Fact]
@@ -275,6 +302,18 @@ namespace OSRIUtils.Tests
                 .Elements(Ns + "component").Single(c => (string)c.Attribute("name") == name);
 
         private static string[] Locales(UnattendElement e) => new[] { e.InputLocale, e.SystemLocale, e.UILanguage, e.UserLocale };
+
+        private static List<RunSynchronousCommand> BuildList(string builder, params object[] args)
+        {
+            var all = args.Take(1).Concat(new object[] { 0u, 1u, new List<RunSynchronousCommand>() }).Concat(args.Skip(1)).ToArray();
+            typeof(OSRIAppInstallationWrapper).GetMethod(builder, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new OSRIAppInstallationWrapper(), all);
+            return (List<RunSynchronousCommand>)all[3];
+        }
+
+        private static string Provxml(string package, string dependencies) =>
+            "<wap-provisioningdoc><characteristic type=\"AppInstall\"><characteristic type=\"App\">" +
+            "<parm name=\"AppXPath\" value=\"" + package + "\" /><parm name=\"DependencyPackages\" value=\"" + dependencies + "\" />" +
+            "</characteristic></characteristic></wap-provisioningdoc>";
 
         private static string[] Names(string dir) => Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToArray();
 

@@ -47,18 +47,16 @@ namespace OSRIUtils
             if (DataMigration.Instance.IsUSMT && DataMigration.Instance.GetAdminUsers().Count > 0)
             {
                 unattendEle.OobeBehavior = new OobeBehavior();
+                PrepareOobeBehavior(unattendEle);
                 PrepareUserAccountOOBE(unattendEle);
                 PrepareAuditSystemAutoLogon(unattendEle);
                 if (unattendEle.OobeBehavior.HideLocalAccountScreen && unattendEle.OobeBehavior.HideOnlineAccountScreens)
                 {
                     PrepareOobeSystemAutoLogon(unattendEle);
                 }
-                PrepareOobeBehavior(unattendEle);
             }
 
-            PrepareAuditInstallation(unattendEle, InstallerSourceDir, OSDriveName, UnattendXMLSource, out ErrorMessage);
-
-            return true;
+            return PrepareAuditInstallation(unattendEle, InstallerSourceDir, OSDriveName, UnattendXMLSource, out ErrorMessage);
         }
 
         public bool PrepareAuditInstallation(UnattendElement unattendEle, string argInstallerSourceDir, string argOSDriveName, string argUnattendXMLSource, out string argErrorMessage)
@@ -622,12 +620,12 @@ namespace OSRIUtils
                 sb.Append(" ");
                 sb.Append("msiexec.exe");
                 sb.Append(" ");
-                sb.Append(string.Format("/i {0} /QN /Le {1}", strInstallerPath, msiLogPath));
+                sb.Append(string.Format("/i \"{0}\" /QN /Le \"{1}\"", strInstallerPath, msiLogPath));
             }
             else
             {
                 sb.Append(" ");
-                sb.Append(strInstallerPath);
+                sb.Append("\"" + strInstallerPath + "\"");
                 if (isDup)
                 {
                     sb.Append(string.Format(" /factoryinstall /s"));
@@ -1126,7 +1124,7 @@ namespace OSRIUtils
                     string strPatchPath = objFile.FullName.Replace(objFile.Directory.Root.Name, strSystemDrive);//get path
                     sb.Append("msiexec.exe");
                     sb.Append(" ");
-                    sb.Append(string.Format("/p {0} /QN /Le {1}", strPatchPath, msiLogPath));
+                    sb.Append(string.Format("/p \"{0}\" /QN /Le \"{1}\"", strPatchPath, msiLogPath));
 
                     return sb.ToString();
                 }
@@ -1185,8 +1183,11 @@ namespace OSRIUtils
                             //If the doesn't exist, acquire package path via retlative path that .provxml file that store package.
                             string packagePath = parentDir.EnumerateFiles(Path.GetFileName(parm.Value), SearchOption.AllDirectories).FirstOrDefault()?.FullName ??
                                     provxmlDir.EnumerateFiles("*.appxbundle", SearchOption.TopDirectoryOnly).FirstOrDefault()?.FullName;
-                            string targetPkgPath = Path.Combine(m_mainOSDriveName, packagePath.Substring(Path.GetPathRoot(packagePath).Length));
-                            appxPackPath = dis.PackagePathCmd + targetPkgPath;
+                            if (packagePath != null)
+                            {
+                                string targetPkgPath = Path.Combine(m_mainOSDriveName, packagePath.Substring(Path.GetPathRoot(packagePath).Length));
+                                appxPackPath = dis.PackagePathCmd + "\"" + targetPkgPath + "\"";
+                            }
                         }
                         else if (parm.Name.Equals(app.LicensePath_Parm, StringComparison.OrdinalIgnoreCase))
                         {
@@ -1195,7 +1196,7 @@ namespace OSRIUtils
                             if (licensePath != null)
                             {
                                 string targetLicensePath = Path.Combine(m_mainOSDriveName, licensePath.Substring(Path.GetPathRoot(licensePath).Length));
-                                applyLicensePath = dis.LicensePathCmd + targetLicensePath;
+                                applyLicensePath = dis.LicensePathCmd + "\"" + targetLicensePath + "\"";
                             }
                         }
                         else if (parm.Name.Equals(app.DependencyPackages_Parm, StringComparison.OrdinalIgnoreCase))
@@ -1209,9 +1210,12 @@ namespace OSRIUtils
 
                             foreach (string depPackage in depPackages)
                             {
-                                string depPackagePath = parentDir.EnumerateFiles(depPackage + app.AppxFileSuffix, SearchOption.AllDirectories).FirstOrDefault().FullName;
-                                string targetDepPkgPath = Path.Combine(m_mainOSDriveName, depPackagePath.Substring(Path.GetPathRoot(depPackagePath).Length));
-                                depPackPath = depPackPath + dis.DependencyPackagePath + targetDepPkgPath;
+                                string depPackagePath = parentDir.EnumerateFiles(depPackage + app.AppxFileSuffix, SearchOption.AllDirectories).FirstOrDefault()?.FullName;
+                                if (depPackagePath != null)
+                                {
+                                    string targetDepPkgPath = Path.Combine(m_mainOSDriveName, depPackagePath.Substring(Path.GetPathRoot(depPackagePath).Length));
+                                    depPackPath = depPackPath + dis.DependencyPackagePath + "\"" + targetDepPkgPath + "\"";
+                                }
                             }
                         }
                         else
@@ -1245,7 +1249,7 @@ namespace OSRIUtils
                         sb.Append("0");
                         sb.Append(" ");
                         sb.Append(intIndex++);
-                        sb.Append(" " + installAppxCmd);                       
+                        sb.Append(" \"" + installAppxCmd + "\"");                       
                         LogWrapper.Logger.Debug("Appx app:"+APPName+" installation command in unattend.xml is:"+ sb.ToString());
 
                         if (sb.Length > 259)
