@@ -86,19 +86,22 @@ namespace OSRIUtils
         {
             errorMessage = string.Empty;
             Mutex mutex = null;
+            bool blnOwned = false;
             try
             {
                 mutex = new Mutex(false, FM_MUTEXT_TEXT_NAME);
+                blnOwned = mutex.WaitOne(TIMEOUT_FM_INIT_MS);
             }
             catch (AbandonedMutexException)
             {
                 // it is fine, if it throws this exception, then continue the job.
+                blnOwned = true;
             }
             try
             {
                 if (mutex != null)
                 {
-                    if (mutex.WaitOne(TIMEOUT_FM_INIT_MS))
+                    if (blnOwned)
                     {
                         InitializeStatusDataPath();
                         AuditInstallerStatusDatum objStatusData = new AuditInstallerStatusDatum();
@@ -169,7 +172,6 @@ namespace OSRIUtils
                 try
                 {
                     mutex?.ReleaseMutex();
-                    mutex?.Dispose();
                 }
                 catch (ApplicationException)
                 {
@@ -180,6 +182,10 @@ namespace OSRIUtils
                 {
                     errorMessage = "System was unable to update status file.";
                     // if the mutex is disposed, then ignore it.
+                }
+                finally
+                {
+                    mutex?.Dispose();
                 }
 
             }
@@ -226,20 +232,23 @@ namespace OSRIUtils
             objStatusData = new AuditInstallerStatusDatum();
             errorMessage = string.Empty;
             Mutex mutex = null;
+            bool blnOwned = false;
 
             try
             {
                 mutex = new Mutex(false, FM_MUTEXT_TEXT_NAME);
+                blnOwned = mutex.WaitOne(TIMEOUT_FM_INIT_MS);
             }
             catch (AbandonedMutexException)
             {
                 // it is fine, if it throws this exception, then continue the job.
+                blnOwned = true;
             }
             try
             {
                 if (mutex != null)
                 {
-                    if (mutex.WaitOne(TIMEOUT_FM_INIT_MS))
+                    if (blnOwned)
                     {
                         InitializeStatusDataPath();
                         AuditInstllationStatus iStatus = AuditInstllationStatus.Failed;
@@ -273,7 +282,6 @@ namespace OSRIUtils
                 try
                 {
                     mutex?.ReleaseMutex();
-                    mutex?.Dispose();
                 }
                 catch (ApplicationException)
                 {
@@ -284,6 +292,10 @@ namespace OSRIUtils
                 {
                     errorMessage = "System was unable to access status file.";
                     // if the mutex is disposed, then ignore it.
+                }
+                finally
+                {
+                    mutex?.Dispose();
                 }
 
             }
@@ -524,8 +536,10 @@ namespace OSRIUtils
                             {
                                 string sourcePath = Path.Combine(USMTUtils.DataMigration.Instance.MigrationStorePath, "oobeprofile.data");
                                 string destPath = Path.Combine(strAuditUtilInstallPath, "oobeprofile.data");
-                                FileUtils.CopyFileQuietly(sourcePath, destPath);
-                                FileUtils.DeleteFileQuietly(sourcePath);
+                                if (FileUtils.CopyFileQuietly(sourcePath, destPath))
+                                {
+                                    FileUtils.DeleteFileQuietly(sourcePath);
+                                }
                             }
 
                             if (progressUpdate != null)
@@ -539,8 +553,10 @@ namespace OSRIUtils
                                 string sourceFullPath = Path.Combine(USMTUtils.DataMigration.Instance.MigrationStorePath, "privacysettingprofile.data");
                                 string destFullPath = Path.Combine(strAuditUtilInstallPath, "privacysettingprofile.data");
 
-                                FileUtils.CopyFileQuietly(sourceFullPath, destFullPath);
-                                FileUtils.DeleteFileQuietly(sourceFullPath);
+                                if (FileUtils.CopyFileQuietly(sourceFullPath, destFullPath))
+                                {
+                                    FileUtils.DeleteFileQuietly(sourceFullPath);
+                                }
                             }
 
                             if (progressUpdate != null)
