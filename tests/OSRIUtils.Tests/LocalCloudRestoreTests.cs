@@ -35,7 +35,7 @@ namespace OSRIUtils.Tests
             Directory.CreateDirectory(wim + ".tree");
             foreach (string file in files)
                 File.WriteAllText(Path.Combine(wim + ".tree", file), file);
-            var capture = Process.Start(new ProcessStartInfo("wimlib-imagex", "capture '" + wim + ".tree' '" + wim + "' Win " + properties) { UseShellExecute = false, RedirectStandardOutput = true });
+            var capture = Process.Start(new ProcessStartInfo("wimlib-imagex", "capture \"" + wim + ".tree\" \"" + wim + "\" Win " + properties) { UseShellExecute = false, RedirectStandardOutput = true });
             capture.StandardOutput.ReadToEnd();
             capture.WaitForExit();
             Directory.Delete(wim + ".tree", true);
