@@ -786,6 +786,7 @@ namespace OSRIUtils
             PartitionCalculatingSettingReader reader = new PartitionCalculatingSettingReader();
             long usedSpace = 0;
             List<int> expandPartitions = new List<int>();
+            List<string> expandWeights = new List<string>();
             
             for (int i = 0; i < partitionSchemas.Count; i++)
             {
@@ -815,7 +816,10 @@ namespace OSRIUtils
                     GptType = MatchPartitionTypeID(partitionTypeName);
 
                 if ("EXPAND" == partitionKind)
+                {
                     expandPartitions.Add(partitions.Count);
+                    expandWeights.Add(partitionSchemas[i].Weight);
+                }
                 
                 usedSpace += Freespace;
 
@@ -846,7 +850,7 @@ namespace OSRIUtils
                     }
                     else
                     {
-                        float Weight = ToWeightValue(partitionSchemas.Where(schema => !"SHRINK".Equals(schema.Kind, StringComparison.OrdinalIgnoreCase)).ElementAt(currentExpandIndex).Weight);
+                        float Weight = ToWeightValue(expandWeights[i]);
                         partitions[currentExpandIndex].Size = Convert.ToInt64(expandedSize * Weight);
                         partitions[currentExpandIndex].Freespace = partitions[currentExpandIndex].Size;
                         totalWeightedSpaceUsed += partitions[currentExpandIndex].Size;
