@@ -19,23 +19,23 @@ namespace OSRIUtils
             switch (m_status)
             {
                 case OSRIPartitioningStatus.Creating:
-                    m_percentage = 27;
+                    m_percentage = PartitionRecreatingProgress.CREATING;
                     break;
 
                 case OSRIPartitioningStatus.Deleting:
-                    m_percentage = 22;
+                    m_percentage = PartitionRecreatingProgress.DELETING;
                     break;
 
                 case OSRIPartitioningStatus.Downloading:
-                    m_percentage = 12;
+                    m_percentage = PartitionRecreatingProgress.DOWNLOADING;
                     break;
 
                 case OSRIPartitioningStatus.Praparing:
-                    m_percentage = 7;
+                    m_percentage = PartitionRecreatingProgress.PREPARING;
                     break;
 
                 case OSRIPartitioningStatus.Translating:
-                    m_percentage = 17;
+                    m_percentage = PartitionRecreatingProgress.TRANSLATING;
                     break;
 
                 default:
