@@ -17,7 +17,7 @@ namespace OSRIUtils
     {
         #region Fields
 
-        private const long MINIMAL_SIZE_DESIRED_IN_BYTES = (long)55 * 1024 * 1024 * 1024;
+        private const long MINIMAL_SIZE_DESIRED_IN_BYTES = 55 * SizeValueConst.ONE_GB;
 
         private const string WINRE_PARTITION_GUID = "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC";
         
