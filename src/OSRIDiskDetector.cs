@@ -183,9 +183,9 @@ namespace OSRIUtils
                     }
                     else
                     {
-                        List<string> drivers = new List<string>();
-                        drivers.Add(letter);
-                        result.Add(partition.DiskNumber, drivers);
+                        List<string> letters = new List<string>();
+                        letters.Add(letter);
+                        result.Add(partition.DiskNumber, letters);
                     }
                 }
             }
@@ -255,8 +255,8 @@ namespace OSRIUtils
         {
             argHavingWindows10 = false;
             argHavingESP = false;
-            var spps = PartitionUtils.GetSpecialPartitionNumbers(argDisk.Number, PartitionType.ESP);
-            if (spps?.Count > 0)
+            var espPartitionNumbers = PartitionUtils.GetSpecialPartitionNumbers(argDisk.Number, PartitionType.ESP);
+            if (espPartitionNumbers?.Count > 0)
             {
                 argHavingESP = true;
             }
@@ -311,16 +311,16 @@ namespace OSRIUtils
             {
                 int diskNO;
                 int.TryParse(CurrentDiskNumber().ToString(), out diskNO);
-                List<diskmgmt.Partition> expectedPartition = null;
-                expectedPartition = PartitionUtils.GetPartitionsOnDisk(diskNO);
-                if (expectedPartition != null)
+                List<diskmgmt.Partition> diskPartitions = null;
+                diskPartitions = PartitionUtils.GetPartitionsOnDisk(diskNO);
+                if (diskPartitions != null)
                 {
-                    for (int ii = 0; ii < expectedPartition.Count; ii++)
+                    for (int ii = 0; ii < diskPartitions.Count; ii++)
                     {
-                        if (expectedPartition[ii].Label.Equals(diskmgmt.ReservedPartitionNames.DSP, StringComparison.OrdinalIgnoreCase)
-                            && Utils.CompareGuids(expectedPartition[ii].GPTGUID, WINRE_PARTITION_GUID))
+                        if (diskPartitions[ii].Label.Equals(diskmgmt.ReservedPartitionNames.DSP, StringComparison.OrdinalIgnoreCase)
+                            && Utils.CompareGuids(diskPartitions[ii].GPTGUID, WINRE_PARTITION_GUID))
                         {
-                            DSPDriveLetter = expectedPartition[ii].DriveLetter;
+                            DSPDriveLetter = diskPartitions[ii].DriveLetter;
                         }
                     }
                 }
