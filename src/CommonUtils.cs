@@ -382,7 +382,7 @@ namespace OSRIUtils
             }
             if (blnSuccess && !string.IsNullOrEmpty(strJsonMessage))
             {
-                MemoryStream stream1 = new MemoryStream(Encoding.UTF8.GetBytes((string)strJsonMessage));
+                MemoryStream stream1 = new MemoryStream(Encoding.UTF8.GetBytes(strJsonMessage));
                 DataContractJsonSerializer deseralizer = new DataContractJsonSerializer(typeof(AuditInstallerStatusDatum));
                 argStatusData = deseralizer.ReadObject(stream1) as AuditInstallerStatusDatum;
                 stream1.Close();
