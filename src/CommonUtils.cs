@@ -382,10 +382,10 @@ namespace OSRIUtils
             }
             if (blnSuccess && !string.IsNullOrEmpty(strJsonMessage))
             {
-                MemoryStream stream1 = new MemoryStream(Encoding.UTF8.GetBytes(strJsonMessage));
+                MemoryStream jsonStream = new MemoryStream(Encoding.UTF8.GetBytes(strJsonMessage));
                 DataContractJsonSerializer deseralizer = new DataContractJsonSerializer(typeof(AuditInstallerStatusDatum));
-                argStatusData = deseralizer.ReadObject(stream1) as AuditInstallerStatusDatum;
-                stream1.Close();
+                argStatusData = deseralizer.ReadObject(jsonStream) as AuditInstallerStatusDatum;
+                jsonStream.Close();
             }
 
             return blnSuccess;
@@ -400,8 +400,8 @@ namespace OSRIUtils
             {
                 try
                 {
-                    DataContractJsonSerializer deseralizer = new DataContractJsonSerializer(typeof(AuditInstallerStatusDatum));
-                    deseralizer.WriteObject(ms, argStatusData);
+                    DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(AuditInstallerStatusDatum));
+                    serializer.WriteObject(ms, argStatusData);
                     byte[] json = ms.ToArray();
                     ms.Close();
                     strJsonMessage = Encoding.UTF8.GetString(json, 0, json.Length);
