@@ -413,8 +413,8 @@ namespace OSRIUtils
 
             try
             {
-                ulong targetDiskSizeInMB = DiskUtils.GetDiskTotalSizeInBytes((uint)targetDiskNumber);
-                if (1 > targetDiskSizeInMB)
+                ulong targetDiskSizeInBytes = DiskUtils.GetDiskTotalSizeInBytes((uint)targetDiskNumber);
+                if (1 > targetDiskSizeInBytes)
                 {
                     LogWrapper.Logger.Error("[WinRE_Builder]: failed in ShrinkWinREPartitionFromOS() as cannot get target disk size.");
                     return winRETools;
@@ -552,11 +552,11 @@ namespace OSRIUtils
 
                 if (string.IsNullOrEmpty(winRETools))
                 {
-                    string winreGuid = PartitionUtils.GetNextAvailableDriveLetter();
-                    if (!string.IsNullOrEmpty(winreGuid))
+                    string winreDriveLetter = PartitionUtils.GetNextAvailableDriveLetter();
+                    if (!string.IsNullOrEmpty(winreDriveLetter))
                     {
-                        winrets.AssignLetter(winreGuid);
-                        _partitions.csWinrePartition = winreGuid + ":\\";
+                        winrets.AssignLetter(winreDriveLetter);
+                        _partitions.csWinrePartition = winreDriveLetter + ":\\";
                         winRETools = _partitions.csWinrePartition;//normalize it
                     }
                     else
