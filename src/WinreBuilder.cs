@@ -99,7 +99,7 @@ namespace OSRIUtils
         /// </summary>
         private string GetDefaultOSLoaderID(string BCDPath)
         {
-            string iD = string.Empty;
+            string loaderId = string.Empty;
 
             if (!File.Exists(BCDPath))
             {
@@ -120,15 +120,15 @@ namespace OSRIUtils
             if (null == bootManagerObj)
             {
                 LogWrapper.Logger.Error("Can't find Windows Boot Manager");
-                return iD;
+                return loaderId;
             }
 
             BcdObjectElement element = (BcdObjectElement)bootManagerObj.GetElement(BootManagerDefaultObjectElement);
             if (null != element)
             {
-                iD = element.Id;
+                loaderId = element.Id;
             }
-            return iD;
+            return loaderId;
         }
 
         /// <summary>
