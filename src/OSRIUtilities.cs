@@ -134,9 +134,9 @@ namespace OSRIUtils
                     return;
                 }
                 // Replace .ico file
-                string file = File.ReadAllText(sourceAutorunFile);
-                file = file.Replace("SAOS.ico", "SAOSCyberel.ico");
-                File.WriteAllText(sourceAutorunFile, file);
+                string autorunText = File.ReadAllText(sourceAutorunFile);
+                autorunText = autorunText.Replace("SAOS.ico", "SAOSCyberel.ico");
+                File.WriteAllText(sourceAutorunFile, autorunText);
                 //copy files
                 foreach (string path in paths)
                 {
