@@ -1653,23 +1653,23 @@ namespace OSRIUtils
                 }
 
                 //override boot and bootmgr.efi by OSRE boot configuration data
-                var srcPath = Path.Combine(efiDiskLetterPar, @"EFI\");
-                var dstPath = Path.Combine(targetDiskLetterPar, @"EFI\");
-                bRet = FileUtils.CopyDirectory(dstPath, srcPath, new string[] { @"Microsoft\Boot\BCD" });
-                LogWrapper.Logger.Info(string.Format("copy boot loader from {0} to {1}", dstPath, srcPath));
+                var dstPath = Path.Combine(efiDiskLetterPar, @"EFI\");
+                var srcPath = Path.Combine(targetDiskLetterPar, @"EFI\");
+                bRet = FileUtils.CopyDirectory(srcPath, dstPath, new string[] { @"Microsoft\Boot\BCD" });
+                LogWrapper.Logger.Info(string.Format("copy boot loader from {0} to {1}", srcPath, dstPath));
 
 
                 // Copy dell BCD template
-                srcPath = Path.Combine(efiDiskLetterPar, @"EFI\Dell\SOS\");
-                dstPath = Path.Combine(targetDiskLetterPar, @"EFI\Boot\");
-                bRet = FileUtils.CopyDirectory(dstPath, srcPath);
-                LogWrapper.Logger.Info(string.Format("copy dell boot loader from {0} to {1}", dstPath, srcPath));
+                dstPath = Path.Combine(efiDiskLetterPar, @"EFI\Dell\SOS\");
+                srcPath = Path.Combine(targetDiskLetterPar, @"EFI\Boot\");
+                bRet = FileUtils.CopyDirectory(srcPath, dstPath);
+                LogWrapper.Logger.Info(string.Format("copy dell boot loader from {0} to {1}", srcPath, dstPath));
 
                 // Copy windows bootloader to dell folder
-                srcPath = Path.Combine(efiDiskLetterPar, @"EFI\Dell\SOS\bootmgfw.efi");
-                dstPath = Path.Combine(efiDiskLetterPar, @"EFI\Microsoft\boot\bootmgfw.efi");
-                bRet = FileUtils.CopyFile(dstPath, srcPath, true, true);
-                LogWrapper.Logger.Info(string.Format("copy system bootmgr.efi from {0} to {1}", dstPath, srcPath));
+                dstPath = Path.Combine(efiDiskLetterPar, @"EFI\Dell\SOS\bootmgfw.efi");
+                srcPath = Path.Combine(efiDiskLetterPar, @"EFI\Microsoft\boot\bootmgfw.efi");
+                bRet = FileUtils.CopyFile(srcPath, dstPath, true, true);
+                LogWrapper.Logger.Info(string.Format("copy system bootmgr.efi from {0} to {1}", srcPath, dstPath));
                 bRet = true;
             }
             catch (Exception err)
