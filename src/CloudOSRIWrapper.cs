@@ -656,9 +656,9 @@ namespace OSRIUtils
         // MOS copy content of /osri to the image partition
         private void CopyDownloadContents( string argUSBPath, string argImagePath )
         {
-            var sourceDirDrivers = Path.Combine(argUSBPath, "osri");
-            var targetDirDrivers = Path.Combine(argImagePath, "osri");
-            FileUtils.CopyDirectory(sourceDirDrivers, targetDirDrivers);
+            var sourceDir = Path.Combine(argUSBPath, "osri");
+            var targetDir = Path.Combine(argImagePath, "osri");
+            FileUtils.CopyDirectory(sourceDir, targetDir);
         }
 
         // MOS copy the current work manifest to the support partition
