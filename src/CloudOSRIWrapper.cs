@@ -1282,12 +1282,12 @@ namespace OSRIUtils
         {
             try
             {
-                string targetFile = Path.Combine(m_par.csOsPartition, ProgramDataPOSTOSRIDirectory);
-                if (!Directory.Exists(targetFile))
+                string targetDir = Path.Combine(m_par.csOsPartition, ProgramDataPOSTOSRIDirectory);
+                if (!Directory.Exists(targetDir))
                 {
-                    Directory.CreateDirectory(targetFile);
+                    Directory.CreateDirectory(targetDir);
                 }
-                var fileTarget = Path.Combine(targetFile, SYSTEM_IMAGE_FILE_NAME);
+                var fileTarget = Path.Combine(targetDir, SYSTEM_IMAGE_FILE_NAME);
 
                 Uri uri;
                 if (Uri.TryCreate(downloadPath, UriKind.Absolute, out uri))
