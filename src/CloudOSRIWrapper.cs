@@ -221,11 +221,11 @@ namespace OSRIUtils
             try
             {
                 int diskNum = -1;
-                var obj = new OSRIPartitionWrapper();
+                var partitionWrapper = new OSRIPartitionWrapper();
                 string currentDrive = PartitionInfoMng.GetSourceDrive();
                 LogWrapper.Logger.Info("strUsbDriveLetter:" + currentDrive);
 
-                m_par.csUSBDrive = obj.GetNTFSVolumeLetterInUSB(currentDrive, out diskNum);
+                m_par.csUSBDrive = partitionWrapper.GetNTFSVolumeLetterInUSB(currentDrive, out diskNum);
                 if (m_callback != null)
                 {
                     m_callback(CloudOSRIMsgTag.CheckUSBStick, 20);
@@ -237,14 +237,14 @@ namespace OSRIUtils
                     LogWrapper.Logger.Info("No NTFS partition, try to create a NTFS partition");
 
                     UInt64 unloc_size = 0;
-                    var disk = obj.getUnallocatedSize(diskNum, out unloc_size);
+                    var disk = partitionWrapper.getUnallocatedSize(diskNum, out unloc_size);
                     if (unloc_size > 0)
                     {
                         if (m_callback != null)
                         {
                             m_callback(CloudOSRIMsgTag.CheckUSBStick, 50);
                         }
-                        if(USB_FAIL_NTFS.No_Error != obj.CreateNTFSPartiton(disk))
+                        if(USB_FAIL_NTFS.No_Error != partitionWrapper.CreateNTFSPartiton(disk))
                             return false;
                     }
                     else
@@ -253,7 +253,7 @@ namespace OSRIUtils
                         {
                             m_callback(CloudOSRIMsgTag.CheckUSBStick, 50);
                         }
-                        if(USB_FAIL_NTFS.No_Error != obj.ShrinkAndCreatePartition(currentDrive, disk))
+                        if(USB_FAIL_NTFS.No_Error != partitionWrapper.ShrinkAndCreatePartition(currentDrive, disk))
                             return false;
                     }
                 }
@@ -320,9 +320,9 @@ namespace OSRIUtils
                 return false;
             }
             int diskNum = -1;
-            var obj = new OSRIPartitionWrapper();
+            var partitionWrapper = new OSRIPartitionWrapper();
             string currentDrive = PartitionInfoMng.GetSourceDrive();
-            m_par.csUSBDrive = obj.GetNTFSVolumeLetterInUSB(currentDrive, out diskNum);
+            m_par.csUSBDrive = partitionWrapper.GetNTFSVolumeLetterInUSB(currentDrive, out diskNum);
             m_par.csUSBBootDrive = currentDrive;
 
             if (string.IsNullOrEmpty(m_par.csImageFile))
@@ -463,19 +463,19 @@ namespace OSRIUtils
 
             int diskNumImageDir = -1;
             string ImagePath = PartitionInfoMng.GetSourceDrive();
-            string strImageDriveLetter = obj.GetNTFSVolumeLetterInUSB(ImagePath, out diskNumImageDir);
+            string strImageDriveLetter = partitionWrapper.GetNTFSVolumeLetterInUSB(ImagePath, out diskNumImageDir);
             
             notifyCloudOSRIProgressChange(CloudOSRIMsgTag.CreateLocalSOS, CloudOSRIStepNames.CREATE_SOS_COPY_CONTENT_TO_IMAGE, 10);
             if (hasImagePartition)
             {
-                string imagePartitionLetter = obj[PartitionType.IMAGE];
+                string imagePartitionLetter = partitionWrapper[PartitionType.IMAGE];
                 CopyDownloadContents(strImageDriveLetter, imagePartitionLetter);
             }
             notifyCloudOSRIProgressChange(CloudOSRIMsgTag.CreateLocalSOS, CloudOSRIStepNames.CREATE_SOS_COPY_CONTENT_TO_IMAGE, 90);
 
             if (hasDSPartition)
             {
-                string dsLetter = obj[PartitionType.DELLSUPPORT];
+                string dsLetter = partitionWrapper[PartitionType.DELLSUPPORT];
                 CopyLocalManifestContents(m_par.csUSBBootDrive, dsLetter);
             }
 
