@@ -1573,16 +1573,16 @@ namespace OSRIUtils
         /// <summary>
         /// To inject drivers into the OS partition.
         /// </summary>
-        private void InjetDrivers(string osPar, string targetDiskPar)
+        private void InjetDrivers(string osPar, string sourceDiskPar)
         {
-            if (string.IsNullOrWhiteSpace(osPar) || string.IsNullOrWhiteSpace(targetDiskPar))
+            if (string.IsNullOrWhiteSpace(osPar) || string.IsNullOrWhiteSpace(sourceDiskPar))
             {
                 LogWrapper.Logger.Error("Injet drivers error: OS parition or USB disk partition no exist!");
                 return;
             }
             try
             {
-                var srcDrvPath = Path.Combine(targetDiskPar, "osri\\drivers");
+                var srcDrvPath = Path.Combine(sourceDiskPar, "osri\\drivers");
                 var dstDrvPath = Path.Combine(osPar, @"dell\drivers");
                 if (!Directory.Exists(dstDrvPath))
                 {
