@@ -1625,8 +1625,7 @@ namespace OSRIUtils
                     var targetDirPath = Path.Combine(dstDrvPath, tagetFolder);
                     new ZipCompress().ExtractZipFile(pkg, targetDirPath);
                     extracted++;
-                    double val = extracted * 100.0 / driverPkgs.Count();
-                    notifyCloudOSRIProgressChange(CloudOSRIMsgTag.InjectDrivers, CloudOSRIStepNames.INJECTDRIVERS_EXTRACT_PKG, val);
+                    notifyCloudOSRIProgressChange(CloudOSRIMsgTag.InjectDrivers, CloudOSRIStepNames.INJECTDRIVERS_EXTRACT_PKG, extracted * 100.0 / driverPkgs.Count());
                 }
                 catch (Exception err)
                 {
