@@ -221,11 +221,11 @@ namespace OSRIUtils
             try
             {
                 int diskNum = -1;
-                var obj = new OSRIPartitionWrapper();
+                var partitionWrapper = new OSRIPartitionWrapper();
                 string currentDrive = PartitionInfoMng.GetSourceDrive();
                 LogWrapper.Logger.Info("strUsbDriveLetter:" + currentDrive);
 
-                m_par.csUSBDrive = obj.GetNTFSVolumeLetterInUSB(currentDrive, out diskNum);
+                m_par.csUSBDrive = partitionWrapper.GetNTFSVolumeLetterInUSB(currentDrive, out diskNum);
                 if (m_callback != null)
                 {
                     m_callback(CloudOSRIMsgTag.CheckUSBStick, 20);
@@ -237,14 +237,14 @@ namespace OSRIUtils
                     LogWrapper.Logger.Info("No NTFS partition, try to create a NTFS partition");
 
                     UInt64 unloc_size = 0;
-                    var disk = obj.getUnallocatedSize(diskNum, out unloc_size);
+                    var disk = partitionWrapper.getUnallocatedSize(diskNum, out unloc_size);
                     if (unloc_size > 0)
                     {
                         if (m_callback != null)
                         {
                             m_callback(CloudOSRIMsgTag.CheckUSBStick, 50);
                         }
-                        if(USB_FAIL_NTFS.No_Error != obj.CreateNTFSPartiton(disk))
+                        if(USB_FAIL_NTFS.No_Error != partitionWrapper.CreateNTFSPartiton(disk))
                             return false;
                     }
                     else
@@ -253,7 +253,7 @@ namespace OSRIUtils
                         {
                             m_callback(CloudOSRIMsgTag.CheckUSBStick, 50);
                         }
-                        if(USB_FAIL_NTFS.No_Error != obj.ShrinkAndCreatePartition(currentDrive, disk))
+                        if(USB_FAIL_NTFS.No_Error != partitionWrapper.ShrinkAndCreatePartition(currentDrive, disk))
                             return false;
                     }
                 }
@@ -320,9 +320,9 @@ namespace OSRIUtils
                 return false;
             }
             int diskNum = -1;
-            var obj = new OSRIPartitionWrapper();
+            var partitionWrapper = new OSRIPartitionWrapper();
             string currentDrive = PartitionInfoMng.GetSourceDrive();
-            m_par.csUSBDrive = obj.GetNTFSVolumeLetterInUSB(currentDrive, out diskNum);
+            m_par.csUSBDrive = partitionWrapper.GetNTFSVolumeLetterInUSB(currentDrive, out diskNum);
             m_par.csUSBBootDrive = currentDrive;
 
             if (string.IsNullOrEmpty(m_par.csImageFile))
@@ -463,19 +463,19 @@ namespace OSRIUtils
 
             int diskNumImageDir = -1;
             string ImagePath = PartitionInfoMng.GetSourceDrive();
-            string strImageDriveLetter = obj.GetNTFSVolumeLetterInUSB(ImagePath, out diskNumImageDir);
+            string strImageDriveLetter = partitionWrapper.GetNTFSVolumeLetterInUSB(ImagePath, out diskNumImageDir);
             
             notifyCloudOSRIProgressChange(CloudOSRIMsgTag.CreateLocalSOS, CloudOSRIStepNames.CREATE_SOS_COPY_CONTENT_TO_IMAGE, 10);
             if (hasImagePartition)
             {
-                string imagePartitionLetter = obj[PartitionType.IMAGE];
+                string imagePartitionLetter = partitionWrapper[PartitionType.IMAGE];
                 CopyDownloadContents(strImageDriveLetter, imagePartitionLetter);
             }
             notifyCloudOSRIProgressChange(CloudOSRIMsgTag.CreateLocalSOS, CloudOSRIStepNames.CREATE_SOS_COPY_CONTENT_TO_IMAGE, 90);
 
             if (hasDSPartition)
             {
-                string dsLetter = obj[PartitionType.DELLSUPPORT];
+                string dsLetter = partitionWrapper[PartitionType.DELLSUPPORT];
                 CopyLocalManifestContents(m_par.csUSBBootDrive, dsLetter);
             }
 
@@ -656,9 +656,9 @@ namespace OSRIUtils
         // MOS copy content of /osri to the image partition
         private void CopyDownloadContents( string argUSBPath, string argImagePath )
         {
-            var sourceDirDrivers = Path.Combine(argUSBPath, "osri");
-            var targetDirDrivers = Path.Combine(argImagePath, "osri");
-            FileUtils.CopyDirectory(sourceDirDrivers, targetDirDrivers);
+            var sourceDir = Path.Combine(argUSBPath, "osri");
+            var targetDir = Path.Combine(argImagePath, "osri");
+            FileUtils.CopyDirectory(sourceDir, targetDir);
         }
 
         // MOS copy the current work manifest to the support partition
@@ -1282,12 +1282,12 @@ namespace OSRIUtils
         {
             try
             {
-                string targetFile = Path.Combine(m_par.csOsPartition, ProgramDataPOSTOSRIDirectory);
-                if (!Directory.Exists(targetFile))
+                string targetDir = Path.Combine(m_par.csOsPartition, ProgramDataPOSTOSRIDirectory);
+                if (!Directory.Exists(targetDir))
                 {
-                    Directory.CreateDirectory(targetFile);
+                    Directory.CreateDirectory(targetDir);
                 }
-                var fileTarget = Path.Combine(targetFile, SYSTEM_IMAGE_FILE_NAME);
+                var fileTarget = Path.Combine(targetDir, SYSTEM_IMAGE_FILE_NAME);
 
                 Uri uri;
                 if (Uri.TryCreate(downloadPath, UriKind.Absolute, out uri))
@@ -1573,16 +1573,16 @@ namespace OSRIUtils
         /// <summary>
         /// To inject drivers into the OS partition.
         /// </summary>
-        private void InjetDrivers(string osPar, string targetDiskPar)
+        private void InjetDrivers(string osPar, string sourceDiskPar)
         {
-            if (string.IsNullOrWhiteSpace(osPar) || string.IsNullOrWhiteSpace(targetDiskPar))
+            if (string.IsNullOrWhiteSpace(osPar) || string.IsNullOrWhiteSpace(sourceDiskPar))
             {
                 LogWrapper.Logger.Error("Injet drivers error: OS parition or USB disk partition no exist!");
                 return;
             }
             try
             {
-                var srcDrvPath = Path.Combine(targetDiskPar, "osri\\drivers");
+                var srcDrvPath = Path.Combine(sourceDiskPar, "osri\\drivers");
                 var dstDrvPath = Path.Combine(osPar, @"dell\drivers");
                 if (!Directory.Exists(dstDrvPath))
                 {
@@ -1625,8 +1625,7 @@ namespace OSRIUtils
                     var targetDirPath = Path.Combine(dstDrvPath, tagetFolder);
                     new ZipCompress().ExtractZipFile(pkg, targetDirPath);
                     extracted++;
-                    double val = extracted * 100.0 / driverPkgs.Count();
-                    notifyCloudOSRIProgressChange(CloudOSRIMsgTag.InjectDrivers, CloudOSRIStepNames.INJECTDRIVERS_EXTRACT_PKG, val);
+                    notifyCloudOSRIProgressChange(CloudOSRIMsgTag.InjectDrivers, CloudOSRIStepNames.INJECTDRIVERS_EXTRACT_PKG, extracted * 100.0 / driverPkgs.Count());
                 }
                 catch (Exception err)
                 {
@@ -1653,23 +1652,23 @@ namespace OSRIUtils
                 }
 
                 //override boot and bootmgr.efi by OSRE boot configuration data
-                var srcPath = Path.Combine(efiDiskLetterPar, @"EFI\");
-                var dstPath = Path.Combine(targetDiskLetterPar, @"EFI\");
-                bRet = FileUtils.CopyDirectory(dstPath, srcPath, new string[] { @"Microsoft\Boot\BCD" });
-                LogWrapper.Logger.Info(string.Format("copy boot loader from {0} to {1}", dstPath, srcPath));
+                var dstPath = Path.Combine(efiDiskLetterPar, @"EFI\");
+                var srcPath = Path.Combine(targetDiskLetterPar, @"EFI\");
+                bRet = FileUtils.CopyDirectory(srcPath, dstPath, new string[] { @"Microsoft\Boot\BCD" });
+                LogWrapper.Logger.Info(string.Format("copy boot loader from {0} to {1}", srcPath, dstPath));
 
 
                 // Copy dell BCD template
-                srcPath = Path.Combine(efiDiskLetterPar, @"EFI\Dell\SOS\");
-                dstPath = Path.Combine(targetDiskLetterPar, @"EFI\Boot\");
-                bRet = FileUtils.CopyDirectory(dstPath, srcPath);
-                LogWrapper.Logger.Info(string.Format("copy dell boot loader from {0} to {1}", dstPath, srcPath));
+                dstPath = Path.Combine(efiDiskLetterPar, @"EFI\Dell\SOS\");
+                srcPath = Path.Combine(targetDiskLetterPar, @"EFI\Boot\");
+                bRet = FileUtils.CopyDirectory(srcPath, dstPath);
+                LogWrapper.Logger.Info(string.Format("copy dell boot loader from {0} to {1}", srcPath, dstPath));
 
                 // Copy windows bootloader to dell folder
-                srcPath = Path.Combine(efiDiskLetterPar, @"EFI\Dell\SOS\bootmgfw.efi");
-                dstPath = Path.Combine(efiDiskLetterPar, @"EFI\Microsoft\boot\bootmgfw.efi");
-                bRet = FileUtils.CopyFile(dstPath, srcPath, true, true);
-                LogWrapper.Logger.Info(string.Format("copy system bootmgr.efi from {0} to {1}", dstPath, srcPath));
+                dstPath = Path.Combine(efiDiskLetterPar, @"EFI\Dell\SOS\bootmgfw.efi");
+                srcPath = Path.Combine(efiDiskLetterPar, @"EFI\Microsoft\boot\bootmgfw.efi");
+                bRet = FileUtils.CopyFile(srcPath, dstPath, true, true);
+                LogWrapper.Logger.Info(string.Format("copy system bootmgr.efi from {0} to {1}", srcPath, dstPath));
                 bRet = true;
             }
             catch (Exception err)
