@@ -547,7 +547,7 @@ namespace OSRIUtils
                             }
 
                             ulong lngCurrentAllocatedSize = (ulong)partitions[i].Size;
-                            if ((int)(i) == partitions.Count - 1)
+                            if (i == partitions.Count - 1)
                                 lngCurrentAllocatedSize = 0;
 
                             BuildPartition(partitions[i],
@@ -643,7 +643,7 @@ namespace OSRIUtils
                         }
 
                         ulong lngCurrentAllocatedSize = (ulong)partitions[i].Size;
-                        if ((int)(i) == partitions.Count - 1)
+                        if (i == partitions.Count - 1)
                             lngCurrentAllocatedSize = DiskUtils.GetDiskFreeSizeInBytes((uint)nResultDiskNumber) - (ulong)lngUnallocatedSpace;
 
                         BuildPartition(partitions[i],
@@ -800,7 +800,7 @@ namespace OSRIUtils
                                    ? string.Empty : partitionSchemas[i].Label;
                 long Offset = -1;
                 int Index = string.IsNullOrEmpty(partitionSchemas[i].Index)
-                            ? Convert.ToInt32(-1) : Convert.ToInt32(partitionSchemas[i].Index);
+                            ? -1 : Convert.ToInt32(partitionSchemas[i].Index);
                 long Freespace = Size;
                 ManagementObject basicPartition = null;
                 ManagementObject msftPartition = null;
