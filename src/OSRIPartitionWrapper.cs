@@ -727,7 +727,7 @@ namespace OSRIUtils
                     {
                         if (fsType.ToUpper(ENCULTURE) == "RAW")
                         {
-                            size = (long)SystemInfo.GetTotalMemSize() * 1024 * 1024;
+                            size = (long)SystemInfo.GetTotalMemSize() * SizeValueConst.ONE_MB;
                         }
                         else
                         {
@@ -1007,19 +1007,19 @@ namespace OSRIUtils
                         {
                             case "G":
                             case "GB":
-                                numb *= 1024 * 1024 * 1024;
+                                numb *= SizeValueConst.ONE_GB;
                                 break;
                             case "K":
                             case "KB":
-                                numb *= 1024;
+                                numb *= SizeValueConst.ONE_KB;
                                 break;
                             case "M":
                             case "MB":
-                                numb *= 1024 * 1024;
+                                numb *= SizeValueConst.ONE_MB;
                                 break;
                             case "T":
                             case "TB":
-                                numb *= 1024d * 1024 * 1024 * 1024;
+                                numb *= SizeValueConst.ONE_TB;
                                 break;
                         }
                         result = (long)numb;
@@ -1073,7 +1073,7 @@ namespace OSRIUtils
 
         private long GetMinimalExpandSizeInBytes()
         {
-            return (long)64 * (long)1024 * (long)1024 * (long)1024;
+            return 64 * SizeValueConst.ONE_GB;
         }
 
         //Fully delete a corrupted system.
@@ -1267,9 +1267,9 @@ namespace OSRIUtils
                 if (0 == String.Compare(volumeLetter, strCompareDriveLetter, true))
                 {
                     MSFT_PARTITION partition = new MSFT_PARTITION(partToVol.Partition);
-                    if (partition.Size > 2147483648) //2G
+                    if (partition.Size > 2 * SizeValueConst.ONE_GB) //2G
                     {
-                        if (!PartitionUtils.ShrinkPartition((int)partition.DiskNumber, (int)partition.PartitionNumber, partition.Size - 2147483648))
+                        if (!PartitionUtils.ShrinkPartition((int)partition.DiskNumber, (int)partition.PartitionNumber, partition.Size - 2 * SizeValueConst.ONE_GB))
                         {
                             LogWrapper.Logger.Error(LOG_CONTENT_PREFIX + string.Format("Failed to shrink partition {0} of disk {1} ",
                                                 partition.PartitionNumber, partition.DiskNumber));
