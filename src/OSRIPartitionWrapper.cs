@@ -1362,11 +1362,11 @@ namespace OSRIUtils
 
             if (null != partitionForChanging)
             {
-                ManagementBaseObject query = new ManagementObject(); 
+                ManagementBaseObject outPara = new ManagementObject(); 
                 uint result;
                 if (isExtend)
                 {
-                    result = partitionForChanging.Resize(partitionForChanging.Size + (ulong)sizeDesired, ref query);
+                    result = partitionForChanging.Resize(partitionForChanging.Size + (ulong)sizeDesired, ref outPara);
                     LogWrapper.Logger.Info(
                         string.Format("System has extended {0} ({1}) from partition {2}, result = {3}",
                                         sizeDesired,
@@ -1376,7 +1376,7 @@ namespace OSRIUtils
                     return;
                 }
 
-                result = partitionForChanging.Resize(partitionForChanging.Size - (ulong)sizeDesired, ref query);
+                result = partitionForChanging.Resize(partitionForChanging.Size - (ulong)sizeDesired, ref outPara);
                 LogWrapper.Logger.Info(
                     string.Format("System has shrink {0} ({1}) from partition {2}, result = {3}",
                                     sizeDesired,
