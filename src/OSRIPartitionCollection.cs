@@ -35,64 +35,64 @@ namespace OSRIUtils
                     s_partitions = new Dictionary<string, Partition>();
                     s_userCreatedPartitions = new List<Partition>();
 
-                    List<Partition> list = PartitionUtils.GetPartitionsOnDisk((Int32)diskNumber);
-                    LogWrapper.Logger.Info(String.Format("OSRI Partition collection has got {0} partitions.", list.Count));
+                    List<Partition> partitionsOnDisk = PartitionUtils.GetPartitionsOnDisk((Int32)diskNumber);
+                    LogWrapper.Logger.Info(String.Format("OSRI Partition collection has got {0} partitions.", partitionsOnDisk.Count));
 
                     int winrePartitionIndex=-1, osPartitionIndex = -1, dspPartitionIndex = -1;
                     isWinReLocationCorrect = isDSPLocationCorrect = isESPLocationCorrect = false;
-                    for (int i = 0; i < list.Count; i++)
+                    for (int i = 0; i < partitionsOnDisk.Count; i++)
                     {
-                        if (list[i].Label.Equals(ReservedPartitionNames.DSP, StringComparison.OrdinalIgnoreCase) && Utils.CompareGuids(list[i].GPTGUID, "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC"))
+                        if (partitionsOnDisk[i].Label.Equals(ReservedPartitionNames.DSP, StringComparison.OrdinalIgnoreCase) && Utils.CompareGuids(partitionsOnDisk[i].GPTGUID, "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC"))
                         {
-                            s_partitions.Add(ReservedPartitionNames.DSP, list[i]);
+                            s_partitions.Add(ReservedPartitionNames.DSP, partitionsOnDisk[i]);
                             LogWrapper.Logger.Info("OSRI Partition collection has got " + ReservedPartitionNames.DSP + " partitions.");
-                            dspPartitionIndex = list[i].PartitionIndex;
+                            dspPartitionIndex = partitionsOnDisk[i].PartitionIndex;
                             LogWrapper.Logger.Info(String.Format("OSRI Partition collection has found DSP partition index={0}.",dspPartitionIndex));
                         }
-                        else if (list[i].Label.Equals(ReservedPartitionNames.IMAGE, StringComparison.OrdinalIgnoreCase) && Utils.CompareGuids(list[i].GPTGUID, "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC"))
+                        else if (partitionsOnDisk[i].Label.Equals(ReservedPartitionNames.IMAGE, StringComparison.OrdinalIgnoreCase) && Utils.CompareGuids(partitionsOnDisk[i].GPTGUID, "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC"))
                         {
-                            s_partitions.Add(ReservedPartitionNames.IMAGE, list[i]);
+                            s_partitions.Add(ReservedPartitionNames.IMAGE, partitionsOnDisk[i]);
                             LogWrapper.Logger.Info("OSRI Partition collection has got " + ReservedPartitionNames.IMAGE + " partitions.");
                         }
-                        else if (list[i].Label.Equals(ReservedPartitionNames.WINRETOOLS, StringComparison.OrdinalIgnoreCase) && Utils.CompareGuids(list[i].GPTGUID, "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC"))
+                        else if (partitionsOnDisk[i].Label.Equals(ReservedPartitionNames.WINRETOOLS, StringComparison.OrdinalIgnoreCase) && Utils.CompareGuids(partitionsOnDisk[i].GPTGUID, "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC"))
                         {
-                            s_partitions.Add(ReservedPartitionNames.WINRETOOLS, list[i]);
-                            winrePartitionIndex = list[i].PartitionIndex;
+                            s_partitions.Add(ReservedPartitionNames.WINRETOOLS, partitionsOnDisk[i]);
+                            winrePartitionIndex = partitionsOnDisk[i].PartitionIndex;
                             LogWrapper.Logger.Info("OSRI Partition collection has got " + ReservedPartitionNames.WINRETOOLS + " partitions.");
                         }
-                        else if (list[i].Label.Equals(ReservedPartitionNames.ESP, StringComparison.OrdinalIgnoreCase) && Utils.CompareGuids(list[i].GPTGUID, "C12A7328-F81F-11D2-BA4B-00A0C93EC93B"))
+                        else if (partitionsOnDisk[i].Label.Equals(ReservedPartitionNames.ESP, StringComparison.OrdinalIgnoreCase) && Utils.CompareGuids(partitionsOnDisk[i].GPTGUID, "C12A7328-F81F-11D2-BA4B-00A0C93EC93B"))
                         {
-                            s_partitions.Add(ReservedPartitionNames.ESP, list[i]);
+                            s_partitions.Add(ReservedPartitionNames.ESP, partitionsOnDisk[i]);
                             LogWrapper.Logger.Info("OSRI Partition collection has got " + ReservedPartitionNames.ESP + " partitions.");
-                            isESPLocationCorrect = list[i].PartitionIndex == ESP_PARITION_INDEX;
+                            isESPLocationCorrect = partitionsOnDisk[i].PartitionIndex == ESP_PARITION_INDEX;
                             LogWrapper.Logger.Info(String.Format("OSRI Partition collection set isESPLocationCorrect={0} as its index is {1}", isESPLocationCorrect, i));
                         }
-                        else if (list[i].Label.Equals(ReservedPartitionNames.OS, StringComparison.OrdinalIgnoreCase) && Utils.CompareGuids(list[i].GPTGUID, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7"))
+                        else if (partitionsOnDisk[i].Label.Equals(ReservedPartitionNames.OS, StringComparison.OrdinalIgnoreCase) && Utils.CompareGuids(partitionsOnDisk[i].GPTGUID, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7"))
                         {
-                            s_partitions.Add(ReservedPartitionNames.OS, list[i]);
-                            osPartitionIndex = list[i].PartitionIndex;
+                            s_partitions.Add(ReservedPartitionNames.OS, partitionsOnDisk[i]);
+                            osPartitionIndex = partitionsOnDisk[i].PartitionIndex;
                             LogWrapper.Logger.Info("OSRI Partition collection has got " + ReservedPartitionNames.OS + " partitions.");
                         }
-                        else if (Utils.CompareGuids(list[i].GPTGUID, "E3C9E316-0B5C-4DB8-817D-F92DF00215AE"))
+                        else if (Utils.CompareGuids(partitionsOnDisk[i].GPTGUID, "E3C9E316-0B5C-4DB8-817D-F92DF00215AE"))
                         {
-                            s_partitions[ReservedPartitionNames.MSR] = list[i];
+                            s_partitions[ReservedPartitionNames.MSR] = partitionsOnDisk[i];
                             LogWrapper.Logger.Info("OSRI Partition collection has got " + ReservedPartitionNames.MSR + " partitions.");
                         }
-                        else if (Utils.CompareGuids(list[i].GPTGUID, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7")) //if it is data partition
+                        else if (Utils.CompareGuids(partitionsOnDisk[i].GPTGUID, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7")) //if it is data partition
                         {
-                            s_userCreatedPartitions.Add(list[i]);//possibly user created data partitions (it may also include the OS partition)
+                            s_userCreatedPartitions.Add(partitionsOnDisk[i]);//possibly user created data partitions (it may also include the OS partition)
                         }
 
-                        if (dspPartitionIndex > 0 && dspPartitionIndex > list.Count - 2)
+                        if (dspPartitionIndex > 0 && dspPartitionIndex > partitionsOnDisk.Count - 2)
                         {
-                            if (list[i].PartitionIndex > dspPartitionIndex)
+                            if (partitionsOnDisk[i].PartitionIndex > dspPartitionIndex)
                             {
-                                isDSPLocationCorrect = list[i].FileSystem == FileSystem.FAT || list[i].FileSystem == FileSystem.FAT32;
+                                isDSPLocationCorrect = partitionsOnDisk[i].FileSystem == FileSystem.FAT || partitionsOnDisk[i].FileSystem == FileSystem.FAT32;
                             }else
                             {
-                                isDSPLocationCorrect = dspPartitionIndex == list.Count;
+                                isDSPLocationCorrect = dspPartitionIndex == partitionsOnDisk.Count;
                             }
-                            LogWrapper.Logger.Info(String.Format("OSRI Partition collection has set isDSPLocationCorrect={0} as the partition {1} which is large than the DSP partition index {2} and its file system is {3}.", isDSPLocationCorrect, list[i].PartitionIndex,dspPartitionIndex,list[i].FileSystem.ToString()));
+                            LogWrapper.Logger.Info(String.Format("OSRI Partition collection has set isDSPLocationCorrect={0} as the partition {1} which is large than the DSP partition index {2} and its file system is {3}.", isDSPLocationCorrect, partitionsOnDisk[i].PartitionIndex,dspPartitionIndex,partitionsOnDisk[i].FileSystem.ToString()));
                         }
                     }//end: enumerate all volumes
 
