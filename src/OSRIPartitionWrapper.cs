@@ -547,7 +547,7 @@ namespace OSRIUtils
                             }
 
                             ulong lngCurrentAllocatedSize = (ulong)partitions[i].Size;
-                            if ((int)(i) == partitions.Count - 1)
+                            if (i == partitions.Count - 1)
                                 lngCurrentAllocatedSize = 0;
 
                             BuildPartition(partitions[i],
@@ -643,7 +643,7 @@ namespace OSRIUtils
                         }
 
                         ulong lngCurrentAllocatedSize = (ulong)partitions[i].Size;
-                        if ((int)(i) == partitions.Count - 1)
+                        if (i == partitions.Count - 1)
                             lngCurrentAllocatedSize = DiskUtils.GetDiskFreeSizeInBytes((uint)nResultDiskNumber) - (ulong)lngUnallocatedSpace;
 
                         BuildPartition(partitions[i],
@@ -727,7 +727,7 @@ namespace OSRIUtils
                     {
                         if (fsType.ToUpper(ENCULTURE) == "RAW")
                         {
-                            size = (long)SystemInfo.GetTotalMemSize() * 1024 * 1024;
+                            size = (long)SystemInfo.GetTotalMemSize() * SizeValueConst.ONE_MB;
                         }
                         else
                         {
@@ -800,7 +800,7 @@ namespace OSRIUtils
                                    ? string.Empty : partitionSchemas[i].Label;
                 long Offset = -1;
                 int Index = string.IsNullOrEmpty(partitionSchemas[i].Index)
-                            ? Convert.ToInt32(-1) : Convert.ToInt32(partitionSchemas[i].Index);
+                            ? -1 : Convert.ToInt32(partitionSchemas[i].Index);
                 long Freespace = Size;
                 ManagementObject basicPartition = null;
                 ManagementObject msftPartition = null;
@@ -1007,19 +1007,19 @@ namespace OSRIUtils
                         {
                             case "G":
                             case "GB":
-                                numb *= 1024 * 1024 * 1024;
+                                numb *= SizeValueConst.ONE_GB;
                                 break;
                             case "K":
                             case "KB":
-                                numb *= 1024;
+                                numb *= SizeValueConst.ONE_KB;
                                 break;
                             case "M":
                             case "MB":
-                                numb *= 1024 * 1024;
+                                numb *= SizeValueConst.ONE_MB;
                                 break;
                             case "T":
                             case "TB":
-                                numb *= 1024d * 1024 * 1024 * 1024;
+                                numb *= SizeValueConst.ONE_TB;
                                 break;
                         }
                         result = (long)numb;
@@ -1073,7 +1073,7 @@ namespace OSRIUtils
 
         private long GetMinimalExpandSizeInBytes()
         {
-            return (long)64 * (long)1024 * (long)1024 * (long)1024;
+            return 64 * SizeValueConst.ONE_GB;
         }
 
         //Fully delete a corrupted system.
@@ -1267,9 +1267,9 @@ namespace OSRIUtils
                 if (0 == String.Compare(volumeLetter, strCompareDriveLetter, true))
                 {
                     MSFT_PARTITION partition = new MSFT_PARTITION(partToVol.Partition);
-                    if (partition.Size > 2147483648) //2G
+                    if (partition.Size > 2 * SizeValueConst.ONE_GB) //2G
                     {
-                        if (!PartitionUtils.ShrinkPartition((int)partition.DiskNumber, (int)partition.PartitionNumber, partition.Size - 2147483648))
+                        if (!PartitionUtils.ShrinkPartition((int)partition.DiskNumber, (int)partition.PartitionNumber, partition.Size - 2 * SizeValueConst.ONE_GB))
                         {
                             LogWrapper.Logger.Error(LOG_CONTENT_PREFIX + string.Format("Failed to shrink partition {0} of disk {1} ",
                                                 partition.PartitionNumber, partition.DiskNumber));
@@ -1362,11 +1362,11 @@ namespace OSRIUtils
 
             if (null != partitionForChanging)
             {
-                ManagementBaseObject query = new ManagementObject(); 
+                ManagementBaseObject outPara = new ManagementObject(); 
                 uint result;
                 if (isExtend)
                 {
-                    result = partitionForChanging.Resize(partitionForChanging.Size + (ulong)sizeDesired, ref query);
+                    result = partitionForChanging.Resize(partitionForChanging.Size + (ulong)sizeDesired, ref outPara);
                     LogWrapper.Logger.Info(
                         string.Format("System has extended {0} ({1}) from partition {2}, result = {3}",
                                         sizeDesired,
@@ -1376,7 +1376,7 @@ namespace OSRIUtils
                     return;
                 }
 
-                result = partitionForChanging.Resize(partitionForChanging.Size - (ulong)sizeDesired, ref query);
+                result = partitionForChanging.Resize(partitionForChanging.Size - (ulong)sizeDesired, ref outPara);
                 LogWrapper.Logger.Info(
                     string.Format("System has shrink {0} ({1}) from partition {2}, result = {3}",
                                     sizeDesired,
