@@ -939,9 +939,9 @@ namespace OSRIUtils
                 }
             }
 
-            if (strInstallerName.Length > 75)
+            if (strInstallerName.Length > AuditInstallerConsts.MAX_APP_TITLE_LENGTH)
             {
-                return strInstallerName.Substring(0, 75) + "...";
+                return strInstallerName.Substring(0, AuditInstallerConsts.MAX_APP_TITLE_LENGTH) + "...";
             }
             return strInstallerName;
         }
