@@ -1581,14 +1581,13 @@ namespace OSRIUtils
                     FileInfo objFile = new FileInfo(s);
                     if (@".msi" == objFile.Extension.ToLower())
                     {
-                        var command = new RunSynchronousCommand()
+                        return new RunSynchronousCommand()
                         {
                             Description = GetInstallerDescription(objFile),
                             Order = appIndex,
                             Path = BuildInstallerPathInUnattendXml(objFile, internalIndex),
                             WillReboot = WillReboot.Never
                         };
-                        return command;
                     }
     
                 }
