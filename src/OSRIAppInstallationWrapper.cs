@@ -1405,8 +1405,7 @@ namespace OSRIUtils
                     try
                     {
                         ZipCompress zipCom = new ZipCompress();
-                        string destFullName = Path.GetFileNameWithoutExtension(zip.FullName);
-                        string zipDestPath = Path.Combine(sourcePath, destFullName);
+                        string zipDestPath = Path.Combine(sourcePath, Path.GetFileNameWithoutExtension(zip.FullName));
                         zipCom.ExtractZipFile(zip.FullName, zipDestPath, true);
 
                         AppxProvxmlParameter app = new AppxProvxmlParameter();
