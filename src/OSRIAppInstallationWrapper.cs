@@ -1001,9 +1001,9 @@ namespace OSRIUtils
                         continue;
                     }
 
-                    foreach (string tmStr in extensions)
+                    foreach (string extension in extensions)
                     {
-                        if (tmStr == oFile.Extension.ToLower())
+                        if (extension == oFile.Extension.ToLower())
                         {
                             string dest = Path.Combine(destinatePath, oFile.Name);
                             if (FileUtils.CopyFileQuietly(oFile.FullName, dest))
@@ -1043,7 +1043,7 @@ namespace OSRIUtils
             bool retVal = false;
             argErrorMessage = string.Empty;
             argMainOSDriveName = string.Empty;
-            int numValue = 'C';
+            int driveLetter = 'C';
             string strTorritixOSDiskGUID = "{" + "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7".ToUpper() + "}";
             try
             {
@@ -1053,18 +1053,18 @@ namespace OSRIUtils
                     {
                         if (partition.IsActive && partition.DiskNumber < intTargetDiskNumber)
                         {
-                            numValue++;
+                            driveLetter++;
                         }
                     }
                     else
                     {
                         if (partition.DiskNumber < intTargetDiskNumber && partition.GptType.ToUpper() == strTorritixOSDiskGUID)
                         {
-                            numValue++;
+                            driveLetter++;
                         }
                     }
                 }
-                argMainOSDriveName = ((char)numValue).ToString() + @":\";
+                argMainOSDriveName = ((char)driveLetter).ToString() + @":\";
                 LogWrapper.Logger.Info(string.Format("The drive name of main OS volume was determined as {0}.", argMainOSDriveName));
                 retVal = true;
             }
