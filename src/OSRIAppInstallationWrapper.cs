@@ -404,12 +404,12 @@ namespace OSRIUtils
                 //Restore Wallpaper path
                 if (isAuditInstallerValid && DataMigration.Instance.IsUSMT && DataMigration.Instance.IncludeWallPaper)
                 {
-                    RunSynchronousCommand cmdRestoreLockScreens = new RunSynchronousCommand();
-                    cmdRestoreLockScreens.Description = "Restore Wallpaper";
-                    cmdRestoreLockScreens.Order = index++;
-                    cmdRestoreLockScreens.Path = BuildInstallerRestoreWallpaperPath();
-                    cmdRestoreLockScreens.WillReboot = WillReboot.Never;
-                    runSynCmds.Add(cmdRestoreLockScreens);
+                    RunSynchronousCommand cmdRestoreWallpaper = new RunSynchronousCommand();
+                    cmdRestoreWallpaper.Description = "Restore Wallpaper";
+                    cmdRestoreWallpaper.Order = index++;
+                    cmdRestoreWallpaper.Path = BuildInstallerRestoreWallpaperPath();
+                    cmdRestoreWallpaper.WillReboot = WillReboot.Never;
+                    runSynCmds.Add(cmdRestoreWallpaper);
                 }
 
                 //Restore Wifi Settings
@@ -419,12 +419,12 @@ namespace OSRIUtils
                     WifiSettingsMigration.GenerateWifiProtoBufferFile(wifiDataPath);
                     if (File.Exists(wifiDataPath))
                     {
-                        RunSynchronousCommand cmdRestoreLockScreens = new RunSynchronousCommand();
-                        cmdRestoreLockScreens.Description = "Restore WIFI Settings";
-                        cmdRestoreLockScreens.Order = index++;
-                        cmdRestoreLockScreens.Path = BuildInstallerRestoreWifiSettingsPath();
-                        cmdRestoreLockScreens.WillReboot = WillReboot.Never;
-                        runSynCmds.Add(cmdRestoreLockScreens);
+                        RunSynchronousCommand cmdRestoreWifiSettings = new RunSynchronousCommand();
+                        cmdRestoreWifiSettings.Description = "Restore WIFI Settings";
+                        cmdRestoreWifiSettings.Order = index++;
+                        cmdRestoreWifiSettings.Path = BuildInstallerRestoreWifiSettingsPath();
+                        cmdRestoreWifiSettings.WillReboot = WillReboot.Never;
+                        runSynCmds.Add(cmdRestoreWifiSettings);
                     }
                 }
 
