@@ -602,11 +602,11 @@ namespace OSRIUtils
         {
             string strSystemDrive = m_mainOSDriveName;
 
-            string destPSExec = Path.Combine(strSystemDrive, @"torritix\audit");
-            destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(strSystemDrive, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(destPSExec);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("0");
             sb.Append(" ");
@@ -639,12 +639,12 @@ namespace OSRIUtils
         }
         private string BuildInstallerAddRegKeyPath(bool isUsmtBackupSucceeded = false, bool isSecureErase= false, bool isTraditionalBackupLaunched= false)
         {
-            string destPSExec = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-            destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
 
-            sb.Append(destPSExec);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("3");
             sb.Append(" ");
@@ -670,12 +670,12 @@ namespace OSRIUtils
         }
         private string BuildInstallerDeleteRegKeyPath()
         {
-            string destPSExec = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-            destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
 
-            sb.Append(destPSExec);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("17");
 
@@ -684,12 +684,12 @@ namespace OSRIUtils
 
         private string BuildInstallerDeleteHelpToolRunOncePath()
         {
-            string destPSExec = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-            destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
 
-            sb.Append(destPSExec);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("18");
 
@@ -700,10 +700,10 @@ namespace OSRIUtils
         {
             StringBuilder sb = new StringBuilder();
 
-            string destPSExec = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-            destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
-            sb.Append(destPSExec);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             if (!Utils.IsSecureErase)
             {
@@ -721,11 +721,11 @@ namespace OSRIUtils
             //restore USMTpath
             string proc = "loadstate.exe";
             string procPath = m_mainOSDriveName;
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
             string strPSPath = Path.Combine(procPath, $@"torritix\usmt_tool\{proc}");
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("5");
             sb.Append(" ");
@@ -740,11 +740,11 @@ namespace OSRIUtils
         {
             const string PROCESS_NAME = "loadstate.exe";
 
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
             string strPSPath = Path.Combine(m_mainOSDriveName, $@"torritix\usmt_tool\{PROCESS_NAME}");
             
             StringBuilder sb = new StringBuilder();
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("6");
             sb.Append(" ");
@@ -756,12 +756,12 @@ namespace OSRIUtils
 
         private string BuildInstallerUSMTBindMsaPath(List<LocalUserWithPassword> selectedMsaUsers, bool isAfterLogon = false)
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
             string procPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "PSTools", "PsExec64.exe");
             StringBuilder sb = new StringBuilder();
             if (isAfterLogon)
             {
-                sb.Append(strPSTool);
+                sb.Append(auditInstallerPath);
                 sb.Append(" ");
                 sb.Append("10");
                 sb.Append(" ");
@@ -770,7 +770,7 @@ namespace OSRIUtils
             }
             sb.Append(procPath);
             sb.Append(" -accepteula -s ");
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             if (isAfterLogon)
             {
@@ -794,15 +794,15 @@ namespace OSRIUtils
 
         private string BuildInstallerResetLogonCountPath()
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
             StringBuilder sb = new StringBuilder();
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("10");
             sb.Append(" ");
             sb.Append("Reset Logon Count".Replace(" ", ""));
             sb.Append(" ");
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("9");
             return sb.ToString();
@@ -810,12 +810,12 @@ namespace OSRIUtils
 
         private string BuildInstallerRestoreLockScreenPath()
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
             string procPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "PSTools", "PsExec64.exe");
             StringBuilder sb = new StringBuilder();
             sb.Append(procPath);
             sb.Append(" -accepteula -s ");
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("16");
             return sb.ToString();
@@ -823,12 +823,12 @@ namespace OSRIUtils
 
         private string BuildInstallerRestoreAvatarPath()
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
             string procPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "PSTools", "PsExec64.exe");
             StringBuilder sb = new StringBuilder();
             sb.Append(procPath);
             sb.Append(" -accepteula -s ");
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("11");
             return sb.ToString();
@@ -836,16 +836,16 @@ namespace OSRIUtils
 
         private string BuildInstallerRestorePrivacySettingsPath()
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("10");
             sb.Append(" ");
             sb.Append("Restore Privacy Settings".Replace(" ", ""));
             sb.Append(" ");
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("12");
 
@@ -854,11 +854,11 @@ namespace OSRIUtils
 
         private string BuildInstallerRestoreWifiSettingsPath()
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-            strPSTool = Path.Combine(strPSTool, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("13");
 
@@ -867,10 +867,10 @@ namespace OSRIUtils
 
         private string BuildInstallerRestoreWallpaperPath()
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("14");
 
@@ -880,10 +880,10 @@ namespace OSRIUtils
         private string BuildInstallerDirCleanUpUSMTPath()
         {
             StringBuilder sb = new StringBuilder();
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-            strPSTool = Path.Combine(strPSTool, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("4");
             sb.Append(" ");
@@ -897,10 +897,10 @@ namespace OSRIUtils
             string procPath = m_mainOSDriveName;
 
             StringBuilder sb = new StringBuilder();
-            string destPSExec = Path.Combine(procPath, @"torritix\audit");
-            destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(procPath, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
-            sb.Append(destPSExec);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("2");
             return sb.ToString();
@@ -1240,11 +1240,11 @@ namespace OSRIUtils
                             continue;
                         }
 
-                        string destPSExec = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-                        destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+                        string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+                        auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
                         StringBuilder sb = new StringBuilder();
-                        sb.Append(destPSExec);
+                        sb.Append(auditInstallerPath);
                         sb.Append(" ");
                         sb.Append("0");
                         sb.Append(" ");
