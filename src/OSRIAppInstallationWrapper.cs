@@ -722,14 +722,14 @@ namespace OSRIUtils
             string proc = "loadstate.exe";
             string procPath = m_mainOSDriveName;
             string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
-            string strPSPath = Path.Combine(procPath, $@"torritix\usmt_tool\{proc}");
+            string loadStatePath = Path.Combine(procPath, $@"torritix\usmt_tool\{proc}");
 
             StringBuilder sb = new StringBuilder();
             sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("5");
             sb.Append(" ");
-            sb.Append(strPSPath);
+            sb.Append(loadStatePath);
 
             sb.Append(" ");
             sb.Append(Path.Combine(procPath, DataMigration.Instance.MigrationStorePath.Substring(Path.GetPathRoot(DataMigration.Instance.MigrationStorePath).Length)));                                            
@@ -741,14 +741,14 @@ namespace OSRIUtils
             const string PROCESS_NAME = "loadstate.exe";
 
             string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
-            string strPSPath = Path.Combine(m_mainOSDriveName, $@"torritix\usmt_tool\{PROCESS_NAME}");
+            string loadStatePath = Path.Combine(m_mainOSDriveName, $@"torritix\usmt_tool\{PROCESS_NAME}");
             
             StringBuilder sb = new StringBuilder();
             sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("6");
             sb.Append(" ");
-            sb.Append(strPSPath);                     
+            sb.Append(loadStatePath);                     
             sb.Append(" ");
             sb.Append(uniqueID);
             return sb.ToString();
