@@ -1075,7 +1075,7 @@ namespace OSRIUtils
             return retVal;
         }
 
-        private void BuildOtherAppInstallerList(string argIntallerDir, ref uint intIndex, ref uint intAppIndex, ref List<RunSynchronousCommand> runsynccmds, bool isDup = false)
+        private void BuildOtherAppInstallerList(string argIntallerDir, ref uint intAppIndex, ref uint index, ref List<RunSynchronousCommand> runsynccmds, bool isDup = false)
         {
             if (!Directory.Exists(argIntallerDir))
             {
@@ -1099,10 +1099,10 @@ namespace OSRIUtils
                             continue;
                         }
                     }
-                    string args = BuildInstallerPathInUnattendXml(oFile, intIndex++, isDup);
+                    string args = BuildInstallerPathInUnattendXml(oFile, intAppIndex++, isDup);
                     RunSynchronousCommand oRunSyn = new RunSynchronousCommand();
                     oRunSyn.Description = GetInstallerDescription(oFile);
-                    oRunSyn.Order = intAppIndex++;
+                    oRunSyn.Order = index++;
                     oRunSyn.Path = args;
                     oRunSyn.WillReboot = WillReboot.Never;
                     runsynccmds.Add(oRunSyn);
@@ -1132,7 +1132,7 @@ namespace OSRIUtils
             return string.Empty;
         }
 
-        private void BuildAppxAppInstallerList(string strAppxTargetDir, ref uint intIndex, ref uint intAppIndex, ref List<RunSynchronousCommand> runsynccmds)
+        private void BuildAppxAppInstallerList(string strAppxTargetDir, ref uint intAppIndex, ref uint index, ref List<RunSynchronousCommand> runsynccmds)
         {
             if (!Directory.Exists(strAppxTargetDir))
             {
@@ -1248,7 +1248,7 @@ namespace OSRIUtils
                         sb.Append(" ");
                         sb.Append("0");
                         sb.Append(" ");
-                        sb.Append(intIndex++);
+                        sb.Append(intAppIndex++);
                         sb.Append(" \"" + installAppxCmd + "\"");                       
                         LogWrapper.Logger.Debug("Appx app:"+APPName+" installation command in unattend.xml is:"+ sb.ToString());
 
@@ -1265,7 +1265,7 @@ namespace OSRIUtils
                         {
                             oRunSyn.Description = AuditInstallerConsts.APPS_INSTALLER_Description_Dicts[parentDirName];
                         }
-                        oRunSyn.Order = intAppIndex++;
+                        oRunSyn.Order = index++;
                         oRunSyn.Path = sb.ToString();
                         oRunSyn.WillReboot = WillReboot.Never;
                         runsynccmds.Add(oRunSyn);
@@ -1560,7 +1560,7 @@ namespace OSRIUtils
             return null;
         }
 
-        private RunSynchronousCommand getSARunSynchronousCommand(string installDir, uint appIndex, uint internalIndex)
+        private RunSynchronousCommand getSARunSynchronousCommand(string installDir, uint index, uint intAppIndex)
         {
             if (!Directory.Exists(installDir))
             {
@@ -1583,8 +1583,8 @@ namespace OSRIUtils
                         return new RunSynchronousCommand()
                         {
                             Description = GetInstallerDescription(objFile),
-                            Order = appIndex,
-                            Path = BuildInstallerPathInUnattendXml(objFile, internalIndex),
+                            Order = index,
+                            Path = BuildInstallerPathInUnattendXml(objFile, intAppIndex),
                             WillReboot = WillReboot.Never
                         };
                     }
