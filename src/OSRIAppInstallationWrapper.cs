@@ -720,9 +720,9 @@ namespace OSRIUtils
         {
             //restore USMTpath
             string proc = "loadstate.exe";
-            string procPath = m_mainOSDriveName;
+            string strSystemDrive = m_mainOSDriveName;
             string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
-            string loadStatePath = Path.Combine(procPath, $@"torritix\usmt_tool\{proc}");
+            string loadStatePath = Path.Combine(strSystemDrive, $@"torritix\usmt_tool\{proc}");
 
             StringBuilder sb = new StringBuilder();
             sb.Append(auditInstallerPath);
@@ -732,7 +732,7 @@ namespace OSRIUtils
             sb.Append(loadStatePath);
 
             sb.Append(" ");
-            sb.Append(Path.Combine(procPath, DataMigration.Instance.MigrationStorePath.Substring(Path.GetPathRoot(DataMigration.Instance.MigrationStorePath).Length)));                                            
+            sb.Append(Path.Combine(strSystemDrive, DataMigration.Instance.MigrationStorePath.Substring(Path.GetPathRoot(DataMigration.Instance.MigrationStorePath).Length)));                                            
             return sb.ToString();
         }
 
@@ -894,10 +894,10 @@ namespace OSRIUtils
 
         private string BuildInstallerLogSysTimePath()
         {
-            string procPath = m_mainOSDriveName;
+            string strSystemDrive = m_mainOSDriveName;
 
             StringBuilder sb = new StringBuilder();
-            string auditInstallerPath = Path.Combine(procPath, @"torritix\audit");
+            string auditInstallerPath = Path.Combine(strSystemDrive, @"torritix\audit");
             auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
             sb.Append(auditInstallerPath);
