@@ -404,12 +404,12 @@ namespace OSRIUtils
                 //Restore Wallpaper path
                 if (isAuditInstallerValid && DataMigration.Instance.IsUSMT && DataMigration.Instance.IncludeWallPaper)
                 {
-                    RunSynchronousCommand cmdRestoreLockScreens = new RunSynchronousCommand();
-                    cmdRestoreLockScreens.Description = "Restore Wallpaper";
-                    cmdRestoreLockScreens.Order = index++;
-                    cmdRestoreLockScreens.Path = BuildInstallerRestoreWallpaperPath();
-                    cmdRestoreLockScreens.WillReboot = WillReboot.Never;
-                    runSynCmds.Add(cmdRestoreLockScreens);
+                    RunSynchronousCommand cmdRestoreWallpaper = new RunSynchronousCommand();
+                    cmdRestoreWallpaper.Description = "Restore Wallpaper";
+                    cmdRestoreWallpaper.Order = index++;
+                    cmdRestoreWallpaper.Path = BuildInstallerRestoreWallpaperPath();
+                    cmdRestoreWallpaper.WillReboot = WillReboot.Never;
+                    runSynCmds.Add(cmdRestoreWallpaper);
                 }
 
                 //Restore Wifi Settings
@@ -419,12 +419,12 @@ namespace OSRIUtils
                     WifiSettingsMigration.GenerateWifiProtoBufferFile(wifiDataPath);
                     if (File.Exists(wifiDataPath))
                     {
-                        RunSynchronousCommand cmdRestoreLockScreens = new RunSynchronousCommand();
-                        cmdRestoreLockScreens.Description = "Restore WIFI Settings";
-                        cmdRestoreLockScreens.Order = index++;
-                        cmdRestoreLockScreens.Path = BuildInstallerRestoreWifiSettingsPath();
-                        cmdRestoreLockScreens.WillReboot = WillReboot.Never;
-                        runSynCmds.Add(cmdRestoreLockScreens);
+                        RunSynchronousCommand cmdRestoreWifiSettings = new RunSynchronousCommand();
+                        cmdRestoreWifiSettings.Description = "Restore WIFI Settings";
+                        cmdRestoreWifiSettings.Order = index++;
+                        cmdRestoreWifiSettings.Path = BuildInstallerRestoreWifiSettingsPath();
+                        cmdRestoreWifiSettings.WillReboot = WillReboot.Never;
+                        runSynCmds.Add(cmdRestoreWifiSettings);
                     }
                 }
 
@@ -602,11 +602,11 @@ namespace OSRIUtils
         {
             string strSystemDrive = m_mainOSDriveName;
 
-            string destPSExec = Path.Combine(strSystemDrive, @"torritix\audit");
-            destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(strSystemDrive, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(destPSExec);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("0");
             sb.Append(" ");
@@ -639,12 +639,12 @@ namespace OSRIUtils
         }
         private string BuildInstallerAddRegKeyPath(bool isUsmtBackupSucceeded = false, bool isSecureErase= false, bool isTraditionalBackupLaunched= false)
         {
-            string destPSExec = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-            destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
 
-            sb.Append(destPSExec);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("3");
             sb.Append(" ");
@@ -670,12 +670,12 @@ namespace OSRIUtils
         }
         private string BuildInstallerDeleteRegKeyPath()
         {
-            string destPSExec = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-            destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
 
-            sb.Append(destPSExec);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("17");
 
@@ -684,12 +684,12 @@ namespace OSRIUtils
 
         private string BuildInstallerDeleteHelpToolRunOncePath()
         {
-            string destPSExec = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-            destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
 
-            sb.Append(destPSExec);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("18");
 
@@ -700,10 +700,10 @@ namespace OSRIUtils
         {
             StringBuilder sb = new StringBuilder();
 
-            string destPSExec = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-            destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
-            sb.Append(destPSExec);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             if (!Utils.IsSecureErase)
             {
@@ -720,19 +720,19 @@ namespace OSRIUtils
         {
             //restore USMTpath
             string proc = "loadstate.exe";
-            string procPath = m_mainOSDriveName;
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
-            string strPSPath = Path.Combine(procPath, $@"torritix\usmt_tool\{proc}");
+            string strSystemDrive = m_mainOSDriveName;
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string loadStatePath = Path.Combine(strSystemDrive, $@"torritix\usmt_tool\{proc}");
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("5");
             sb.Append(" ");
-            sb.Append(strPSPath);
+            sb.Append(loadStatePath);
 
             sb.Append(" ");
-            sb.Append(Path.Combine(procPath, DataMigration.Instance.MigrationStorePath.Substring(Path.GetPathRoot(DataMigration.Instance.MigrationStorePath).Length)));                                            
+            sb.Append(Path.Combine(strSystemDrive, DataMigration.Instance.MigrationStorePath.Substring(Path.GetPathRoot(DataMigration.Instance.MigrationStorePath).Length)));                                            
             return sb.ToString();
         }
 
@@ -740,15 +740,15 @@ namespace OSRIUtils
         {
             const string PROCESS_NAME = "loadstate.exe";
 
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
-            string strPSPath = Path.Combine(m_mainOSDriveName, $@"torritix\usmt_tool\{PROCESS_NAME}");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string loadStatePath = Path.Combine(m_mainOSDriveName, $@"torritix\usmt_tool\{PROCESS_NAME}");
             
             StringBuilder sb = new StringBuilder();
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("6");
             sb.Append(" ");
-            sb.Append(strPSPath);                     
+            sb.Append(loadStatePath);                     
             sb.Append(" ");
             sb.Append(uniqueID);
             return sb.ToString();
@@ -756,12 +756,12 @@ namespace OSRIUtils
 
         private string BuildInstallerUSMTBindMsaPath(List<LocalUserWithPassword> selectedMsaUsers, bool isAfterLogon = false)
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
             string procPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "PSTools", "PsExec64.exe");
             StringBuilder sb = new StringBuilder();
             if (isAfterLogon)
             {
-                sb.Append(strPSTool);
+                sb.Append(auditInstallerPath);
                 sb.Append(" ");
                 sb.Append("10");
                 sb.Append(" ");
@@ -770,7 +770,7 @@ namespace OSRIUtils
             }
             sb.Append(procPath);
             sb.Append(" -accepteula -s ");
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             if (isAfterLogon)
             {
@@ -794,15 +794,15 @@ namespace OSRIUtils
 
         private string BuildInstallerResetLogonCountPath()
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
             StringBuilder sb = new StringBuilder();
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("10");
             sb.Append(" ");
             sb.Append("Reset Logon Count".Replace(" ", ""));
             sb.Append(" ");
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("9");
             return sb.ToString();
@@ -810,12 +810,12 @@ namespace OSRIUtils
 
         private string BuildInstallerRestoreLockScreenPath()
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
             string procPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "PSTools", "PsExec64.exe");
             StringBuilder sb = new StringBuilder();
             sb.Append(procPath);
             sb.Append(" -accepteula -s ");
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("16");
             return sb.ToString();
@@ -823,12 +823,12 @@ namespace OSRIUtils
 
         private string BuildInstallerRestoreAvatarPath()
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
             string procPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "PSTools", "PsExec64.exe");
             StringBuilder sb = new StringBuilder();
             sb.Append(procPath);
             sb.Append(" -accepteula -s ");
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("11");
             return sb.ToString();
@@ -836,16 +836,16 @@ namespace OSRIUtils
 
         private string BuildInstallerRestorePrivacySettingsPath()
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("10");
             sb.Append(" ");
             sb.Append("Restore Privacy Settings".Replace(" ", ""));
             sb.Append(" ");
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("12");
 
@@ -854,11 +854,11 @@ namespace OSRIUtils
 
         private string BuildInstallerRestoreWifiSettingsPath()
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-            strPSTool = Path.Combine(strPSTool, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("13");
 
@@ -867,10 +867,10 @@ namespace OSRIUtils
 
         private string BuildInstallerRestoreWallpaperPath()
         {
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit", "AuditInstaller.exe");
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("14");
 
@@ -880,10 +880,10 @@ namespace OSRIUtils
         private string BuildInstallerDirCleanUpUSMTPath()
         {
             StringBuilder sb = new StringBuilder();
-            string strPSTool = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-            strPSTool = Path.Combine(strPSTool, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
-            sb.Append(strPSTool);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("4");
             sb.Append(" ");
@@ -894,13 +894,13 @@ namespace OSRIUtils
 
         private string BuildInstallerLogSysTimePath()
         {
-            string procPath = m_mainOSDriveName;
+            string strSystemDrive = m_mainOSDriveName;
 
             StringBuilder sb = new StringBuilder();
-            string destPSExec = Path.Combine(procPath, @"torritix\audit");
-            destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+            string auditInstallerPath = Path.Combine(strSystemDrive, @"torritix\audit");
+            auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
-            sb.Append(destPSExec);
+            sb.Append(auditInstallerPath);
             sb.Append(" ");
             sb.Append("2");
             return sb.ToString();
@@ -939,9 +939,9 @@ namespace OSRIUtils
                 }
             }
 
-            if (strInstallerName.Length > 75)
+            if (strInstallerName.Length > AuditInstallerConsts.MAX_APP_TITLE_LENGTH)
             {
-                return strInstallerName.Substring(0, 75) + "...";
+                return strInstallerName.Substring(0, AuditInstallerConsts.MAX_APP_TITLE_LENGTH) + "...";
             }
             return strInstallerName;
         }
@@ -1001,9 +1001,9 @@ namespace OSRIUtils
                         continue;
                     }
 
-                    foreach (string tmStr in extensions)
+                    foreach (string extension in extensions)
                     {
-                        if (tmStr == oFile.Extension.ToLower())
+                        if (extension == oFile.Extension.ToLower())
                         {
                             string dest = Path.Combine(destinatePath, oFile.Name);
                             if (FileUtils.CopyFileQuietly(oFile.FullName, dest))
@@ -1043,7 +1043,7 @@ namespace OSRIUtils
             bool retVal = false;
             argErrorMessage = string.Empty;
             argMainOSDriveName = string.Empty;
-            int numValue = 'C';
+            int driveLetter = 'C';
             string strTorritixOSDiskGUID = "{" + "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7".ToUpper() + "}";
             try
             {
@@ -1053,18 +1053,18 @@ namespace OSRIUtils
                     {
                         if (partition.IsActive && partition.DiskNumber < intTargetDiskNumber)
                         {
-                            numValue++;
+                            driveLetter++;
                         }
                     }
                     else
                     {
                         if (partition.DiskNumber < intTargetDiskNumber && partition.GptType.ToUpper() == strTorritixOSDiskGUID)
                         {
-                            numValue++;
+                            driveLetter++;
                         }
                     }
                 }
-                argMainOSDriveName = ((char)numValue).ToString() + @":\";
+                argMainOSDriveName = ((char)driveLetter).ToString() + @":\";
                 LogWrapper.Logger.Info(string.Format("The drive name of main OS volume was determined as {0}.", argMainOSDriveName));
                 retVal = true;
             }
@@ -1075,7 +1075,7 @@ namespace OSRIUtils
             return retVal;
         }
 
-        private void BuildOtherAppInstallerList(string argIntallerDir, ref uint intIndex, ref uint intAppIndex, ref List<RunSynchronousCommand> runsynccmds, bool isDup = false)
+        private void BuildOtherAppInstallerList(string argIntallerDir, ref uint intAppIndex, ref uint index, ref List<RunSynchronousCommand> runsynccmds, bool isDup = false)
         {
             if (!Directory.Exists(argIntallerDir))
             {
@@ -1099,10 +1099,10 @@ namespace OSRIUtils
                             continue;
                         }
                     }
-                    string args = BuildInstallerPathInUnattendXml(oFile, intIndex++, isDup);
+                    string args = BuildInstallerPathInUnattendXml(oFile, intAppIndex++, isDup);
                     RunSynchronousCommand oRunSyn = new RunSynchronousCommand();
                     oRunSyn.Description = GetInstallerDescription(oFile);
-                    oRunSyn.Order = intAppIndex++;
+                    oRunSyn.Order = index++;
                     oRunSyn.Path = args;
                     oRunSyn.WillReboot = WillReboot.Never;
                     runsynccmds.Add(oRunSyn);
@@ -1132,7 +1132,7 @@ namespace OSRIUtils
             return string.Empty;
         }
 
-        private void BuildAppxAppInstallerList(string strAppxTargetDir, ref uint intIndex, ref uint intAppIndex, ref List<RunSynchronousCommand> runsynccmds)
+        private void BuildAppxAppInstallerList(string strAppxTargetDir, ref uint intAppIndex, ref uint index, ref List<RunSynchronousCommand> runsynccmds)
         {
             if (!Directory.Exists(strAppxTargetDir))
             {
@@ -1240,15 +1240,15 @@ namespace OSRIUtils
                             continue;
                         }
 
-                        string destPSExec = Path.Combine(m_mainOSDriveName, @"torritix\audit");
-                        destPSExec = Path.Combine(destPSExec, "AuditInstaller.exe");
+                        string auditInstallerPath = Path.Combine(m_mainOSDriveName, @"torritix\audit");
+                        auditInstallerPath = Path.Combine(auditInstallerPath, "AuditInstaller.exe");
 
                         StringBuilder sb = new StringBuilder();
-                        sb.Append(destPSExec);
+                        sb.Append(auditInstallerPath);
                         sb.Append(" ");
                         sb.Append("0");
                         sb.Append(" ");
-                        sb.Append(intIndex++);
+                        sb.Append(intAppIndex++);
                         sb.Append(" \"" + installAppxCmd + "\"");                       
                         LogWrapper.Logger.Debug("Appx app:"+APPName+" installation command in unattend.xml is:"+ sb.ToString());
 
@@ -1265,7 +1265,7 @@ namespace OSRIUtils
                         {
                             oRunSyn.Description = AuditInstallerConsts.APPS_INSTALLER_Description_Dicts[parentDirName];
                         }
-                        oRunSyn.Order = intAppIndex++;
+                        oRunSyn.Order = index++;
                         oRunSyn.Path = sb.ToString();
                         oRunSyn.WillReboot = WillReboot.Never;
                         runsynccmds.Add(oRunSyn);
@@ -1405,8 +1405,7 @@ namespace OSRIUtils
                     try
                     {
                         ZipCompress zipCom = new ZipCompress();
-                        string destFullName = Path.GetFileNameWithoutExtension(zip.FullName);
-                        string zipDestPath = Path.Combine(sourcePath, destFullName);
+                        string zipDestPath = Path.Combine(sourcePath, Path.GetFileNameWithoutExtension(zip.FullName));
                         zipCom.ExtractZipFile(zip.FullName, zipDestPath, true);
 
                         AppxProvxmlParameter app = new AppxProvxmlParameter();
@@ -1561,7 +1560,7 @@ namespace OSRIUtils
             return null;
         }
 
-        private RunSynchronousCommand getSARunSynchronousCommand(string installDir, uint appIndex, uint internalIndex)
+        private RunSynchronousCommand getSARunSynchronousCommand(string installDir, uint index, uint intAppIndex)
         {
             if (!Directory.Exists(installDir))
             {
@@ -1581,14 +1580,13 @@ namespace OSRIUtils
                     FileInfo objFile = new FileInfo(s);
                     if (@".msi" == objFile.Extension.ToLower())
                     {
-                        var command = new RunSynchronousCommand()
+                        return new RunSynchronousCommand()
                         {
                             Description = GetInstallerDescription(objFile),
-                            Order = appIndex,
-                            Path = BuildInstallerPathInUnattendXml(objFile, internalIndex),
+                            Order = index,
+                            Path = BuildInstallerPathInUnattendXml(objFile, intAppIndex),
                             WillReboot = WillReboot.Never
                         };
-                        return command;
                     }
     
                 }
