@@ -55,7 +55,7 @@ namespace utilities
 
         public byte[] ReadSector(Int64 SectorIndex)
         {
-            byte[] ret = new byte[512];
+            byte[] ret = new byte[SECTOR_SIZE];
             try
             {
                 if (!_initialized)
