@@ -230,20 +230,20 @@ namespace OSRIUtils
             bool result = false;
             try
             {
-                BcdObject bcdWordBootMgr = new BcdObject(
+                BcdObject bootMgr = new BcdObject(
                     ImpersonationScope,
                     "{9DEA862C-5CDD-4E70-ACC1-F32B344D4795}",
                     "");
-                ManagementBaseObject bcdElementSeqAdd = null;
-                bcdWordBootMgr.GetElement((uint)OSRIConst.BCD_ELEMENT_TYPE.DEFAULT_OS_ENTRY_ID,
-                    ref bcdElementSeqAdd);
-                string winREBCDID = (string)bcdElementSeqAdd.GetPropertyValue("Id");
-                BcdObject bcdWordRE = new BcdObject(ImpersonationScope, winREBCDID, "");
+                ManagementBaseObject defaultOSElement = null;
+                bootMgr.GetElement((uint)OSRIConst.BCD_ELEMENT_TYPE.DEFAULT_OS_ENTRY_ID,
+                    ref defaultOSElement);
+                string defaultOSEntryId = (string)defaultOSElement.GetPropertyValue("Id");
+                BcdObject defaultOSEntry = new BcdObject(ImpersonationScope, defaultOSEntryId, "");
                 try
                 {
-                    ManagementBaseObject referenceObject = null;
-                    bcdWordRE.GetElement((uint)OSRIConst.BCD_ELEMENT_TYPE.RECOVERY_SEQUENCE, ref referenceObject);
-                    result = bcdWordRE.DeleteElement((uint)OSRIConst.BCD_ELEMENT_TYPE.RECOVERY_SEQUENCE);
+                    ManagementBaseObject recoverySequenceElement = null;
+                    defaultOSEntry.GetElement((uint)OSRIConst.BCD_ELEMENT_TYPE.RECOVERY_SEQUENCE, ref recoverySequenceElement);
+                    result = defaultOSEntry.DeleteElement((uint)OSRIConst.BCD_ELEMENT_TYPE.RECOVERY_SEQUENCE);
                 }
                 catch (Exception e)
                 {
