@@ -380,7 +380,7 @@ namespace OSRIUtils
             {
                 var excaliburDeviceOption = "{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}";
                 var espDrivePath = "";
-                var pb = "";
+                var partitionPath = "";
                 if (string.IsNullOrEmpty(espDrive))
                 {
                     var esp = new MSFT_PARTITION(SymlnkBroker.find_esp_by_files());
@@ -394,13 +394,13 @@ namespace OSRIUtils
                             break;
                         }
                     }
-                    pb = FindPartionLink(diskIndex, "DELLSUPPORT");
+                    partitionPath = FindPartionLink(diskIndex, "DELLSUPPORT");
                 }
                 else
                 {
 
                     LogWrapper.Logger.Info("CreateSOSEntry with Esp drive.");
-                    pb = FindPartionLink(dspDiskIndex, "DELLSUPPORT");
+                    partitionPath = FindPartionLink(dspDiskIndex, "DELLSUPPORT");
                     espDrivePath = FindSystemLink(espDrive);
 
                 }
@@ -411,7 +411,7 @@ namespace OSRIUtils
                     OSDrive = osDrive,
                     ExcaliburDeviceOption = excaliburDeviceOption,
                     SdiPath = SOS_SdiPath,
-                    PartitionPath = pb,
+                    PartitionPath = partitionPath,
                     WinLoadPath = SOS_WinLoadPath,
                     Description = SOS_Description,
                     BootLoaderSettingsGroupId = "{6EFB52BF-1766-41DB-A6B3-0EE5EFF72BD7}",
