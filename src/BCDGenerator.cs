@@ -1149,7 +1149,7 @@ namespace OSRIUtils
         {
             string processInfo = "SetBoot2USBByUEFI()";
             bool isSucceed = false;
-            byte[] bootOrderData = null;
+            byte[] bootEntryData = null;
 
             try
             {
@@ -1351,8 +1351,8 @@ namespace OSRIUtils
                 for (int bootiterator = 0; bootiterator < EFI_MAX_BOOT_OPTION_COUNT; bootiterator++)
                 {
                     optionIndexString = string.Format(EFI_BOOT_ENTRY_FORMAT, optionIndex);
-                    readBytes = OSUtilities.ReadUEFIVariable(optionIndexString, ref bootOrderData);
-                    EFIBootEntry oldEfiBootEntry = EFIBootEntry.ParseBuffer(bootOrderData, bootOrderData.Length);
+                    readBytes = OSUtilities.ReadUEFIVariable(optionIndexString, ref bootEntryData);
+                    EFIBootEntry oldEfiBootEntry = EFIBootEntry.ParseBuffer(bootEntryData, bootEntryData.Length);
                     if (oldEfiBootEntry != null && String.Equals(USB_EFI_DESCRIPTION, oldEfiBootEntry.Description, StringComparison.OrdinalIgnoreCase))
                     {
                         OSUtilities.RemoveBootEntry(optionIndexString);
