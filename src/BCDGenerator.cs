@@ -1565,9 +1565,9 @@ namespace OSRIUtils
             try
             {
                 //converting the wrapped WMI object to a ManagementObject
-                Type tbaseobob = typeof(ManagementBaseObject);
-                System.Reflection.MethodInfo methodGetBaseObject = tbaseobob.GetMethod("GetBaseObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                object objManagementObjectMethodResult = methodGetBaseObject.Invoke(null, new object[] { tbaseobob.GetField("_wbemObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(managementBaseObject), ImpersonationScope });
+                Type baseObjectType = typeof(ManagementBaseObject);
+                System.Reflection.MethodInfo methodGetBaseObject = baseObjectType.GetMethod("GetBaseObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                object objManagementObjectMethodResult = methodGetBaseObject.Invoke(null, new object[] { baseObjectType.GetField("_wbemObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(managementBaseObject), ImpersonationScope });
                 var managementObject = objManagementObjectMethodResult as ManagementObject;
 
              
@@ -1597,9 +1597,9 @@ namespace OSRIUtils
 
             try
             {
-                Type tbaseobob = typeof(ManagementBaseObject);
-                System.Reflection.MethodInfo methodGetBaseObject = tbaseobob.GetMethod("GetBaseObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                object objManagementObjectMethodResult = methodGetBaseObject.Invoke(null, new object[] { tbaseobob.GetField("_wbemObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(managementBaseObject), ImpersonationScope });
+                Type baseObjectType = typeof(ManagementBaseObject);
+                System.Reflection.MethodInfo methodGetBaseObject = baseObjectType.GetMethod("GetBaseObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                object objManagementObjectMethodResult = methodGetBaseObject.Invoke(null, new object[] { baseObjectType.GetField("_wbemObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(managementBaseObject), ImpersonationScope });
                 var managementObject = objManagementObjectMethodResult as ManagementObject;
 
                
