@@ -1634,14 +1634,14 @@ namespace OSRIUtils
                 }
 
                 //Changes to make sure to find the link on the right raw disk!
-                var path1 = PartitionHelper.GetSymbolicLinkTarget(olist.Where(p => p.disk_ind == diskIndex).FirstOrDefault());
-                if (path1 == null)
+                var linkTarget = PartitionHelper.GetSymbolicLinkTarget(olist.Where(p => p.disk_ind == diskIndex).FirstOrDefault());
+                if (linkTarget == null)
                 {
                     LogWrapper.Logger.Error($@"Failed to find partition! diskIndex={diskIndex} disklable={diskLable}");
                     return "";
                 }
 
-                path = path1;
+                path = linkTarget;
             }
             catch (Exception ex)
             {
@@ -1706,14 +1706,14 @@ namespace OSRIUtils
                     part_ind = (int)partition.PartitionNumber
                 };
 
-                var path1 = PartitionHelper.GetSymbolicLinkTarget(pos);
-                if (path1 == null)
+                var linkTarget = PartitionHelper.GetSymbolicLinkTarget(pos);
+                if (linkTarget == null)
                 {
                     LogWrapper.Logger.Warn("BCDGEnerator.FindSystemLink:Failed to find the symbolic link target");
                     return "";
                 }
 
-                path = path1;
+                path = linkTarget;
             }
             catch (Exception ex)
             {
@@ -1734,14 +1734,14 @@ namespace OSRIUtils
             {
                 LogWrapper.Logger.Info("BCDGEnerator.GetPartitionDevicePathWin32: driveLetter=" + driveLetter);
 
-                var path1 = PartitionHelper.GetSymbolicLinkTarget(GetPartitionDevicePosWIn32(driveLetter));
-                if (path1 == null)
+                var linkTarget = PartitionHelper.GetSymbolicLinkTarget(GetPartitionDevicePosWIn32(driveLetter));
+                if (linkTarget == null)
                 {
                     LogWrapper.Logger.Warn("BCDGEnerator.GetPartitionDevicePathWin32:Failed to find the symbolic link target");
                     return "";
                 }
 
-                path = path1;
+                path = linkTarget;
             }
             catch (Exception ex)
             {
