@@ -1626,15 +1626,15 @@ namespace OSRIUtils
             string path = string.Empty;
             try
             {
-                var olist = SymlnkBroker.FindPartitions(Guid.Empty, keyfiles, diskLable);
-                if (olist.Count == 0)
+                var partitions = SymlnkBroker.FindPartitions(Guid.Empty, keyfiles, diskLable);
+                if (partitions.Count == 0)
                 {
                     LogWrapper.Logger.Error($@"Failed to find partition! diskIndex={diskIndex} disklable={diskLable}");
                     return "";
                 }
 
                 //Changes to make sure to find the link on the right raw disk!
-                var linkTarget = PartitionHelper.GetSymbolicLinkTarget(olist.Where(p => p.disk_ind == diskIndex).FirstOrDefault());
+                var linkTarget = PartitionHelper.GetSymbolicLinkTarget(partitions.Where(p => p.disk_ind == diskIndex).FirstOrDefault());
                 if (linkTarget == null)
                 {
                     LogWrapper.Logger.Error($@"Failed to find partition! diskIndex={diskIndex} disklable={diskLable}");
