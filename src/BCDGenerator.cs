@@ -1835,9 +1835,9 @@ namespace OSRIUtils
                 bcdArguments += string.Format(" /enum {0}", guid);
 
                 string verb = "runas";
-                int bcdBootExitCode = ProcessHelper.LaunchApp(
+                int bcdEditExitCode = ProcessHelper.LaunchApp(
                     Path.Combine(OSDiskLetter, BCDEDIT_TOOL_PATH), bcdArguments, 0, verb, ".", ProcessWindowStyle.Hidden, true, false, true);
-                LogWrapper.Logger.Info(string.Format("Launch bcdedit return result {0}", bcdBootExitCode));
+                LogWrapper.Logger.Info(string.Format("Launch bcdedit return result {0}", bcdEditExitCode));
             }
             catch (Exception e)
             {
