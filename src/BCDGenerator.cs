@@ -998,29 +998,29 @@ namespace OSRIUtils
                 }
 
                 string[] newDisplayOrder;
-                List<string> nonSyncList = new List<string>();
+                List<string> displayOrderIds = new List<string>();
                 foreach (string id in bcdObjectListElement.Ids)
                 {
-                    nonSyncList.Add(id.ToUpper());
+                    displayOrderIds.Add(id.ToUpper());
                 }
 
-                if (!nonSyncList.Contains("{9E171E61-A72F-47C3-8A55-23A601C746FE}"))
+                if (!displayOrderIds.Contains("{9E171E61-A72F-47C3-8A55-23A601C746FE}"))
                 {
-                    nonSyncList.Add("{9E171E61-A72F-47C3-8A55-23A601C746FE}");
-                    newDisplayOrder = nonSyncList.ToArray();
+                    displayOrderIds.Add("{9E171E61-A72F-47C3-8A55-23A601C746FE}");
+                    newDisplayOrder = displayOrderIds.ToArray();
                 }
                 else
                 {
-                    nonSyncList.Clear();
+                    displayOrderIds.Clear();
                     foreach (string idString in bcdObjectListElement.Ids)
                     {
                         if (String.Compare(idString, "{9E171E61-A72F-47C3-8A55-23A601C746FE}", true) != 0)
                         {
-                            nonSyncList.Add(idString);
+                            displayOrderIds.Add(idString);
                         }
                     }
-                    nonSyncList.Add("{9E171E61-A72F-47C3-8A55-23A601C746FE}");
-                    newDisplayOrder = nonSyncList.ToArray();
+                    displayOrderIds.Add("{9E171E61-A72F-47C3-8A55-23A601C746FE}");
+                    newDisplayOrder = displayOrderIds.ToArray();
                 }
 
                 if (!bcdFWBOOTMGR.SetObjectListElement(newDisplayOrder, (uint)OSRIConst.BCD_ELEMENT_TYPE.DISPLAY_ORDER))
