@@ -230,20 +230,20 @@ namespace OSRIUtils
             bool result = false;
             try
             {
-                BcdObject bcdWordBootMgr = new BcdObject(
+                BcdObject bootMgr = new BcdObject(
                     ImpersonationScope,
                     "{9DEA862C-5CDD-4E70-ACC1-F32B344D4795}",
                     "");
-                ManagementBaseObject bcdElementSeqAdd = null;
-                bcdWordBootMgr.GetElement((uint)OSRIConst.BCD_ELEMENT_TYPE.DEFAULT_OS_ENTRY_ID,
-                    ref bcdElementSeqAdd);
-                string winREBCDID = (string)bcdElementSeqAdd.GetPropertyValue("Id");
-                BcdObject bcdWordRE = new BcdObject(ImpersonationScope, winREBCDID, "");
+                ManagementBaseObject defaultOSElement = null;
+                bootMgr.GetElement((uint)OSRIConst.BCD_ELEMENT_TYPE.DEFAULT_OS_ENTRY_ID,
+                    ref defaultOSElement);
+                string defaultOSEntryId = (string)defaultOSElement.GetPropertyValue("Id");
+                BcdObject defaultOSEntry = new BcdObject(ImpersonationScope, defaultOSEntryId, "");
                 try
                 {
-                    ManagementBaseObject referenceObject = null;
-                    bcdWordRE.GetElement((uint)OSRIConst.BCD_ELEMENT_TYPE.RECOVERY_SEQUENCE, ref referenceObject);
-                    result = bcdWordRE.DeleteElement((uint)OSRIConst.BCD_ELEMENT_TYPE.RECOVERY_SEQUENCE);
+                    ManagementBaseObject recoverySequenceElement = null;
+                    defaultOSEntry.GetElement((uint)OSRIConst.BCD_ELEMENT_TYPE.RECOVERY_SEQUENCE, ref recoverySequenceElement);
+                    result = defaultOSEntry.DeleteElement((uint)OSRIConst.BCD_ELEMENT_TYPE.RECOVERY_SEQUENCE);
                 }
                 catch (Exception e)
                 {
@@ -380,7 +380,7 @@ namespace OSRIUtils
             {
                 var excaliburDeviceOption = "{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}";
                 var espDrivePath = "";
-                var pb = "";
+                var partitionPath = "";
                 if (string.IsNullOrEmpty(espDrive))
                 {
                     var esp = new MSFT_PARTITION(SymlnkBroker.find_esp_by_files());
@@ -394,13 +394,13 @@ namespace OSRIUtils
                             break;
                         }
                     }
-                    pb = FindPartionLink(diskIndex, "DELLSUPPORT");
+                    partitionPath = FindPartionLink(diskIndex, "DELLSUPPORT");
                 }
                 else
                 {
 
                     LogWrapper.Logger.Info("CreateSOSEntry with Esp drive.");
-                    pb = FindPartionLink(dspDiskIndex, "DELLSUPPORT");
+                    partitionPath = FindPartionLink(dspDiskIndex, "DELLSUPPORT");
                     espDrivePath = FindSystemLink(espDrive);
 
                 }
@@ -411,7 +411,7 @@ namespace OSRIUtils
                     OSDrive = osDrive,
                     ExcaliburDeviceOption = excaliburDeviceOption,
                     SdiPath = SOS_SdiPath,
-                    PartitionPath = pb,
+                    PartitionPath = partitionPath,
                     WinLoadPath = SOS_WinLoadPath,
                     Description = SOS_Description,
                     BootLoaderSettingsGroupId = "{6EFB52BF-1766-41DB-A6B3-0EE5EFF72BD7}",
@@ -998,29 +998,29 @@ namespace OSRIUtils
                 }
 
                 string[] newDisplayOrder;
-                List<string> nonSyncList = new List<string>();
+                List<string> displayOrderIds = new List<string>();
                 foreach (string id in bcdObjectListElement.Ids)
                 {
-                    nonSyncList.Add(id.ToUpper());
+                    displayOrderIds.Add(id.ToUpper());
                 }
 
-                if (!nonSyncList.Contains("{9E171E61-A72F-47C3-8A55-23A601C746FE}"))
+                if (!displayOrderIds.Contains("{9E171E61-A72F-47C3-8A55-23A601C746FE}"))
                 {
-                    nonSyncList.Add("{9E171E61-A72F-47C3-8A55-23A601C746FE}");
-                    newDisplayOrder = nonSyncList.ToArray();
+                    displayOrderIds.Add("{9E171E61-A72F-47C3-8A55-23A601C746FE}");
+                    newDisplayOrder = displayOrderIds.ToArray();
                 }
                 else
                 {
-                    nonSyncList.Clear();
+                    displayOrderIds.Clear();
                     foreach (string idString in bcdObjectListElement.Ids)
                     {
                         if (String.Compare(idString, "{9E171E61-A72F-47C3-8A55-23A601C746FE}", true) != 0)
                         {
-                            nonSyncList.Add(idString);
+                            displayOrderIds.Add(idString);
                         }
                     }
-                    nonSyncList.Add("{9E171E61-A72F-47C3-8A55-23A601C746FE}");
-                    newDisplayOrder = nonSyncList.ToArray();
+                    displayOrderIds.Add("{9E171E61-A72F-47C3-8A55-23A601C746FE}");
+                    newDisplayOrder = displayOrderIds.ToArray();
                 }
 
                 if (!bcdFWBOOTMGR.SetObjectListElement(newDisplayOrder, (uint)OSRIConst.BCD_ELEMENT_TYPE.DISPLAY_ORDER))
@@ -1149,7 +1149,7 @@ namespace OSRIUtils
         {
             string processInfo = "SetBoot2USBByUEFI()";
             bool isSucceed = false;
-            byte[] bootOrderData = null;
+            byte[] bootEntryData = null;
 
             try
             {
@@ -1351,8 +1351,8 @@ namespace OSRIUtils
                 for (int bootiterator = 0; bootiterator < EFI_MAX_BOOT_OPTION_COUNT; bootiterator++)
                 {
                     optionIndexString = string.Format(EFI_BOOT_ENTRY_FORMAT, optionIndex);
-                    readBytes = OSUtilities.ReadUEFIVariable(optionIndexString, ref bootOrderData);
-                    EFIBootEntry oldEfiBootEntry = EFIBootEntry.ParseBuffer(bootOrderData, bootOrderData.Length);
+                    readBytes = OSUtilities.ReadUEFIVariable(optionIndexString, ref bootEntryData);
+                    EFIBootEntry oldEfiBootEntry = EFIBootEntry.ParseBuffer(bootEntryData, bootEntryData.Length);
                     if (oldEfiBootEntry != null && String.Equals(USB_EFI_DESCRIPTION, oldEfiBootEntry.Description, StringComparison.OrdinalIgnoreCase))
                     {
                         OSUtilities.RemoveBootEntry(optionIndexString);
@@ -1565,9 +1565,9 @@ namespace OSRIUtils
             try
             {
                 //converting the wrapped WMI object to a ManagementObject
-                Type tbaseobob = typeof(ManagementBaseObject);
-                System.Reflection.MethodInfo methodGetBaseObject = tbaseobob.GetMethod("GetBaseObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                object objManagementObjectMethodResult = methodGetBaseObject.Invoke(null, new object[] { tbaseobob.GetField("_wbemObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(managementBaseObject), ImpersonationScope });
+                Type baseObjectType = typeof(ManagementBaseObject);
+                System.Reflection.MethodInfo methodGetBaseObject = baseObjectType.GetMethod("GetBaseObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                object objManagementObjectMethodResult = methodGetBaseObject.Invoke(null, new object[] { baseObjectType.GetField("_wbemObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(managementBaseObject), ImpersonationScope });
                 var managementObject = objManagementObjectMethodResult as ManagementObject;
 
              
@@ -1597,9 +1597,9 @@ namespace OSRIUtils
 
             try
             {
-                Type tbaseobob = typeof(ManagementBaseObject);
-                System.Reflection.MethodInfo methodGetBaseObject = tbaseobob.GetMethod("GetBaseObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                object objManagementObjectMethodResult = methodGetBaseObject.Invoke(null, new object[] { tbaseobob.GetField("_wbemObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(managementBaseObject), ImpersonationScope });
+                Type baseObjectType = typeof(ManagementBaseObject);
+                System.Reflection.MethodInfo methodGetBaseObject = baseObjectType.GetMethod("GetBaseObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                object objManagementObjectMethodResult = methodGetBaseObject.Invoke(null, new object[] { baseObjectType.GetField("_wbemObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(managementBaseObject), ImpersonationScope });
                 var managementObject = objManagementObjectMethodResult as ManagementObject;
 
                
@@ -1626,22 +1626,22 @@ namespace OSRIUtils
             string path = string.Empty;
             try
             {
-                var olist = SymlnkBroker.FindPartitions(Guid.Empty, keyfiles, diskLable);
-                if (olist.Count == 0)
+                var partitions = SymlnkBroker.FindPartitions(Guid.Empty, keyfiles, diskLable);
+                if (partitions.Count == 0)
                 {
                     LogWrapper.Logger.Error($@"Failed to find partition! diskIndex={diskIndex} disklable={diskLable}");
                     return "";
                 }
 
                 //Changes to make sure to find the link on the right raw disk!
-                var path1 = PartitionHelper.GetSymbolicLinkTarget(olist.Where(p => p.disk_ind == diskIndex).FirstOrDefault());
-                if (path1 == null)
+                var linkTarget = PartitionHelper.GetSymbolicLinkTarget(partitions.Where(p => p.disk_ind == diskIndex).FirstOrDefault());
+                if (linkTarget == null)
                 {
                     LogWrapper.Logger.Error($@"Failed to find partition! diskIndex={diskIndex} disklable={diskLable}");
                     return "";
                 }
 
-                path = path1;
+                path = linkTarget;
             }
             catch (Exception ex)
             {
@@ -1706,14 +1706,14 @@ namespace OSRIUtils
                     part_ind = (int)partition.PartitionNumber
                 };
 
-                var path1 = PartitionHelper.GetSymbolicLinkTarget(pos);
-                if (path1 == null)
+                var linkTarget = PartitionHelper.GetSymbolicLinkTarget(pos);
+                if (linkTarget == null)
                 {
                     LogWrapper.Logger.Warn("BCDGEnerator.FindSystemLink:Failed to find the symbolic link target");
                     return "";
                 }
 
-                path = path1;
+                path = linkTarget;
             }
             catch (Exception ex)
             {
@@ -1734,14 +1734,14 @@ namespace OSRIUtils
             {
                 LogWrapper.Logger.Info("BCDGEnerator.GetPartitionDevicePathWin32: driveLetter=" + driveLetter);
 
-                var path1 = PartitionHelper.GetSymbolicLinkTarget(GetPartitionDevicePosWIn32(driveLetter));
-                if (path1 == null)
+                var linkTarget = PartitionHelper.GetSymbolicLinkTarget(GetPartitionDevicePosWIn32(driveLetter));
+                if (linkTarget == null)
                 {
                     LogWrapper.Logger.Warn("BCDGEnerator.GetPartitionDevicePathWin32:Failed to find the symbolic link target");
                     return "";
                 }
 
-                path = path1;
+                path = linkTarget;
             }
             catch (Exception ex)
             {
@@ -1835,9 +1835,9 @@ namespace OSRIUtils
                 bcdArguments += string.Format(" /enum {0}", guid);
 
                 string verb = "runas";
-                int bcdBootExitCode = ProcessHelper.LaunchApp(
+                int bcdEditExitCode = ProcessHelper.LaunchApp(
                     Path.Combine(OSDiskLetter, BCDEDIT_TOOL_PATH), bcdArguments, 0, verb, ".", ProcessWindowStyle.Hidden, true, false, true);
-                LogWrapper.Logger.Info(string.Format("Launch bcdedit return result {0}", bcdBootExitCode));
+                LogWrapper.Logger.Info(string.Format("Launch bcdedit return result {0}", bcdEditExitCode));
             }
             catch (Exception e)
             {
