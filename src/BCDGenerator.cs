@@ -6,7 +6,7 @@ using Microsoft.WMI;
 using Microsoft.WMI.Storage;
 using Microsoft.WMI.BCD;
 using System.Management;
-using log;
+using LogWrapper;
 using utilities;
 using diskmgmt;
 using System.Collections.Generic;

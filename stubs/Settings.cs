@@ -1,7 +1,7 @@
 // Stand-in for the settings and system helpers of the maker's "utilities" library (SysSettingsParser,
 // CloudSystemSetting, SysSosSettingsParser, SysSettingsConstants, Utils, UpdateChecker, CustomLauncher,
 // RegistryHelper, AppSessionManager, LanguageInfo), for CryptoUtilities.CryptoUtils, for the shared constants of
-// TorritixExcaliburShare (MainOSContents, SOSContents) and for the namespaces log, WinDefend and Microsoft.WMI
+// TorritixExcaliburShare (MainOSContents, SOSContents) and for the namespace WinDefend
 // that src/ only names in `using`. Settings come from the simulated machine (SimulatedHost.Machine.Settings,
 // the <setting name= value=/> lines of the machine description); a missing setting is "off" / the given default.
 using System;
@@ -561,25 +561,9 @@ namespace TorritixExcaliburShare
     }
 }
 
-namespace log
-{
-    // src/ has `using log;` (BCDGenerator.cs) but uses no type from it; this keeps the namespace in existence.
-    internal static class NamespacePlaceholder
-    {
-    }
-}
-
 namespace WinDefend
 {
     // src/ has `using WinDefend;` (CommonUtils.cs) but uses no type from it; this keeps the namespace in existence.
-    internal static class NamespacePlaceholder
-    {
-    }
-}
-
-namespace Microsoft.WMI
-{
-    // src/ has `using Microsoft.WMI;` (BCDGenerator.cs) but uses no type from it; this keeps the namespace in existence.
     internal static class NamespacePlaceholder
     {
     }
