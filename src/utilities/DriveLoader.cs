@@ -3,7 +3,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using LogWrapper;
 using Microsoft.Win32.SafeHandles;
-using WinFileIO = System.IO;
 
 namespace utilities
 {
